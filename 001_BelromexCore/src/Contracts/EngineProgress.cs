@@ -1,0 +1,3 @@
+namespace Belromex.Core.Contracts;
+
+public sealed record EngineProgress(double PercentComplete, string Message);

@@ -1,0 +1,3 @@
+namespace Belromex.Core.Safety;
+
+public sealed record AccessGrant(string SourceId, AccessMode Mode, string Actor, DateTimeOffset GrantedAt);
