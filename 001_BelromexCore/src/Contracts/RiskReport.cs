@@ -13,5 +13,5 @@ public sealed record RiskReport(
 {
     /// <summary>Creates a report representing a healthy, zero-finding source.</summary>
     public static RiskReport SafeDefault() =>
-        new(RiskLevel.Safe, System.Array.Empty<string>(), "RECOMMENDED_ACTION_PLACEHOLDER");
+        new(RiskLevel.Safe, System.Array.Empty<string>(), "No special precautions are needed.");
 }

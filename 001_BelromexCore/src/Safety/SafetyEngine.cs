@@ -59,7 +59,7 @@ public sealed class SafetyEngine
         var acknowledged = acknowledgement is not null;
         Audit(caseId, actor, $"risk assessed by engine {engine.EngineId} for {source.Id} at {risk.Level}", acknowledged);
 
-        if (risk.Level is RiskLevel.High or RiskLevel.Critical && !acknowledged)
+        if (risk.Level is RiskLevel.HighRisk or RiskLevel.Critical && !acknowledged)
         {
             throw new SafetyViolationException(
                 $"Engine {engine.EngineId} flagged {risk.Level} risk for {source.Id}: {risk.RecommendedAction}. " +
