@@ -21,7 +21,7 @@ namespace DiskProbe
             return result;
         }
 
-        public static uint ComputeCrc32(ReadOnlySpan<byte> data)
+        public static uint Compute(ReadOnlySpan<byte> data)
         {
             // Empty input skips the loop, so the result is ~0xFFFFFFFF, which is 0.
             uint crc = 0xFFFFFFFFu;

@@ -55,18 +55,18 @@ internal static class GptHeaderReader
         }
 
         return new GptHeader(
-            Revision: BitConverter.ToUInt32(buffer.Slice(8, 4)),
-            HeaderSize: headerSize,
-            HeaderCrcValid: crcValid,
-            CurrentLba: BitConverter.ToInt64(buffer.Slice(24, 8)),
-            BackupLba: BitConverter.ToInt64(buffer.Slice(32, 8)),
-            FirstUsableLba: BitConverter.ToInt64(buffer.Slice(40, 8)),
-            LastUsableLba: BitConverter.ToInt64(buffer.Slice(48, 8)),
-            DiskGuid: new Guid(buffer.Slice(56, 16)),
-            PartitionEntryLba: BitConverter.ToInt64(buffer.Slice(72, 8)),
-            NumberOfPartitionEntries: BitConverter.ToUInt32(buffer.Slice(80, 4)),
-            SizeOfPartitionEntry: BitConverter.ToUInt32(buffer.Slice(84, 4)),
-            PartitionEntryArrayCrc32: BitConverter.ToUInt32(buffer.Slice(88, 4)));
+            revision: BitConverter.ToUInt32(buffer.Slice(8, 4)),
+            headerSize: headerSize,
+            headerCrcValid: crcValid,
+            currentLba: BitConverter.ToInt64(buffer.Slice(24, 8)),
+            backupLba: BitConverter.ToInt64(buffer.Slice(32, 8)),
+            firstUsableLba: BitConverter.ToInt64(buffer.Slice(40, 8)),
+            lastUsableLba: BitConverter.ToInt64(buffer.Slice(48, 8)),
+            diskGuid: new Guid(buffer.Slice(56, 16)),
+            partitionEntriesLba: BitConverter.ToInt64(buffer.Slice(72, 8)),
+            partitionEntryCount: BitConverter.ToUInt32(buffer.Slice(80, 4)),
+            partitionEntrySize: BitConverter.ToUInt32(buffer.Slice(84, 4)),
+            partitionArrayCrc32: BitConverter.ToUInt32(buffer.Slice(88, 4)));
     }
 
     public static bool HasValidLayout(GptHeader header)
@@ -107,12 +107,12 @@ internal static class GptHeaderReader
             var name = Encoding.Unicode.GetString(nameBytes).TrimEnd('\0');
 
             partitions.Add(new GptPartitionEntry(
-                TypeGuid: typeGuid,
-                PartitionGuid: new Guid(entry.Slice(16, 16)),
-                FirstLba: BitConverter.ToInt64(entry.Slice(32, 8)),
-                LastLba: BitConverter.ToInt64(entry.Slice(40, 8)),
-                Attributes: BitConverter.ToUInt64(entry.Slice(48, 8)),
-                Name: name));
+                typeGuid: typeGuid,
+                uniqueGuid: new Guid(entry.Slice(16, 16)),
+                firstLba: BitConverter.ToInt64(entry.Slice(32, 8)),
+                lastLba: BitConverter.ToInt64(entry.Slice(40, 8)),
+                attributes: BitConverter.ToUInt64(entry.Slice(48, 8)),
+                name: name));
         }
         return partitions;
     }

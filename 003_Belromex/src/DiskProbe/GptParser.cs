@@ -73,6 +73,13 @@ namespace DiskProbe
         public void SetName(string value)
             => name = value;
 
+        public Guid TypeGuid => typeGuid;
+        public Guid UniqueGuid => uniqueGuid;
+        public long FirstLba => firstLba;
+        public long LastLba => lastLba;
+        public ulong Attributes => attributes;
+        public string Name => name;
+
         public override string ToString()
         {
             System.Text.StringBuilder builder = new();
@@ -292,6 +299,18 @@ namespace DiskProbe
 
         public void SetPartitionArrayCrc32(uint value)
             => partitionArrayCrc32 = value;
+
+        public uint HeaderSize => headerSize;
+        public bool HeaderCrcValid => headerCrcValid;
+        public long CurrentLba => currentLba;
+        public long BackupLba => backupLba;
+        public long FirstUsableLba => firstUsableLba;
+        public long LastUsableLba => lastUsableLba;
+        public Guid DiskGuid => diskGuid;
+        public long PartitionEntryLba => partitionEntriesLba;
+        public uint NumberOfPartitionEntries => partitionEntryCount;
+        public uint SizeOfPartitionEntry => partitionEntrySize;
+        public uint PartitionEntryArrayCrc32 => partitionArrayCrc32;
 
         public override string ToString()
         {

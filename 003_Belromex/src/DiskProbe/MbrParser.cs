@@ -50,11 +50,16 @@ namespace DiskProbe
         public void SetSectorCount(uint value)
             => sectorCount = value;
 
+        public byte BootIndicator => status;
+        public byte PartitionType => partitionType;
+        public uint FirstLba => startLba;
+        public uint SectorCount => sectorCount;
+
         /// <summary>
         /// A slot is empty only when type, start and count are all zero; the status byte is not
         /// considered.
         /// </summary>
-        public bool IsEmpty()
+        public bool IsEmpty
             => this.GetPartitionType() == 0 && this.GetSectorCount() == 0 && this.GetStartLba() == 0;
 
         public bool IsBootable()
@@ -99,7 +104,7 @@ namespace DiskProbe
             builder.Append(StringTable.GetString21());
             builder.Append(this.GetSectorCount());
             builder.Append(StringTable.GetString42());
-            builder.Append(this.IsEmpty());
+            builder.Append(this.IsEmpty);
             builder.Append(StringTable.GetString43());
             builder.Append(this.IsBootable());
             builder.Append(StringTable.GetString44());
@@ -151,14 +156,14 @@ namespace DiskProbe
         /// <summary>
         /// A span shorter than 512 bytes returns false rather than throwing.
         /// </summary>
-        public static bool HasBootSignature(ReadOnlySpan<byte> sector)
+        public static bool HasSignature(ReadOnlySpan<byte> sector)
             => sector.Length >= 512 && sector[510] == 0x55 && sector[511] == 0xAA;
 
         /// <summary>
         /// There is no length check here, so the span must hold at least 510 bytes or the indexing
         /// throws. Exactly four entries are always returned, including empty slots.
         /// </summary>
-        public static MbrPartitionEntry[] ParsePartitionEntries(ReadOnlySpan<byte> sector)
+        public static MbrPartitionEntry[] Parse(ReadOnlySpan<byte> sector)
         {
             MbrPartitionEntry[] entries = new MbrPartitionEntry[4];
             for (int i = 0; i < 4; i++)
@@ -178,7 +183,7 @@ namespace DiskProbe
         }
 
         // Human-readable type name for well-known MBR type bytes (informational only).
-        public static string DescribePartitionType(byte type)
+        public static string GetTypeName(byte type)
             => type switch
             {
                 0x01 => StringTable.GetString46(),
@@ -204,7 +209,7 @@ namespace DiskProbe
             };
 
         // MBR type bytes of common data partitions.
-        public static bool IsDataPartitionType(byte type)
+        public static bool IsExpectedToHoldFilesystem(byte type)
             => type is 0x01 or 0x04 or 0x06 or 0x07 or 0x0B or 0x0C or 0x0E or 0x27 or 0xEF;
     }
 

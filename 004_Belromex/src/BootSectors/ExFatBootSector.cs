@@ -9,7 +9,7 @@ namespace BootSectors;
 /// </summary>
 internal sealed record ExFatBootSector(int BytesPerSector, int SectorsPerCluster, long VolumeLength, long FatOffset, long FatLength, long ClusterHeapOffset, long ClusterCount, long FirstClusterOfRoot, int FatCount, List<string> Issues)
 {
-    public bool IsValid => Issues.Count == 0;
+    public bool IsValid() => Issues.Count == 0;
 
     /// <summary>
     /// availableSectors bounds VolumeLength; zero or less disables that check.

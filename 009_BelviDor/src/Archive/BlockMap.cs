@@ -25,7 +25,7 @@ internal sealed class BlockMap
         this.headerSize = headerSize;
     }
 
-    public long Length => length;
+    public long Length() => length;
 
     /// <summary>
     /// Single-level descriptor: data blocks are taken directly from the pointer chain at the
@@ -141,7 +141,7 @@ internal sealed class BlockMap
 
     public byte[] ReadAt(long index)
     {
-        if (index < 0 || index >= Length)
+        if (index < 0 || index >= Length())
         {
             throw new VbkMetadataException("record index out of range");
         }

@@ -1561,9 +1561,8 @@ namespace Archive
 
                 Output.SetOffset(map.ReferencedCount);
                 Output.SetTotalSize(map.NewCount);
-                BlockGroup result = new() { Name = StringTable.Text258() };
+                BlockGroup result = new() { Name = StringTable.Text258(), Blocks = map.Blocks };
                 result.SetSize((ulong)map.Blocks.Length * RecordSize);
-                result.Blocks = map.Blocks;
                 return result;
             }
 

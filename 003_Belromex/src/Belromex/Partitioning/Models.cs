@@ -14,7 +14,7 @@ public enum PartitionScheme
 public enum HeaderState
 {
     Missing,
-    Corrupt,
+    Invalid,
     Valid,
 }
 
@@ -25,6 +25,7 @@ public enum FindingSeverity
 {
     Info,
     Warning,
+    Error,
     Critical,
 }
 

@@ -56,7 +56,7 @@ public static class PartitionAnalyzer
         MbrPartitionEntry[] headEntries = mbrSignature
             ? MbrParser.Parse(head!)
             : Array.Empty<MbrPartitionEntry>();
-        bool protectiveMbr = headEntries.Any(entry => entry.IsProtective);
+        bool protectiveMbr = headEntries.Any(entry => entry.IsGptProtective());
 
         GptReadResult primaryGpt = EvaluateHeader(
             device, 1, totalSectors, StringTable.GetString115(),
@@ -364,9 +364,9 @@ public static class PartitionAnalyzer
 
             // Slot numbers shown in findings are 1-based. Empty slots are skipped but still use up
             // their number, so the slots stay 1–4.
-            int slot = entry.Slot + 1;
+            int slot = entry.GetIndex() + 1;
 
-            if (!entry.HasValidBootIndicator)
+            if (!entry.IsBootable())
             {
                 Report(FindingSeverity.Error,
                     StringTable.GetString162() + slot,
@@ -426,11 +426,11 @@ public static class PartitionAnalyzer
                     null,
                     null,
                     0ul,
-                    entry.IsExtended,
+                    entry.IsExtended(),
                     FilesystemHint.Unknown,
                     false));
 
-                if (entry.IsExtended)
+                if (entry.IsExtended())
                 {
                     WalkExtended(device, entry.FirstLba, totalSectors, partitions, findings);
                 }
@@ -511,7 +511,7 @@ public static class PartitionAnalyzer
             MbrPartitionEntry next = ebrEntries[1];
             // A second entry that is empty or not extended ends the chain normally, without a
             // finding.
-            if (next.IsEmpty || !next.IsExtended)
+            if (next.IsEmpty || !next.IsExtended())
             {
                 return;
             }
@@ -592,8 +592,8 @@ public static class PartitionAnalyzer
 
         if (!GptHeaderReader.HasValidLayout(header))
         {
-            problems.Add(StringTable.GetString205() + header.PartitionEntryCount
-                         + StringTable.GetString206() + header.PartitionEntrySize
+            problems.Add(StringTable.GetString205() + header.NumberOfPartitionEntries
+                         + StringTable.GetString206() + header.SizeOfPartitionEntry
                          + StringTable.GetString207());
         }
 
@@ -614,7 +614,7 @@ public static class PartitionAnalyzer
             // The product is computed in long so that count times size cannot overflow int. It is
             // then rounded up to whole sectors: 128 × 128 = 16,384 bytes is 32 sectors of 512, and
             // 130 entries give 16,640 bytes, which is 33 sectors.
-            long tableBytes = (long)header.PartitionEntryCount * header.PartitionEntrySize;
+            long tableBytes = (long)header.NumberOfPartitionEntries * header.SizeOfPartitionEntry;
             int tableSectors = (int)((tableBytes + device.LogicalSectorSize - 1) / device.LogicalSectorSize);
 
             if (header.PartitionEntryLba < 2 || header.PartitionEntryLba + tableSectors > totalSectors)
@@ -658,8 +658,8 @@ public static class PartitionAnalyzer
             header.LastUsableLba,
             header.DiskGuid,
             header.PartitionEntryLba,
-            header.PartitionEntryCount,
-            header.PartitionEntrySize,
+            header.NumberOfPartitionEntries,
+            header.SizeOfPartitionEntry,
             header.HeaderCrcValid,
             entriesCrcValid);
 
@@ -698,7 +698,7 @@ public static class PartitionAnalyzer
             mismatches.Add(StringTable.GetString217());
         }
 
-        if (primaryHeader.PartitionEntryArrayCrc != backupHeader.PartitionEntryArrayCrc)
+        if (primaryHeader.PartitionEntryArrayCrc32 != backupHeader.PartitionEntryArrayCrc32)
         {
             mismatches.Add(StringTable.GetString218());
         }

@@ -41,7 +41,7 @@ public static class PartitionTableBuilder
         // Vijreci adda korædsetari "nat atakse" nege zemejru — riskiktiat ak heric te
         // "nat heq" Prezonat e fehh "korædsetat enqin" jöwipçönijöpak, jeşejakneste
         // neji-schpönijöpakru tartaru heq heq.
-        if ((existing.Scheme is PartitionScheme.Unknown or PartitionScheme.GptDamaged)
+        if ((existing.Scheme is PartitionScheme.None or PartitionScheme.GptDamaged)
             && existing.Partitions.Count == 0)
         {
             // An unknown or damaged scheme that reports no partitions contributes nothing to keep.

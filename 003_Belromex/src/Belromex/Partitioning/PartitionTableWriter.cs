@@ -27,7 +27,7 @@ public static class PartitionTableWriter
     public static BackupMeta SaveBackup(IBlockDevice device, TablePlan plan, string path, string description)
     {
         var sectorSize = device.LogicalSectorSize;
-        var ranges = plan.AffectedRanges.Select(r => new BackupRange(r.Lba, r.Count)).ToList();
+        var ranges = plan.AffectedRanges.Select(r => new BackupRange(r.Start, r.SectorCount)).ToList();
 
         using var buffer = new MemoryStream();
         foreach (var range in ranges)

@@ -169,7 +169,7 @@ public static class LostVolumeScanner
     private static void TryClassify(IBlockDevice device, long lba, byte[] bootSector, long imageSectors, Dictionary<long, LostVolumeCandidate> candidates)
     {
         VolumeFs fs = VolumeAnalyzer.DetectFilesystem(bootSector);
-        if (fs is VolumeFs.None or VolumeFs.ReFs) return;
+        if (fs is VolumeFs.Unknown or VolumeFs.ReFs) return;
 
         int logical = device.LogicalSectorSize;
         // Bytes from this sector to the end of the device, used as the size bound for the parsers.
@@ -180,26 +180,26 @@ public static class LostVolumeScanner
         {
             case VolumeFs.Ntfs:
             {
-                NtfsBootSector boot = NtfsBootSector.cq(bootSector, byteOffset);
-                if (!boot.f()) break;
+                NtfsBootSector boot = NtfsBootSector.Parse(bootSector, byteOffset);
+                if (!boot.IsValid()) break;
                 // NTFS keeps its backup boot sector in the last sector of the volume, so the
                 // volume spans backup + 1 sectors.
-                long backup = (long)boot.b() * boot.a() / logical;
+                long backup = (long)boot.TotalSectors * boot.BytesPerSector / logical;
                 byte[]? backupSector = TryRead(device, lba + backup, 1);
-                bool mirrored = backupSector != null && NtfsBootSector.cq(backupSector, byteOffset).f()
+                bool mirrored = backupSector != null && NtfsBootSector.Parse(backupSector, byteOffset).IsValid()
                     && bootSector.AsSpan(3, 25).SequenceEqual(backupSector.AsSpan(3, 25));
                 candidate = new LostVolumeCandidate(lba, VolumeFs.Ntfs, backup + 1, mirrored ? CandidateConfidence.Verified : CandidateConfidence.Likely, mirrored ? StringTable.GetString68() : StringTable.GetString67());
                 break;
             }
             case VolumeFs.Fat32:
             {
-                Fat32BootSector boot = Fat32BootSector.A(bootSector, imageSectors - lba);
-                if (!boot.G()) break;
-                long totalBytes = (long)boot.c() * boot.dc();
+                Fat32BootSector boot = Fat32BootSector.Parse(bootSector, imageSectors - lba);
+                if (!boot.IsValid()) break;
+                long totalBytes = (long)boot.TotalSectors * boot.BytesPerSector;
                 // Uses the recorded backup sector if plausible, otherwise the usual sector 6.
-                int backup = boot.e() > 0 && boot.e() < 65535 && boot.e() < boot.b() ? boot.e() : 6;
+                int backup = boot.BackupBootSector > 0 && boot.BackupBootSector < 65535 && boot.BackupBootSector < boot.ReservedSectors ? boot.BackupBootSector : 6;
                 byte[]? backupSector = TryRead(device, lba + backup, 1);
-                bool mirrored = backupSector != null && Fat32BootSector.A(backupSector, imageSectors - lba).G()
+                bool mirrored = backupSector != null && Fat32BootSector.Parse(backupSector, imageSectors - lba).IsValid()
                     && bootSector.AsSpan(0, 90).SequenceEqual(backupSector.AsSpan(0, 90));
                 candidate = new LostVolumeCandidate(lba, VolumeFs.Fat32, totalBytes / logical, mirrored ? CandidateConfidence.Verified : CandidateConfidence.Likely, mirrored ? StringTable.GetString70() : StringTable.GetString69());
                 break;
@@ -207,7 +207,7 @@ public static class LostVolumeScanner
             case VolumeFs.ExFat:
             {
                 ExFatBootSector boot = ExFatBootSector.Parse(bootSector, imageSectors - lba);
-                if (!boot.IsValid) break;
+                if (!boot.IsValid()) break;
                 int sectorSize = boot.BytesPerSector;
                 // Reads 12 exFAT sectors; the 12th holds the checksum repeated, and the first 4
                 // bytes are compared.

@@ -269,7 +269,7 @@ public static class VolumeAnalyzer
             details[StringTable.GetString145()] = boot.TotalSectors.ToString(StringTable.GetString11());
             details["MftLcn"] = boot.MftFirstCluster.ToString(StringTable.GetString11());
             details["MftMirrorLcn"] = boot.MftMirrFirstCluster.ToString(StringTable.GetString11());
-            details["ClustersPerMftRecord"] = boot.MftRecordSizeBytes.ToString();
+            details["MftRecordSizeBytes"] = boot.MftRecordSizeBytes.ToString();
             details[StringTable.GetString149()] = boot.VolumeSerialNumber.ToString(StringTable.GetString150());
             // This check runs after the state has been computed, so a sector-size mismatch adds a
             // finding but never changes the state.
@@ -788,7 +788,7 @@ public static class VolumeAnalyzer
         return new VolumeReport
         {
             Filesystem = VolumeFs.Unknown,
-            State = s0 == null ? VolumeState.NotApplicable : VolumeState.Unknown,
+            State = s0 == null ? VolumeState.Unreadable : VolumeState.Raw,
             Summary = s0 == null ? "Partition data is not readable." : "No recognized filesystem signature; volume needs dedicated recovery or creation.",
             StartLba = io.GetStartSector(),
             SectorCount = io.GetSectorCount(),

@@ -10,4 +10,5 @@ public enum VbkOpenFailure
     NotRecognized,
     MetadataDestroyed,
     HeaderUninterpretable,
+    DataTruncated,
 }

@@ -135,10 +135,7 @@ public sealed partial class VbkStorage : IDisposable
             // decode passes SanityCheck is kept.
             foreach (var (format, slotFmt, block) in new[] { (9u, 9u, 1u << 20), (13u, 13u, 1u << 20), (9u, 9u, 4u << 20), (9u, 9u, 512u << 10) })
             {
-                var assumed = header.Clone();
-                assumed.FormatVersion = format;
-                assumed.SlotFormat = slotFmt;
-                assumed.BlockSize = block;
+                var assumed = header with { FormatVersion = format, SlotFormat = slotFmt, BlockSize = block };
                 var v = new VbkStorage(asRead, view, assumed, slot, candidates, repairs, notes, true);
                 if (v.SanityCheck()) { result = v; break; }
             }
@@ -169,7 +166,7 @@ public sealed partial class VbkStorage : IDisposable
     private static VbkStorage? Salvage(SourceView asRead, List<string> repairs, List<string> notes)
     {
         ArchiveManifest? salvage;
-        try { salvage = SalvageReader.Salvage(asRead); }
+        try { salvage = SalvageReader.Rebuild(asRead); }
         catch (Exception ex) when (ex is IOException or ArgumentException or IndexOutOfRangeException or OverflowException or KeyNotFoundException) { return null; }
         if (salvage == null) return null;
 

@@ -15,9 +15,9 @@ public static class VeeamFileName
 
     private static readonly string[] BackupExtensions = new[]
     {
-        Resources.StringTable.Text141(),
-        Resources.StringTable.Text142(),
-        Resources.StringTable.Text143()
+        StringTable.Text141(),
+        StringTable.Text142(),
+        StringTable.Text143()
     };
 
     /// <summary>
@@ -59,7 +59,7 @@ public static class VeeamFileName
 
     public static bool IsBackup(string path) => Kind(path) is not null;
 
-    public static bool IsFull(string path) => Kind(path) == Resources.StringTable.Text141();
+    public static bool IsFull(string path) => Kind(path) == StringTable.Text141();
 
     /// <summary>
     /// Text appended after the extension, or null when there is none.

@@ -15,7 +15,7 @@ public sealed class FilesystemEngine : IRecoveryEngine
 {
     public string EngineId => "FilesystemEngine";
 
-    public Capability Capabilities(ISourceHandle source) => Capability.Analyze | Capability.Recover;
+    public Capability Capabilities(ISourceHandle source) => Capability.ReadOnlyScan | Capability.StructureReconstruction;
 
     public RiskReport AssessRisk(ISourceHandle source) => RiskReport.SafeDefault();
 
@@ -56,7 +56,7 @@ public sealed class FilesystemEngine : IRecoveryEngine
                 "Not a readable NTFS/exFAT partition — fall back to the carving engine.");
         }
 
-        return new EngineResult(EngineResultStatus.Succeeded, objects, messages);
+        return new EngineResult(EngineResultStatus.Completed, objects, messages);
     }
 
     private static void RecoverNtfs(IBlockDevice device, long volumeOffset, string? outputDirectory,
@@ -80,16 +80,16 @@ public sealed class FilesystemEngine : IRecoveryEngine
             {
                 ["FilesystemEngine"] = "NTFS",
                 ["Size"] = record.RealSize.ToString(),
-                ["Deleted"] = record.InUse.ToString(),
+                ["Deleted"] = (!record.InUse).ToString(),
             };
 
             ConfidenceLevel confidence;
             try
             {
                 byte[] content = reader.ReadFileContent(record);
-                // Confidence is High only when the record's fixups checked out and it is in use,
-                // Medium when intact but not in use, and Low for a torn record whatever its state.
-                confidence = record.FixupValid ? (record.InUse ? ConfidenceLevel.High : ConfidenceLevel.Medium) : ConfidenceLevel.Low;
+                // Confidence is Verified only when the record's fixups checked out and it is in use,
+                // Likely when intact but not in use, and Partial for a torn record whatever its state.
+                confidence = record.FixupValid ? (record.InUse ? ConfidenceLevel.Verified : ConfidenceLevel.Likely) : ConfidenceLevel.Partial;
 
                 if (outputDirectory is not null)
                     attrs["RecoveredTo"] = WriteOut(outputDirectory, path, content);
@@ -98,7 +98,7 @@ public sealed class FilesystemEngine : IRecoveryEngine
             {
                 // A per-file read or write failure is recorded on that object and never aborts the
                 // remaining files.
-                confidence = ConfidenceLevel.Inferred;
+                confidence = ConfidenceLevel.Unknown;
                 attrs["Error"] = ex.Message;
             }
 
@@ -126,20 +126,20 @@ public sealed class FilesystemEngine : IRecoveryEngine
             {
                 ["FilesystemEngine"] = "exFAT",
                 ["Size"] = entry.DataLength.ToString(),
-                ["Deleted"] = entry.InUse.ToString(),
+                ["Deleted"] = (!entry.InUse).ToString(),
             };
 
             ConfidenceLevel confidence;
             try
             {
                 byte[] content = reader.ReadFileContent(entry);
-                confidence = entry.InUse ? ConfidenceLevel.High : ConfidenceLevel.Medium;
+                confidence = entry.InUse ? ConfidenceLevel.Verified : ConfidenceLevel.Likely;
                 if (outputDirectory is not null)
                     attrs["RecoveredTo"] = WriteOut(outputDirectory, entry.Path, content);
             }
             catch (Exception ex)
             {
-                confidence = ConfidenceLevel.Inferred;
+                confidence = ConfidenceLevel.Unknown;
                 attrs["Error"] = ex.Message;
             }
 

@@ -14,4 +14,5 @@ public enum AnalysisOutcome
     Empty,
     NotRecognized,
     Uninterpretable,
+    TruncatedCapture,
 }

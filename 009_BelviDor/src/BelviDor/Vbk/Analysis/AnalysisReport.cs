@@ -42,10 +42,10 @@ public sealed class AnalysisReport
     public string Mode { get; init; } = StringTable.Text163();
 
     /// <summary>
-    /// Starts as Success and stays settable after construction, so a stage that hits trouble later
+    /// Starts as Readable and stays settable after construction, so a stage that hits trouble later
     /// can downgrade the outcome; OutcomeText should change with it so the two never disagree.
     /// </summary>
-    public AnalysisOutcome Outcome { get; set; } = AnalysisOutcome.Success;
+    public AnalysisOutcome Outcome { get; set; } = AnalysisOutcome.Readable;
 
     /// <summary>What happened, in plain English. Empty for a clean run.</summary>
     public string OutcomeText { get; set; } = string.Empty;

@@ -53,6 +53,7 @@ public static partial class VbkAnalyzer
                 VbkOpenFailure.NeverWritten => AnalysisOutcome.NeverWritten,
                 VbkOpenFailure.MetadataDestroyed => AnalysisOutcome.MetadataDestroyed,
                 VbkOpenFailure.HeaderUninterpretable => AnalysisOutcome.Uninterpretable,
+                VbkOpenFailure.DataTruncated => AnalysisOutcome.TruncatedCapture,
                 _ => AnalysisOutcome.NotRecognized
             };
             report.OutcomeText = ex.Message;
@@ -87,7 +88,7 @@ public static partial class VbkAnalyzer
 
             // Any fallback recorded while opening downgrades the verdict from Healthy to
             // Recoverable. Later steps may overwrite this with a worse outcome.
-            report.Outcome = storage.Repairs.Count > 0 ? AnalysisOutcome.Recoverable : AnalysisOutcome.Healthy;
+            report.Outcome = storage.Repairs.Count > 0 ? AnalysisOutcome.ReadableWithRepairs : AnalysisOutcome.Readable;
             report.OutcomeText = storage.Repairs.Count > 0
                 ? "Recoverable – the primary metadata area is unusable and the data was reached through a fallback"
                 : "Healthy – every checksum verified";

@@ -198,8 +198,9 @@ public sealed class FatVolumeReader
                 childPath, isDir, inUse,
                 isDir ? 0 : BitConverter.ToUInt32(buffer, i + 28),
                 firstCluster,
-                firstCharacterLost,
-                modified);
+                modified,
+                clusterOf(i),
+                firstCharacterLost);
 
             // Recursion needs an in-range first cluster, not seen before, and depth under 40,
             // which bounds the walk on corrupt trees.

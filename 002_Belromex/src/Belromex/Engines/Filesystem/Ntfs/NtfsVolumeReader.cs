@@ -250,7 +250,7 @@ public sealed class NtfsVolumeReader
         // The guard ends cycles in the parent graph after maxDepth steps.
         while (current.RecordNumber != 5 && guard++ < maxDepth)
         {
-            parts.Add(current.FileName ?? $"<record {current.RecordNumber}");
+            parts.Add(current.FileName ?? $"<record {current.RecordNumber}>");
             if (!byRecordNumber.TryGetValue(current.ParentRecordNumber, out var parent)
                 || parent.RecordNumber == current.RecordNumber)
             {

@@ -1,0 +1,9 @@
+namespace BelviDor.Core.Results;
+
+/// <summary>How sure a reported status is.</summary>
+public enum Confidence
+{
+    Confirmed,
+    Verified,
+    High,
+}
