@@ -29,7 +29,7 @@ public sealed class AppSettings
             MaxWorkerThreads = Math.Clamp(Environment.ProcessorCount / 2, 1, 8),
             IoBufferKiB = 32768,
         },
-        Logging = new LoggingSettings { Level = LogLevel.Information },
+        Logging = new LoggingSettings { Level = LogLevel.Info },
         Updates = new UpdateSettings
         {
             AutomaticallyCheck = true,
@@ -78,7 +78,7 @@ public sealed record PerformanceSettings
 
 public sealed record LoggingSettings
 {
-    public LogLevel Level { get; set; } = LogLevel.Information;
+    public LogLevel Level { get; set; } = LogLevel.Info;
 }
 
 public sealed record UpdateSettings
@@ -243,7 +243,7 @@ public sealed class SettingsStore(AppPaths paths)
             // The timestamp suffix gives each failed load its own copy, and overwrite is false so
             // an earlier copy is never replaced.
             var broken = paths.SettingsFile + ".invalid-" + DateTime.Now.ToString("yyyyMMddHHmmss");
-            try { File.Copy(paths.SettingsFile, broken, false); } catch (IOException) { }
+            try { File.Copy(paths.SettingsFile, broken, false); } catch (IOException) { } catch (UnauthorizedAccessException) { }
             LoadProblem = "설정 파일을 읽지 못해 기본값을 사용합니다: " + Path.GetFileName(broken) + ".";
             return defaults;
         }

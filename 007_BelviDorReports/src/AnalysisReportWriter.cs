@@ -19,11 +19,15 @@ namespace BelviDor.Reports;
 /// </summary>
 public static class AnalysisReportWriter
 {
+    /// <summary>Format ids of the two outputs, also the file extensions they are saved under.</summary>
+    public const string Html = "html";
+    public const string Json = "json";
+
     /// <summary>
     /// Enums are written by name instead of number, and null members are left out entirely rather
     /// than written as null, so optional report fields simply vanish from the JSON.
     /// </summary>
-    private static readonly JsonSerializerOptions Json = new()
+    private static readonly JsonSerializerOptions JsonOptions = new()
     {
         WriteIndented = true,
         Converters = { new JsonStringEnumConverter() },
@@ -45,7 +49,7 @@ public static class AnalysisReportWriter
                 Case = caseInfo is { IsEmpty: false } ? caseInfo : null,
                 Report = report,
             },
-            Json);
+            JsonOptions);
 
     // ---- HTML ---------------------------------------------------------
 
@@ -115,7 +119,7 @@ public static class AnalysisReportWriter
 
         sb.Append("<div class=\"sysinfo\">\n")
             .Append($"<strong>{AnalysisReportWriter.HtmlText(Label(r.Outcome))}</strong><span>{AnalysisReportWriter.HtmlText(r.OutcomeText)}</span>")
-            .Append($"<span>{StatusLabel(r.Recoverability)}</span>\n");
+            .Append($"<span>{AnalysisReportWriter.HtmlText(r.Recoverability)}</span>\n");
         sb.Append("<table>\n");
         AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFileName, r.FileName);
         AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFilePath, r.FilePath);
@@ -249,12 +253,12 @@ public static class AnalysisReportWriter
     /// <summary>One outcome's label text.</summary>
     public static string Label(AnalysisOutcome o) => o switch
     {
-        AnalysisOutcome.CleanBackup => Strings.Analysis_Outcome_CleanBackup,
-        AnalysisOutcome.CleanWithIgnoredStrays => Strings.Analysis_Outcome_CleanWithIgnoredStrays,
-        AnalysisOutcome.Inconclusive => Strings.Analysis_Outcome_Inconclusive,
+        AnalysisOutcome.Readable => Strings.Analysis_Outcome_CleanBackup,
+        AnalysisOutcome.ReadableWithRepairs => Strings.Analysis_Outcome_CleanWithIgnoredStrays,
+        AnalysisOutcome.Uninterpretable => Strings.Analysis_Outcome_Inconclusive,
         AnalysisOutcome.TruncatedCapture => Strings.Analysis_Outcome_TruncatedCapture,
-        AnalysisOutcome.NotVeeamBackup => Strings.Analysis_Outcome_NotVeeamBackup,
-        AnalysisOutcome.CapturedBeforeReady => Strings.Analysis_Outcome_CapturedBeforeReady,
+        AnalysisOutcome.NotRecognized => Strings.Analysis_Outcome_NotVeeamBackup,
+        AnalysisOutcome.NeverWritten => Strings.Analysis_Outcome_CapturedBeforeReady,
         _ => Strings.Analysis_Outcome_NoBackupFound,
     };
 
@@ -263,7 +267,7 @@ public static class AnalysisReportWriter
     /// </summary>
     static string StatusLabel(RecoveryStatus s) => s switch
     {
-        RecoveryStatus.Ok => Strings.AnalysisObjectStatus_Ok,
+        RecoveryStatus.Recovered => Strings.AnalysisObjectStatus_Ok,
         RecoveryStatus.Partial => Strings.AnalysisObjectStatus_Partial,
         RecoveryStatus.Blocked => Strings.AnalysisObjectStatus_Blocked,
         RecoveryStatus.Unsupported => Strings.AnalysisObjectStatus_Unsupported,

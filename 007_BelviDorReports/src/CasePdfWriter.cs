@@ -1,10 +1,13 @@
 namespace BelviDor.Reports;
 
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Shapes;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
-using PdfSharp.Pdf;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Shapes;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
+using PdfSharpCore.Pdf;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 
 /// <summary>
 /// Renders a CaseReport into a PDF (MigraDoc DOM + PDFsharp). Sections and blocks come from
@@ -96,8 +99,9 @@ public static class CasePdfWriter
         var logo = CaseReportWriter.LogoBytes();
         if (logo is not null)
         {
-            // MigraDoc reads the image inline from a Base64 string.
-            Image image = section.AddImage("base64:" + Convert.ToBase64String(logo));
+            // MigraDoc reads the image from the bytes through the ImageSharp source.
+            ImageSource.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
+            Image image = section.AddImage(ImageSource.FromBinary("logo", () => logo));
             image.Width = Unit.FromCentimeter(3.4);
             image.LockAspectRatio = true;
         }

@@ -7,6 +7,7 @@ using BelviDor.Core.Results;
 using BelviDor.Recovery.Scanning;
 using BelviDor.Utilities;
 using BelviDor.Vbk.Analysis;
+using Strings.Localization;
 
 namespace BelviDor.Reports;
 
@@ -66,12 +67,12 @@ public sealed class CaseReport
 
     public IReadOnlyList<(string FolderName, string VmName, int Files, int ChangeSets)> Vms =>
         EffectiveAnalysis?.Vms.Select(j =>
-                (j.FolderName, j.VmName, j.Files.Count, j.Files.Count(i => i.Role == Strings.StringTable.StringAt354())))
+                (j.FolderName, j.VmName, j.Files.Count, j.Files.Count(i => i.IsChangeSet)))
             .ToList()
         ?? [];
 
     public IReadOnlyList<ReportDisk> Disks => EffectiveAnalysis?.Vms
-        .SelectMany(j => j.Files.Where(i => i.Role == Strings.StringTable.StringAt354()).Select(i =>
+        .SelectMany(j => j.Files.Where(i => i.Role == StringTable.StringAt354()).Select(i =>
             new ReportDisk(j.VmName ?? j.FolderName, i.Name, i.Role, i.Size, i.FullDiskSize, i.StoredEntries,
                 i.IsChangeSet, i.TableError)))
         .ToList()
@@ -99,7 +100,7 @@ public sealed class CaseReport
     /// </summary>
     public IReadOnlyList<ReportObject> CorruptedObjects => (EffectiveAnalysis?.Objects
         .Where(IsCorrupted)
-        .Select(j => new ReportObject(Strings.StringTable.StringAt55(), j))
+        .Select(j => new ReportObject(StringTable.StringAt55(), j))
         ?? Enumerable.Empty<ReportObject>())
         .Concat(Jobs.SelectMany(j => j.Result.Result.Objects.Where(IsCorrupted).Select(k => new ReportObject(j.JobId, k))))
         .ToList();
@@ -109,8 +110,8 @@ public sealed class CaseReport
         {
             var r = j.Result;
             var method = r.Carved
-                ? Strings.StringTable.StringAt357() + r.SalvagedBlocks.ToString(Strings.StringTable.StringAt51()) + Strings.StringTable.StringAt358() + r.RejectedCandidates.ToString(Strings.StringTable.StringAt51()) + Strings.StringTable.StringAt359()
-                : r.Verified ? Strings.StringTable.StringAt356() : Strings.StringTable.StringAt355();
+                ? StringTable.StringAt357() + r.SalvagedBlocks.ToString(StringTable.StringAt51()) + StringTable.StringAt358() + r.RejectedCandidates.ToString(StringTable.StringAt51()) + StringTable.StringAt359()
+                : r.Verified ? StringTable.StringAt356() : StringTable.StringAt355();
             return new ReportStatistic(j.JobId, j.Operation, j.Status, r.Verified, r.Disks.Count,
                 r.GoodBytes, r.FailedBytes,
                 r.Disks.Sum(i => i.Good) + r.SalvagedBlocks,
@@ -134,18 +135,18 @@ public sealed class CaseReport
     /// jobs is still listed twice.
     /// </summary>
     public IReadOnlyList<string> Errors => (EffectiveAnalysis?.Indicators
-            .Where(i => i.Severity == IndicatorSeverity.Error)
-            .Select(i => Strings.StringTable.StringAt360() + i.Text)
+            .Where(i => i.Severity == IndicatorSeverity.Critical)
+            .Select(i => StringTable.StringAt360() + i.Text)
         ?? Enumerable.Empty<string>())
-        .Concat(Jobs.SelectMany(j => j.Result.Result.Errors.Select(i => j.JobId + Strings.StringTable.StringAt180() + i)))
+        .Concat(Jobs.SelectMany(j => j.Result.Result.Errors.Select(i => j.JobId + StringTable.StringAt180() + i)))
         .Distinct()
         .ToList();
 
     public IReadOnlyList<string> Warnings => (EffectiveAnalysis?.Indicators
             .Where(i => i.Severity == IndicatorSeverity.Warning)
-            .Select(i => Strings.StringTable.StringAt360() + i.Text)
+            .Select(i => StringTable.StringAt360() + i.Text)
         ?? Enumerable.Empty<string>())
-        .Concat(Jobs.SelectMany(j => j.Result.Result.Warnings.Select(i => j.JobId + Strings.StringTable.StringAt180() + i)))
+        .Concat(Jobs.SelectMany(j => j.Result.Result.Warnings.Select(i => j.JobId + StringTable.StringAt180() + i)))
         .Distinct()
         .ToList();
 
@@ -169,7 +170,7 @@ public sealed class CaseReport
             // Any carved verified scan takes priority over byte totals in the summary.
             if (carves.Any(j => j.Result.Carved))
             {
-                return Strings.StringTable.StringAt172();
+                return StringTable.StringAt172();
             }
             if (carves.Count > 0)
             {
@@ -177,27 +178,27 @@ public sealed class CaseReport
                 // wording; UnrecoverableBytes counts unverified scans as well.
                 if (UnrecoverableBytes == 0)
                 {
-                    return Strings.StringTable.StringAt176();
+                    return StringTable.StringAt176();
                 }
-                return Strings.StringTable.StringAt173() + ByteSize.Format(VerifiedRecoverableBytes) + Strings.StringTable.StringAt174() + ByteSize.Format(UnrecoverableBytes) + Strings.StringTable.StringAt175();
+                return StringTable.StringAt173() + ByteSize.Format(VerifiedRecoverableBytes) + StringTable.StringAt174() + ByteSize.Format(UnrecoverableBytes) + StringTable.StringAt175();
             }
             if (Jobs.Count > 0)
             {
                 if (Jobs.All(j => !j.Verified))
                 {
-                    return Strings.StringTable.StringAt177();
+                    return StringTable.StringAt177();
                 }
             }
             if (Jobs.Count > 0)
             {
-                return Strings.StringTable.StringAt178();
+                return StringTable.StringAt178();
             }
             // With no jobs, the summary falls back to the analysis outcome, or to a fixed text
             // when nothing is known.
             var analysis = EffectiveAnalysis;
             return analysis == null
-                ? Strings.StringTable.StringAt179()
-                : AnalysisReportWriter.Label(analysis.Outcome) + Strings.StringTable.StringAt180() + analysis.OutcomeText;
+                ? StringTable.StringAt179()
+                : AnalysisReportWriter.Label(analysis.Outcome) + StringTable.StringAt180() + analysis.OutcomeText;
         }
     }
 

@@ -135,7 +135,7 @@ public static class CaseReportWriter
                     repairs = a.Repairs
                 }
                 : null,
-            vms = r.Vms.Select(v => new { name = v.Name, outcome = v.Outcome, restorePoints = v.RestorePoints, disks = v.Disks }),
+            vms = r.Vms.Select(v => new { folder = v.FolderName, name = v.VmName, files = v.Files, changeSets = v.ChangeSets }),
             disks = r.Disks,
             diagnostics = new
             {

@@ -5,14 +5,14 @@ using System.Linq;
 using BelviDor.Core.Results;
 using BelviDor.Utilities;
 using BelviDor.Vbk.Analysis;
-using Strings;
+using Strings.Localization;
 
 namespace BelviDor.Reports;
 
 /// <summary>
 /// Defines what a report contains, once; each writer only decides how to draw these blocks.
 /// </summary>
-public static class ReportLayout
+public static partial class ReportLayout
 {
     /// <summary>
     /// Cap on table rows per table. Longer tables are truncated with a note.
@@ -148,7 +148,7 @@ public static class ReportLayout
                     new[] { false, false, true, true, true, false },
                     disks.Select(d => new[]
                     {
-                        d.Vm, d.Name, ByteSize.Format((long)d.Size),
+                        d.VirtualMachine, d.Name, ByteSize.Format((long)d.Size),
                         d.FullDiskSize is { } f ? ByteSize.Format((long)f) : StringTable.StringAt125(),
                         d.StoredBlocks.ToString(StringTable.StringAt51(), CultureInfo.InvariantCulture),
                         d.Problem ?? (d.IsChangeSet ? StringTable.StringAt374() : StringTable.StringAt72()),

@@ -1,4 +1,3 @@
-using BelviDor.Vbk.Models;
 using System;
 
 namespace BelviDor.Reports;

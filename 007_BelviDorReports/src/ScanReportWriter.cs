@@ -130,7 +130,7 @@ public static class ScanReportWriter
 			$"{ao.BackupDate:yyyy-MM-dd HH:mm}");
 		// The unreferenced-block count only means something for a whole-file scan without carving,
 		// so the row is left out for every other kind of scan.
-		if (r.Kind == ScanKind.Whole && !r.Carved)
+		if (r.Kind == ScanKind.Advanced && !r.Carved)
 			AppendRow(b, "В каталоге не на что сослаться", $"{r.UnreferencedBlocks:N0} блоков " +
 				"с сигнатурами без VBK-доказательства");
 		AppendRow(b, "Результаты", outputFolder);

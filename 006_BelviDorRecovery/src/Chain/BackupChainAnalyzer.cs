@@ -40,7 +40,7 @@ public static partial class BackupChainAnalyzer
         var recursiveScan = new EnumerationOptions
         {
             RecurseSubdirectories = true,
-            MaxRecursionDepth = MaxFolderDepth,
+            MaxRecursionDepth = MaxFolderDepth - 1,
             IgnoreInaccessible = true,
             AttributesToSkip = FileAttributes.System | FileAttributes.ReparsePoint
         };
@@ -127,9 +127,9 @@ public static partial class BackupChainAnalyzer
 
             ChainFileStatus status = report.Outcome switch
             {
-                AnalysisOutcome.Healthy => ChainFileStatus.Readable,
-                AnalysisOutcome.RepairedAllRegions => ChainFileStatus.ReadableAfterRepairs,
-                AnalysisOutcome.NeverCompleted or AnalysisOutcome.Empty => ChainFileStatus.NeverWritten,
+                AnalysisOutcome.Readable => ChainFileStatus.Readable,
+                AnalysisOutcome.ReadableWithRepairs => ChainFileStatus.ReadableAfterRepairs,
+                AnalysisOutcome.NeverWritten or AnalysisOutcome.Empty => ChainFileStatus.NeverWritten,
                 _ => ChainFileStatus.Damaged
             };
 

@@ -4,5 +4,5 @@ namespace BelviDor.Recovery.Chain
 /// Available is member zero and thus the default state; reordering members changes their numeric
 /// values.
 /// </summary>
-public enum RestorePointState { Available, DependsOnDamagedFile, NotARestorePoint, Unsupported }
+public enum RestorePointState { Available, DependsOnDamagedFile, NotARestorePoint, Unsupported, Unavailable }
 }

@@ -13,7 +13,7 @@ using BelviDor.Vbk.Analysis;
 
 namespace BelviDor.Recovery.Scanning;
 
-/// <summary>Preview/standard/advanced/raw-carve scans of a .vbk.</summary>
+/// <summary>Quick/deep/advanced/raw-carve scans of a .vbk.</summary>
 public static class VbkScanner
 {
     /// <summary>Number of store blocks read and checked per batch.</summary>
@@ -38,7 +38,7 @@ public static class VbkScanner
         switch (result.Analysis.Outcome)
         {
             // Other outcomes leave the result with the structural analysis only.
-            case AnalysisOutcome.HeaderValid or AnalysisOutcome.ChainUnverified:
+            case AnalysisOutcome.Readable or AnalysisOutcome.ReadableWithRepairs:
             {
                 using var store = VbkStorage.Open(path);
                 IReadOnlyList<DirEntry>? dir = null;
@@ -55,15 +55,15 @@ public static class VbkScanner
                 // recorded.
                 if (dir is not null)
                     RunObjectRecovery(store, dir, result, options, progress, pause, log, ct);
-                else if (options.Kind != ScanKind.Preview)
+                else if (options.Kind != ScanKind.Quick)
                     RunCarving(path, result, options, progress, pause, log, ct);
                 break;
             }
             // Carving is skipped in preview; a warning points to a deeper scan instead.
-            case AnalysisOutcome.FrameChainCorrupted:
-                if (options.Kind != ScanKind.Preview)
+            case AnalysisOutcome.MetadataDestroyed:
+                if (options.Kind != ScanKind.Quick)
                     RunCarving(path, result, options, progress, pause, log, ct);
-                else result.Result.Warn("Frame chain is corrupted — run Standard or Raw Carve recovery.");
+                else result.Result.Warn("Frame chain is corrupted — run a Deep or Advanced scan.");
                 break;
         }
 
@@ -77,7 +77,7 @@ public static class VbkScanner
         VbkStorage store, IReadOnlyList<DirEntry> dir, ScanResult result, ScanOptions options,
         IProgress<ScanProgress>? progress, PauseGate? pause, Action<string> log, CancellationToken ct)
     {
-        bool verify = options.Kind != ScanKind.Preview;
+        bool verify = options.Kind != ScanKind.Quick;
         result.Verified = verify;
         long bs = store.BlockSize;
 
@@ -96,7 +96,7 @@ public static class VbkScanner
         {
             string csvPath = Path.Combine(options.OutputFolder, "blocks.csv");
             csv = new StreamWriter(csvPath);
-            csv.WriteLine("DiskRef,Disk,Lba,Logical,BlockId,Offset,CRC,ChCount,ChSize,ChFormat,Status,Detail");
+            csv.WriteLine("DiskRef,Disk,Lba,Logical,BlockId,Offset,ChCount,ChSize,ChFormat,Status,Detail");
             result.Artifacts.Add(csvPath);
         }
         // Offsets of store blocks referenced by any disk; used to find unreferenced valid blocks.
@@ -263,8 +263,8 @@ public static class VbkScanner
                 }
                 catch (VbkMetadataException ex)
                 {
-                    // The disk is still added below with what was counted; TableError forces an
-                    // Incomplete status.
+                    // The disk is still added below with what was counted; TableError forces a
+                    // Partial status.
                     disk.TableError = ex.Message;
                     // Entries is the number of table entries read before the failure, so it is the
                     // failing position only for full disks.
@@ -323,14 +323,14 @@ public static class VbkScanner
 
     private static void AddDiskItem(ScanResult r, DiskScanResult d, bool verify)
     {
-        // A table error gives Incomplete. No failures gives Recovered, or QuickRecovered in
-        // preview. Some good blocks gives Incomplete, and none gives Unrecoverable.
-        RecoveryStatus st = d.TableError != null ? RecoveryStatus.Incomplete : d.Failed == 0 ? (verify ? RecoveryStatus.Recovered : RecoveryStatus.QuickRecovered) : d.Good > 0 ? RecoveryStatus.Incomplete : RecoveryStatus.Unrecoverable;
+        // A table error gives Partial. No failures gives Recovered (the confidence tells a
+        // header-only check apart). Some good blocks gives Partial, and none gives Corrupted.
+        RecoveryStatus st = d.TableError != null ? RecoveryStatus.Partial : d.Failed == 0 ? RecoveryStatus.Recovered : d.Good > 0 ? RecoveryStatus.Partial : RecoveryStatus.Corrupted;
         // Header-only checks cannot confirm content, so preview results are marked Uncertain.
         var conf = verify ? Confidence.Verified : Confidence.Uncertain;
         r.Result.Add(new RecoveredObject($"{d.Vm} / {d.Name}", null, d.GoodBytes, d.IsChangeSet ? "ReFS incremental storage" : "Full-base storage", st, conf, d.Failed > 0 ? $"{d.Failed} untrusted blocks" : d.TableError));
         foreach (var dmg in d.Damage)
-            r.Result.Add(new RecoveredObject($"{d.Name} @{dmg.Offset}", dmg.Offset, dmg.Length, "Damaged block", RecoveryStatus.Unrecoverable, conf, dmg.Reason));
+            r.Result.Add(new RecoveredObject($"{d.Name} @{dmg.Offset}", dmg.Offset, dmg.Length, "Damaged block", RecoveryStatus.Corrupted, conf, dmg.Reason));
     }
 
     private static string Csv(string? s) => CsvText.Cell(s);
@@ -364,7 +364,7 @@ public static class VbkScanner
         result.RejectedCandidates = sum.Found - sum.Valid;
         if (csvPath is not null)
             result.Artifacts.Add(csvPath);
-        result.Result.Add(new RecoveredObject("Raw block carving (no object table)", null, sum.ValidBytes, "Carved blocks", sum.Valid > 0 ? RecoveryStatus.Incomplete : RecoveryStatus.Unrecoverable, Confidence.Verified, "CRC + decompression/hash + source-size validated blocks"));
+        result.Result.Add(new RecoveredObject("Raw block carving (no object table)", null, sum.ValidBytes, "Carved blocks", sum.Valid > 0 ? RecoveryStatus.Partial : RecoveryStatus.Corrupted, Confidence.Verified, "CRC + decompression/hash + source-size validated blocks"));
         result.Result.Warn("Rejected: candidate GUID locations without a valid CRC/decompressed size");
         log($"  Found {sum.Valid} valid blocks ({ByteSize.Format(sum.ValidBytes)}), rejected {sum.Found - sum.Valid}");
         // The rejection warning is always added; this one is added only when nothing validated.

@@ -1,5 +1,5 @@
 using System.IO;
-using PdfSharp.Fonts;
+using PdfSharpCore.Fonts;
 using static Strings.Localization.StringTable;
 
 namespace FontResolution;
@@ -42,6 +42,9 @@ internal sealed class WindowsFontResolver : IFontResolver
 		[Italic] = [StringAt350(), StringAt351()],
 		[BoldItalic] = [StringAt352(), StringAt353()],
 	};
+
+	/// <summary>The family name is ignored (see ResolveTypeface), so the regular style stands for it.</summary>
+	public string DefaultFontName => Regular;
 
 	public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic)
 	{

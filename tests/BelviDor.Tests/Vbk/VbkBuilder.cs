@@ -12,7 +12,7 @@ namespace BelviDor.Tests.Vbk;
 /// given to the non-sparse blocks in the order the files and their blocks were added; nothing is
 /// de-duplicated. Only the IsV7 layouts (format 9 and up) are written.
 /// </summary>
-public sealed class VbkBuilder
+public sealed partial class VbkBuilder
 {
     public const int Page = 4096;
     public const long DataStart = 0x10000;
@@ -115,11 +115,11 @@ public sealed class VbkBuilder
             var fileEntries = new byte[f.Blocks.Length][];
             for (int i = 0; i < f.Blocks.Length; i++)
             {
-                var e = new byte[46];
+                var e = Entry(f.Blocks, i);
                 BinaryPrimitives.WriteUInt32LittleEndian(e, BlockSize);
                 fileEntries[i] = e;
                 if (f.Blocks[i] is not byte[] src) { e[4] = 1; continue; }
-                if (src.Length < BlockSize) Array.Resize(ref src, (int)BlockSize);
+                if (src.Length < BlockSize && !KeepShortBlocks) Array.Resize(ref src, (int)BlockSize);
                 var md5 = MD5.HashData(src);
                 var framed = Frame(src);
                 if (store.Count == CorruptBlock) framed[12 + framed.Length / 2] ^= 0xFF;
@@ -142,8 +142,9 @@ public sealed class VbkBuilder
             for (int k = 0; k < _files.Count; k++)
             {
                 if (_files[k].Vm != vm) continue;
+                bool changes = IsIncrement(_files[k].Blocks);
                 var descs = new List<byte[]>();
-                for (int g = 0; g < entries[k].Length; g += GroupBlocks)
+                for (int g = 0; !changes && g < entries[k].Length; g += GroupBlocks)
                 {
                     var group = entries[k][g..Math.Min(g + GroupBlocks, entries[k].Length)];
                     bool allSparse = group.All(e => e[4] != 0);
@@ -153,8 +154,8 @@ public sealed class VbkBuilder
                     BinaryPrimitives.WriteInt64LittleEndian(d.AsSpan(16), allSparse ? 0 : group.Length);
                     descs.Add(d);
                 }
-                var rec = DirRecord(3, _files[k].Name);
-                BinaryPrimitives.WriteInt64LittleEndian(rec.AsSpan(152), Vector(pages, descs, 24));
+                var rec = DirRecord(changes ? 5u : 3u, _files[k].Name);
+                BinaryPrimitives.WriteInt64LittleEndian(rec.AsSpan(152), changes ? Vector(pages, entries[k], 53) : Vector(pages, descs, 24));
                 BinaryPrimitives.WriteUInt64LittleEndian(rec.AsSpan(160), (ulong)entries[k].Length);
                 BinaryPrimitives.WriteUInt64LittleEndian(rec.AsSpan(168), _files[k].Size);
                 children.Add(rec);

@@ -534,6 +534,24 @@ public sealed partial class VbkStorage : IDisposable
         return _decode(sb, raw, destination, out length);
     }
 
+    /// <summary>Header-only check of the quick tier: the record checks, then the 12-byte header at the
+    /// block's offset (marker and decoded length). Nothing is decompressed.</summary>
+    public string? CheckStoredBlockHeader(StoreBlock sb)
+    {
+        if (_salvage != null && sb.Offset < 0)
+            return _salvage.GetDigestMap().ContainsKey(sb.Offset) ? null : StringTable.Text130();
+        string? e = _check(sb, default);
+        if (e != null) return e;
+        if (sb.Offset < 0 || sb.Offset + sb.CompressedSize > View.Size)
+            return StringTable.Text129();
+        if (sb.Compression != VbkConst.CompLz4) return null;
+        Span<byte> head = stackalloc byte[12];
+        if (sb.CompressedSize < 12 || View.Read(sb.Offset, head) < 12
+            || System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(head) != VbkConst.Lz4Magic)
+            return StringTable.Text134();
+        return System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(head[8..]) != sb.SourceSize ? StringTable.Text135() : null;
+    }
+
     /// <summary>Serves blocks recovered by the salvage. A null return means the bytes must
     /// still be verified and decoded.</summary>
     private string? _stage(StoreBlock b, Span<byte> d, ref int len)

@@ -61,6 +61,12 @@ public static class VeeamFileName
 
     public static bool IsFull(string path) => Kind(path) == StringTable.Text141();
 
+    /// <summary>The <see cref="Kind"/> of a full backup.</summary>
+    public static string FullKind => StringTable.Text141();
+
+    /// <summary>The <see cref="Kind"/> of the third backup type, neither full nor increment.</summary>
+    public static string OtherExtension => StringTable.Text143();
+
     /// <summary>
     /// Text appended after the extension, or null when there is none.
     /// </summary>

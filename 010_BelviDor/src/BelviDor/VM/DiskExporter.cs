@@ -36,7 +36,7 @@ public static class DiskExporter
     /// <summary>Formats a disk of this kind can be exported to.</summary>
     public static IReadOnlyList<DiskExportFormat> FormatsFor(VirtualDiskInfo disk) => disk.Kind switch
     {
-        VirtualDiskKind.Raw => [DiskExportFormat.Vmdk, DiskExportFormat.Vhdx, DiskExportFormat.Raw, DiskExportFormat.Vhd, DiskExportFormat.Native],
+        DiskKind.VmwareFlat => [DiskExportFormat.Vmdk, DiskExportFormat.Vhdx, DiskExportFormat.Raw, DiskExportFormat.Vhd, DiskExportFormat.Native],
         _ => [DiskExportFormat.Native],
     };
 
@@ -186,7 +186,7 @@ public static class DiskExporter
             // padded or differently sized output gets a synthesized one so the sector count
             // matches.
             string descriptor = descriptorText is not null && (long)outSize == (long)descriptorCapacity.GetValueOrDefault()
-                ? Regex.Replace(descriptorText, @"(\s)([^\s]*-flat\.vmdk)",
+                ? Regex.Replace(descriptorText, @"(\s)([^\s]*-flat\.vmdk""?)",
                     m => m.Groups[1].Value + '"' + flatName + '"',
                     RegexOptions.NonBacktracking)
                 : MakeDescriptor((long)outSize, flatName);
@@ -198,7 +198,7 @@ public static class DiskExporter
         foreach (DamageRange d in disk.Damage)
         {
             result.Result.Add(new RecoveredObject($"{request.FileName} @ {d.Offset:N0}", d.Offset, d.Length,
-                "Block not recovered", RecoveryStatus.Failed, Confidence.High, d.Reason));
+                "Block not recovered", RecoveryStatus.Corrupted, Confidence.High, d.Reason));
         }
         // Recovered if nothing failed, Partial if some blocks are good, otherwise Failed.
         result.Result.Add(new RecoveredObject(Path.GetFileName(outPath), null, disk.GoodBytes, "Exported disk image",

@@ -23,7 +23,7 @@ public sealed class DiskMap
     //  · _blockId[b] block id inside that storage (0..count-1).
     //  · _hashes[16*b..] the block's recorded content hash.
     // Reading a block indexes these arrays — no dictionary lookup, no per-block allocation.
-    private sbyte[] _index;
+    private int[] _index;
     private ulong[] _blockId;
     private byte[] _hashes;
 
@@ -38,8 +38,8 @@ public sealed class DiskMap
         _name = name;
         _size = size;
         _blockSize = blockSize;
-        _index = new sbyte[count];
-        Array.Fill(_index, (sbyte)-1);
+        _index = new int[count];
+        Array.Fill(_index, -1);
         _blockId = new ulong[count];
         _hashes = new byte[count * 16];
     }
@@ -150,7 +150,7 @@ public sealed class DiskMap
             return;
         }
 
-        _index[b] = (sbyte)storage;
+        _index[b] = storage;
         _blockId[b] = block.BlockId;
 
         // Content hash, copied only when the block carries a 16-byte digest.

@@ -81,10 +81,10 @@ public sealed class VbkDiskDevice : IBlockDevice, ISourceHandle
             int take = (int)Math.Min(bs - within, off + len - pos);
 
             var block = GetBlock(b);
-            if (block != null)
+            if (block != null && within < block.Length)
                 block.AsSpan(within, Math.Min(take, Math.Max(0, block.Length - within)))
                      .CopyTo(result.AsSpan((int)(pos - off)));
-            // else: sparse/absent — result already zeros.
+            // else: sparse/absent, or past the end of a short block — result already zeros.
 
             pos += take;
         }

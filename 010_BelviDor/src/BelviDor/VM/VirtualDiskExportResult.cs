@@ -13,5 +13,7 @@ public enum DiskExportFormat
 public enum DiskKind
 {
     VmwareFlat,
-    HyperV
+    HyperV,
+    VmwareDescriptor,
+    Full
 }

@@ -32,7 +32,8 @@ public static partial class VmInventory
                 if (cl.EndsWith(StringTable.GetString111()) && c.IsFile)
                 {
                     string vmFolder = f.Name;
-                    var small = rp.Full.ReadSmallFile(ResolveLatest(rp, vmFolder, c), 4 << 20);
+                    var (owner, latest) = ResolveLatest(rp, vmFolder, c);
+                    var small = owner.ReadSmallFile(latest, 4 << 20);
                     if (small is not null)
                     {
                         var text = Encoding.UTF8.GetString(small);
@@ -89,12 +90,12 @@ public static partial class VmInventory
             // fails, otherwise the field is null.
             var m = Regex.Match(f.Name, StringTable.GetString124(), RegexOptions.NonBacktracking);
             var ce = Regex.Match(f.Name, StringTable.GetString125());
-            vms.Add(new VmDescription(f.Name, display ?? f.Name, m.Success ? m.Groups[1].Value : (ce.Success ? ce.Value : null), guestOs, hwVersion, cpu, memory, disks, filePs));
+            vms.Add(new VmDescription(f.Name, display ?? f.Name, m.Success ? m.Groups[1].Value : (ce.Success ? ce.Value : null), null, guestOs, cpu, memory, disks, filePs));
         }
         return vms;
     }
 
-    static DirEntry ResolveLatest(RestorePoint rp, string vmFolder, DirEntry current)
+    static (VbkStorage Owner, DirEntry Entry) ResolveLatest(RestorePoint rp, string vmFolder, DirEntry current)
     {
         // Walks increments from newest to oldest and stops before index 0, so the full backup is
         // only the fallback when no increment holds the file.
@@ -103,9 +104,9 @@ public static partial class VmInventory
             // The first increment that holds this file as a file wins, even if an older one also
             // has it.
             var over = DiskMap.FindEntry(rp.Storages[i], vmFolder, current.Name);
-            if (over is not null && over.IsFile) return over;
+            if (over is not null && over.IsFile) return (rp.Storages[i], over);
         }
-        return current;
+        return (rp.Full, current);
     }
 
     static ulong LatestSize(RestorePoint rp, string vmFolder, DirEntry current)

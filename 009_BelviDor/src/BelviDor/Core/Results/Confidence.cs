@@ -6,4 +6,5 @@ public enum Confidence
     Confirmed,
     Verified,
     High,
+    Uncertain,
 }

@@ -18,4 +18,8 @@ public sealed record RecoveredObject(
     string Type,
     RecoveryStatus Status,
     Confidence Confidence,
-    string? Error);
+    string? Error)
+{
+    /// <summary>True when the object's data came back, whole or in part.</summary>
+    public bool CountsAsRecovered => Status is RecoveryStatus.Recovered or RecoveryStatus.Partial;
+}

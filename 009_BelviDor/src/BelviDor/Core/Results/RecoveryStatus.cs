@@ -1,12 +1,15 @@
 namespace BelviDor.Core.Results;
 
-/// <summary>Recovery state of one object.</summary>
+/// <summary>Recovery state of one object: one vocabulary for the scanner, the analyzer, the
+/// exporters and the reports.</summary>
 public enum RecoveryStatus
 {
-    Verified,
     Recovered,
     Partial,
+    Corrupted,
+    CorruptedNotAccessible,
+    Skipped,
     Failed,
-    NotRecoverable,
-    Destroyed,
+    Blocked,
+    Unsupported,
 }

@@ -66,8 +66,8 @@ public static partial class VbkAnalyzer
             report.Objects.Add(new RecoveredObject(
                 "File", null, null, "This file",
                 ex.Failure == VbkOpenFailure.MetadataDestroyed
-                    ? RecoveryStatus.Destroyed
-                    : RecoveryStatus.NotRecoverable,
+                    ? RecoveryStatus.Corrupted
+                    : RecoveryStatus.CorruptedNotAccessible,
                 Confidence.Confirmed, ex.Message));
             report.Recoverability = ex.Failure switch
             {
@@ -111,14 +111,14 @@ public static partial class VbkAnalyzer
 
             report.Objects.Add(new RecoveredObject(
                 "File header", 0, 4096, "This file",
-                storage.HeaderAssumed ? RecoveryStatus.Destroyed : RecoveryStatus.Verified,
+                storage.HeaderAssumed ? RecoveryStatus.Corrupted : RecoveryStatus.Recovered,
                 Confidence.Confirmed,
                 storage.HeaderAssumed ? "Unreadable – the format version couldn't be confirmed, so the 4 KB layout used below is a guess. Worth verifying before trusting any fallback." : null));
             foreach (var slot in storage.AllSlots)
             {
                 report.Objects.Add(new RecoveredObject(
                     $"Snapshot 0x{slot.Offset:X}", slot.Offset, null, "Backup file list",
-                    slot.CrcOk ? RecoveryStatus.Verified : RecoveryStatus.Destroyed,
+                    slot.CrcOk ? RecoveryStatus.Recovered : RecoveryStatus.Corrupted,
                     slot.CrcOk ? Confidence.Verified : Confidence.Confirmed,
                     slot.CrcOk ? null : "Checksum doesn't match – likely overwritten."));
             }
@@ -137,7 +137,7 @@ public static partial class VbkAnalyzer
                 report.OutcomeText = "The backup list is gone – the block index (IDX) is destroyed";
                 report.Indicators.Add(new Indicator(
                     IndicatorSeverity.Critical, "Block index destroyed: " + ex.Message));
-                report.Objects.Add(new RecoveredObject("Block index", null, null, "This file", RecoveryStatus.Destroyed, Confidence.Confirmed, ex.Message));
+                report.Objects.Add(new RecoveredObject("Block index", null, null, "This file", RecoveryStatus.Corrupted, Confidence.Confirmed, ex.Message));
             }
 
             // A zero 'initialized' flag is trusted only when the header was actually read and

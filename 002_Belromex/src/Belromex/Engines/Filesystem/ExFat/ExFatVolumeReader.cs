@@ -158,6 +158,39 @@ public sealed class ExFatVolumeReader
         return result;
     }
 
+    /// <summary>
+    /// Extents covering the first <see cref="ExFatEntry.DataLength" /> bytes of the entry, found like
+    /// <see cref="ReadFileContent" /> finds its clusters. Contiguous clusters coalesce; the final extent is clipped.
+    /// </summary>
+    public IReadOnlyList<DataExtent> GetDataExtents(ExFatEntry entry)
+    {
+        var extents = new List<DataExtent>();
+        if (entry.IsDirectory || entry.DataLength <= 0 || entry.FirstCluster < 2 || entry.FirstCluster >= clusterCount + 2)
+        {
+            return extents;
+        }
+        long remaining = entry.DataLength;
+        foreach (uint cluster in ClustersOf(entry.FirstCluster, entry.DataLength, entry.NoFatChain || !entry.InUse))
+        {
+            if (remaining <= 0)
+            {
+                break;
+            }
+            long take = Math.Min(bytesPerCluster, remaining);
+            long off = ClusterToOffset(cluster);
+            if (extents.Count > 0 && extents[^1].PhysicalOffset + extents[^1].Length == off)
+            {
+                extents[^1] = extents[^1] with { Length = extents[^1].Length + take };
+            }
+            else
+            {
+                extents.Add(new DataExtent(off, take));
+            }
+            remaining -= take;
+        }
+        return extents;
+    }
+
     /// <summary>Clusters holding dataLength bytes: consecutive ones when contiguous, else the FAT chain.</summary>
     private List<uint> ClustersOf(uint firstCluster, long dataLength, bool contiguous)
     {
