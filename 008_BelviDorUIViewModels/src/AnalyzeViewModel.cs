@@ -96,10 +96,10 @@ public sealed class AnalyzeViewModel : ObservableObject
 
     public string Outcome => Report is null ? Strings.Dash : AnalysisReportWriter.Label(Report.Outcome);
     /// <summary>
-    /// Only Valid and RecoverableWithWarnings count as usable. Every other outcome, including any
+    /// Only Readable and ReadableWithRepairs count as usable. Every other outcome, including any
     /// added later, is treated as a problem.
     /// </summary>
-    public bool IsProblem => Report is { Outcome: not (AnalysisOutcome.Valid or AnalysisOutcome.RecoverableWithWarnings) };
+    public bool IsProblem => Report is { Outcome: not (AnalysisOutcome.Readable or AnalysisOutcome.ReadableWithRepairs) };
 
     public string OutcomeText => Report?.OutcomeText ?? Strings.Dash;
     public string Recoverability => Report?.Recoverability ?? Strings.Dash;
@@ -123,7 +123,7 @@ public sealed class AnalyzeViewModel : ObservableObject
             if (Report?.FormatVersion is not { } version) return Strings.NotDetermined;
             // A null block size is formatted as zero bytes, never thrown on. The assumed marker
             // appears only when the header version was inferred.
-            return $"v{version}{(Report.HeaderAssumed ? Strings.FormatAssumed : Strings.Dash)} · " +
+            return $"v{version}{(Report.HeaderAssumed ? Strings.FormatAssumed : string.Empty)} · " +
                    $"{ByteSize.Format((long)(Report.BlockSize ?? 0))} · " +
                    $"{Report.MetadataBanks}-{Strings.MetadataBanksLabel}";
         }
@@ -174,7 +174,7 @@ public sealed class AnalyzeViewModel : ObservableObject
             ShowReport(report);
             _app.Log.Info(LogChannel.Analysis,
                 $"{Strings.LogAnalysisFinished} {report.FileName} · {report.Outcome} · " +
-                $"{Strings.LogVms}：{report.VmCount} · {Strings.LogDisks}：{report.VirtualDiskCount} · {Strings.LogSignals}：{report.Indicators.Count}");
+                $"{Strings.LogVms}: {report.VmCount} · {Strings.LogDisks}: {report.VirtualDiskCount} · {Strings.LogSignals}: {report.Indicators.Count}");
             foreach (var r in report.Repairs)
                 _app.Log.Warn(LogChannel.Analysis, "  " + r);
             ProgressText = Strings.AnalysisDone;

@@ -94,15 +94,15 @@ public sealed class ChainViewModel : ObservableObject
                         TimeSource: entry.TimeSource,
                         Status: entry.Status switch
                         {
-                            ChainFileStatus.Ok => UiResourceStore.Strings.ChainFileStatusOk,
-                            ChainFileStatus.Absent => UiResourceStore.Strings.ChainFileStatusAbsent,
+                            ChainFileStatus.Readable => UiResourceStore.Strings.ChainFileStatusOk,
+                            ChainFileStatus.Missing => UiResourceStore.Strings.ChainFileStatusAbsent,
                             _ => entry.Status.ToString(),
                         },
                         RestorePoint: entry.RestorePoint switch
                         {
                             RestorePointState.Available => UiResourceStore.Strings.ChainRestorePointAvailable,
-                            RestorePointState.Blocked => $"{UiResourceStore.Strings.ChainRestorePointBlockedPrefix}{entry.DependsOn}",
-                            RestorePointState.Unknown => UiResourceStore.Strings.ChainRestorePointUnknown,
+                            RestorePointState.DependsOnDamagedFile => $"{UiResourceStore.Strings.ChainRestorePointBlockedPrefix}{entry.DependsOn}",
+                            RestorePointState.NotARestorePoint => UiResourceStore.Strings.ChainRestorePointUnknown,
                             _ => UiResourceStore.Strings.ChainRestorePointNoMetadata,
                         },
                         Detail: entry.Detail));
@@ -113,7 +113,7 @@ public sealed class ChainViewModel : ObservableObject
             StatusText = result.Count == 0
                 ? UiResourceStore.Strings.ChainNotFoundStatus
                 : $"{result.Count}{UiResourceStore.Strings.ChainFoundMiddle}{result.Sum(g => g.AvailableRestorePoints)}{UiResourceStore.Strings.ChainFoundMiddle2}{result.Sum(g => g.Missing)}{UiResourceStore.Strings.ChainFoundMiddle3}{result.Sum(g => g.Damaged)}{UiResourceStore.Strings.ChainFoundSuffix}";
-            app.Log.Info(LogChannel.File, $"{UiResourceStore.Strings.ChainAnalyzedPrefix}{path}{UiResourceStore.Strings.QuoteCloseDot}{StatusText}");
+            app.Log.Info(LogChannel.Files, $"{UiResourceStore.Strings.ChainAnalyzedPrefix}{path}{UiResourceStore.Strings.QuoteCloseDot}{StatusText}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
@@ -123,7 +123,7 @@ public sealed class ChainViewModel : ObservableObject
         catch (Exception ex)
         {
             StatusText = "";
-            app.Log.Error(LogChannel.File, UiResourceStore.Strings.ChainAnalyzeFailed, ex);
+            app.Log.Error(LogChannel.Files, UiResourceStore.Strings.ChainAnalyzeFailed, ex);
             app.Report(ErrorCatalog.AnalysisFailed(ex));
         }
         finally

@@ -1,8 +1,9 @@
+extern alias BelromexEngine;
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using Belromex.Recovery;
+using BelromexEngine::Belromex.Recovery;
 using BelviDor.Core.Errors;
 using BelviDor.Core.Jobs;
 using BelviDor.Core.Logging;
@@ -13,10 +14,9 @@ using BelviDor.License;
 using BelviDor.Logging;
 using BelviDor.Recovery.Jobs;
 using BelviDor.Recovery.Scanning;
-using BelviDor.UI.Services;
 using BelviDor.Utilities;
 using BelviDor.VM;
-using ScanProgress = Belromex.Recovery.ScanProgress;
+using ScanProgress = BelromexEngine::Belromex.Recovery.ScanProgress;
 using ScanResult = BelviDor.Recovery.Scanning.ScanResult;
 
 namespace BelviDor.UI.ViewModels;
@@ -605,7 +605,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
         if (!string.IsNullOrWhiteSpace(SearchText))
             view = view.Where(row => row.Name.Contains(SearchText.Trim(), StringComparison.OrdinalIgnoreCase));
         if (extensions.Count > 0)
-            view = view.Where(row => extensions.Contains(row.File.Extension));
+            view = view.Where(row => extensions.Contains(row.File.Extension.TrimStart('.')));
         if (!ShowDeleted)
             view = view.Where(row => !row.File.IsDeleted);
 
@@ -633,9 +633,9 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
     private void MarkRows(IEnumerable<FileRowVm> rows, bool selected)
     {
         foreach (var row in rows)
-            if (row.SetChecked(selected))
+            if (row.Check(selected))
             {
-                // The counters change only when SetChecked reports a real change, so re-checking a
+                // The counters change only when Check reports a real change, so re-checking a
                 // ticked row does not double-count.
                 _selectedCount += selected ? 1 : -1;
                 _selectedBytes += selected ? row.Bytes : -row.Bytes;
@@ -665,7 +665,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
 
     private static void MarkFolders(FolderNode node, bool selected)
     {
-        node.SetChecked(selected);
+        node.Check(selected);
         foreach (var child in node.Children)
             MarkFolders(child, selected);
     }
@@ -755,12 +755,13 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
             context =>
             {
                 context.SetStatus(JobStatus.Running);
+                var started = DateTime.Now;
                 try
                 {
                     var progress = new DirectProgress(p => context.Report(new BelviDor.Recovery.Scanning.ScanProgress(
                         Strings.Ui_Recovering_Workspace + p.CurrentPath, p.FileIndex, p.FileCount, p.BytesWritten, 0)));
                     var summary = export(recoveryItems, artifactPath, keepStructure, progress, context.Token);
-                    return ToScanResult(summary, sourcePath, artifactPath);
+                    return ToScanResult(summary, sourcePath, artifactPath, started);
                 }
                 finally
                 {
@@ -769,14 +770,16 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
                     _app.Dispatch.Invoke(() => SetBusy(false));
                 }
             });
+        // A job cancelled while still queued never runs its work, so its finally never clears the busy state.
+        job.Changed += j => { if (j.Status == JobStatus.Cancelled) _app.Dispatch(() => SetBusy(false)); };
         _app.Jobs.Row(job);
         StatusText = $"{job.Id} {Strings.Ui_RecoverFile_Recover} — {recoveryItems.Count} {Strings.Ui_Unit_Objects_WithYes}, {artifactPath}";
     }
 
     /// <summary>Переводит итог экспорта в результат задания: сводка по диску и статус каждого файла.</summary>
-    private static ScanResult ToScanResult(ExportSummary summary, string sourcePath, string artifactPath)
+    private static ScanResult ToScanResult(ExportSummary summary, string sourcePath, string artifactPath, DateTime started)
     {
-        var result = new ScanResult { Kind = ScanKind.FileRecovery, SourcePath = sourcePath, Started = DateTime.Now, Verified = true };
+        var result = new ScanResult { Kind = ScanKind.FileRecovery, SourcePath = sourcePath, Started = started, Verified = true };
         var disk = new DiskScanResult
         {
             Vm = string.Empty,
@@ -799,7 +802,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
                 _ => RecoveryStatus.Failed,
             };
             result.Result.Add(new RecoveredObject(item.File.Path, null, item.BytesWritten, "Файл", status,
-                item.Status == ExportStatus.Complete ? Confidence.High : Confidence.Low, item.Message));
+                item.Status == ExportStatus.Complete ? Confidence.High : Confidence.Uncertain, item.Message));
         }
 
         if (summary.Partial > 0)

@@ -24,7 +24,7 @@ public sealed class RecoverViewModel : ObservableObject
     public RecoverViewModel(AppServices app)
     {
         this.app = app;
-        Modes = Enum.GetValues<ScanKind>()
+        Modes = new[] { ScanKind.Quick, ScanKind.Deep, ScanKind.Advanced }
             .Select(k => new ScanModeOption(k, ScanKindInfo.Title(k), ScanKindInfo.Description(k)))
             .ToList();
         // Indexes by the enum's numeric value, which assumes ScanKind values run 0..n-1 in
@@ -33,7 +33,7 @@ public sealed class RecoverViewModel : ObservableObject
 
         BrowseCommand = new RelayCommand(_ =>
         {
-            string? file = app.Ui.PickOpenFile("Select VBK image", "Virtual Box backup (*.vbk)|*.vbk|All files (*.*)|*.*");
+            string? file = app.Ui.PickOpenFile("Select VBK image", "Backup files (*.vbk)|*.vbk|All files (*.*)|*.*");
             if (file is not null)
             {
                 SelectedPath = file;
@@ -115,9 +115,9 @@ public sealed class RecoverViewModel : ObservableObject
             app.Report(ErrorCatalog.FileNotAccessible(path));
             return;
         }
-        // Every mode except QuickMetadata needs the DeepScan feature; Require returning false
+        // Every mode except Quick needs the DeepScan feature; Require returning false
         // aborts without starting a job.
-        if (SelectedMode.Kind != ScanKind.QuickMetadata && !app.Require(Feature.DeepScan))
+        if (SelectedMode.Kind != ScanKind.Quick && !app.Require(Feature.DeepScan))
         {
             return;
         }

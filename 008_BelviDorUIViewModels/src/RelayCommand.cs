@@ -19,6 +19,14 @@ public sealed class RelayCommand : ICommand
         canExecute = can;
     }
 
+    /// <summary>
+    /// The parameterless form: the command parameter is ignored.
+    /// </summary>
+    public RelayCommand(Action run, Func<bool>? can = null)
+        : this(_ => run(), can is null ? null : _ => can())
+    {
+    }
+
     public event EventHandler? CanExecuteChanged;
 
     /// <summary>

@@ -167,6 +167,7 @@ public sealed class ReportsViewModel : ObservableObject
         // Files from an earlier run are cleared up front, so a failed run leaves the list empty
         // rather than showing the previous report.
         GeneratedFiles.Clear();
+        lastFolder = lastPdf = lastHtml = null;
         try
         {
             var formats = Formats;

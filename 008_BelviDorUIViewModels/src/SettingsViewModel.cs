@@ -64,7 +64,7 @@ public sealed class SettingsViewModel : ObservableObject
     public IReadOnlyList<LogLevel> LogLevels => _logLevels;
     public LogLevel LogLevel { get => _settings.Logging.Level; set { _settings.Logging.Level = value; OnPropertyChanged(nameof(LogLevel)); } }
     public string LogFolder => _app.Log.Folder;
-    public IReadOnlyList<string> LogFiles => FileLogManager.LogFiles;
+    public IReadOnlyList<string> LogFiles => _app.Log.LogFiles;
 
     private string _selectedLog = string.Empty;
     public string SelectedLog
@@ -235,6 +235,7 @@ public sealed class SettingsViewModel : ObservableObject
         // file that the reload below then shows.
         int removed = _app.Log.Clear();
         _app.Log.Info(LogChannel.System, $"Cleared {removed} log files.");
+        OnPropertyChanged(nameof(LogFiles));
         ReloadLog();
         Status = $"{removed} log files cleared.";
     }

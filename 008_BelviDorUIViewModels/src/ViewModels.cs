@@ -1,3 +1,4 @@
+extern alias BelromexEngine;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -10,7 +11,7 @@ using BelviDor.Logging;
 using BelviDor.Reports;
 using BelviDor.Updates;
 using BelviDor.Utilities;
-using Belromex.Recovery;
+using BelromexEngine::Belromex.Recovery;
 
 namespace BelviDor.UI.ViewModels;
 
@@ -223,7 +224,7 @@ public sealed class DashboardViewModel : ObservableObject
     /// <summary>
     /// Shows the operation and its status, or the dash placeholder when no job is current.
     /// </summary>
-    public string CurrentJob => Job is null ? NotAvailable : $"{Job.Operation} — {Job.Status}";
+    public string CurrentJob => Job is null ? NotAvailable : $"{Job.Operation} — {Job.Status.Display()}";
     /// <summary>
     /// With no current job the progress bar shows zero.
     /// </summary>

@@ -1,11 +1,8 @@
-using BelviDor.Configuration.Settings;
-using BelviDor.Core.Commands;
 using BelviDor.Core.Errors;
 using BelviDor.Core.Jobs;
 using BelviDor.Core.Logging;
 using BelviDor.Core.Results;
 using BelviDor.Core.Safety;
-using BelviDor.Core.Serialization;
 using BelviDor.License;
 using BelviDor.Recovery.Jobs;
 using BelviDor.Recovery.Scanning;
@@ -61,7 +58,7 @@ public sealed class VmRecoveryViewModel : ObservableObject
     public ObservableCollection<VmRow> Vms { get; } = new ObservableCollection<VmRow>();
     /// <summary>The formats offered for the selected disk (30 §13.3).</summary>
     public ObservableCollection<FormatOption> Formats { get; } = new ObservableCollection<FormatOption>();
-    public string BackupPath { get => backupPath; set { if (Set(ref backupPath, value)) LoadCommand.Refresh(); } }
+    public string BackupPath { get => backupPath; set { if (Set(ref backupPath, value)) { Vms.Clear(); SelectedVm = null; LoadCommand.Refresh(); } } }
     public string OutputFolder { get => outputFolder; set => Set(ref outputFolder, value); }
     public string StatusText { get => statusText; private set => Set(ref statusText, value); }
     public string ChainText { get => chainText; private set => Set(ref chainText, value); }

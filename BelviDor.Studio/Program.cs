@@ -1,0 +1,161 @@
+// BelviDor Studio's start. It creates the real services and page view models in the start order
+// the view models expect, and stands in for the missing views with a line-based console shell:
+// each line names a page, sets a property, picks an item or runs a command of the current page.
+using System.Collections;
+using System.ComponentModel;
+using System.Windows.Input;
+using BelviDor.Configuration;
+using BelviDor.Core;
+using BelviDor.Core.Errors;
+using BelviDor.Logging;
+using BelviDor.UI.ViewModels;
+using BelviDor.Updates;
+
+var root = args.Length > 1 && args[0] == "--root" ? args[1] : null;
+var paths = new AppPaths(root);
+var store = new SettingsStore(paths);
+var settings = store.Load();
+if (store.LoadProblem is not null) Console.WriteLine("settings: " + store.LoadProblem);
+SettingsStore.EnsureFolders(settings);
+var log = new FileLogManager(paths.Logs, settings.Logging.Level);
+var gate = new object();
+var app = new AppServices(paths, store, settings, log, new ConsoleUi(),
+    url => new HttpUpdateService(new HttpClient { Timeout = TimeSpan.FromSeconds(20) }, url, Branding.Version),
+    a => { lock (gate) a(); });
+var shell = new Shell(app);
+Console.WriteLine($"{Branding.AboutProduct} {Branding.Version} — {app.LicenseStatus.ProductName}. Type 'help'.");
+if (await app.RevalidateLicenseAsync() is { } revoked) Console.WriteLine(revoked);
+shell.Go(0);
+string? line;
+while ((line = Console.ReadLine()) is not null && line.Trim() != "quit")
+{
+    try { await shell.RunAsync(line.Trim()); }
+    catch (Exception ex) { Console.WriteLine("! " + ex.Message); }
+}
+shell.Dispose();
+app.Jobs.Manager.Dispose();
+await app.Jobs.Manager.WhenIdle();
+
+/// <summary>The navigation and the current page, in place of the main window.</summary>
+sealed class Shell : IDisposable
+{
+    private readonly AppServices _app;
+    private readonly List<NavItem> _items;
+    private readonly Dictionary<string, object> _pages = new();
+    private object _page = null!;
+
+    public Shell(AppServices app)
+    {
+        _app = app;
+        _items =
+        [
+            new(StudioStrings.DashboardTitle, "home", () => new DashboardViewModel(app)),
+            new(BelviDor.UI.ViewModels.Strings.AnalyzeTitle, "search", () => new AnalyzeViewModel(app)),
+            new(Branding.NavRecover, "scan", () => new RecoverViewModel(app) { Navigate = Navigate }),
+            new(UiResourceStore.Strings.ChainTitle, "link", () => new ChainViewModel(app)),
+            new(BelviDor.UI.ViewModels.Resources.Strings.W70A2EB134BC5C570_, "vm", () => new VmRecoveryViewModel(app) { Navigate = Navigate }),
+            // The VM page navigates to the Files page by this key, so it is that page's title here.
+            new(BelviDor.UI.ViewModels.Resources.Strings.W70A2EB134BC5C55F_, "files", () => new FileRecoveryViewModel(app)),
+            new(Branding.NavJobs, "jobs", () => new JobsViewModel(app)),
+            new(AppText.ReportsTitle, "report", () => new ReportsViewModel(app)),
+            new(BelviDor.UI.ViewModels.Strings.SettingsTitle, "gear", () => new SettingsViewModel(app)),
+            new(Branding.AboutTitle, "info", () => new AboutViewModel(app)),
+        ];
+    }
+
+    public void Navigate(string title) => Go(_items.FindIndex(i => i.Title == title));
+
+    public void Go(int index)
+    {
+        var item = _items[index];
+        // Pages are created on their first visit, so they read the session as it is then.
+        if (!_pages.TryGetValue(item.Title, out var page)) _pages[item.Title] = page = item.CreatePage();
+        _page = page;
+        switch (page)
+        {
+            case RecoverViewModel r: r.UseSessionBackup(); break;
+            case FileRecoveryViewModel f: f.UpdateSource(); break;
+            case ReportsViewModel r: r.Refresh(); break;
+            case JobsViewModel j: j.RefreshCommands(); break;
+            case DashboardViewModel d: d.RunChecks(); break;
+        }
+        Console.WriteLine($"[{item.Title}]");
+    }
+
+    public async Task RunAsync(string line)
+    {
+        var words = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
+        if (words.Length == 0) return;
+        switch (words[0])
+        {
+            case "help":
+                Console.WriteLine("pages | go N | show | set Prop value | pick Prop N | do Command | wait | quit");
+                break;
+            case "pages":
+                for (int i = 0; i < _items.Count; i++) Console.WriteLine($"{i}: {_items[i].Title}");
+                break;
+            case "go": Go(int.Parse(words[1])); break;
+            case "show": Show(); break;
+            case "set":
+                var p = _page.GetType().GetProperty(words[1])!;
+                var text = words.Length > 2 ? words[2] : "";
+                p.SetValue(_page, p.PropertyType == typeof(string) ? text : TypeDescriptor.GetConverter(p.PropertyType).ConvertFromInvariantString(text));
+                break;
+            case "pick":
+                // Chooses item N of the page's list whose items fit the property.
+                var target = _page.GetType().GetProperty(words[1])!;
+                var list = _page.GetType().GetProperties()
+                    .Where(q => q.PropertyType != typeof(string) && typeof(IEnumerable).IsAssignableFrom(q.PropertyType))
+                    .Select(q => ((IEnumerable?)q.GetValue(_page))?.Cast<object>().ToList())
+                    .First(l => l is { Count: > 0 } && target.PropertyType.IsInstanceOfType(l[0]))!;
+                target.SetValue(_page, list[int.Parse(words[2])]);
+                break;
+            case "do":
+                var command = (ICommand)_page.GetType().GetProperty(words[1])!.GetValue(_page)!;
+                if (!command.CanExecute(null)) { Console.WriteLine("(not available now)"); break; }
+                if (command is AsyncRelayCommand run) await run.ExecuteAsync(); else command.Execute(null);
+                break;
+            case "wait": await _app.Jobs.Manager.WhenIdle(); break;
+            default: Console.WriteLine("? " + line); break;
+        }
+    }
+
+    private void Show()
+    {
+        foreach (var p in _page.GetType().GetProperties().Where(p => p.GetIndexParameters().Length == 0 && !typeof(ICommand).IsAssignableFrom(p.PropertyType)))
+        {
+            var value = p.GetValue(_page);
+            var shown = value is IEnumerable items and not string
+                ? "[" + string.Join("; ", items.Cast<object>().Take(20)) + "]"
+                : value?.ToString();
+            Console.WriteLine($"  {p.Name} = {shown}");
+        }
+    }
+
+    public void Dispose()
+    {
+        foreach (var page in _pages.Values.OfType<IDisposable>()) page.Dispose();
+    }
+}
+
+/// <summary>Pickers read the answer from the next input line (empty cancels); messages print.</summary>
+sealed class ConsoleUi : IUiServices
+{
+    private static string? Ask(string title)
+    {
+        Console.WriteLine($"? {title}");
+        var answer = Console.ReadLine();
+        return string.IsNullOrWhiteSpace(answer) ? null : answer.Trim();
+    }
+
+    public string? PickFolder(string title, string? initial) => Ask(title);
+    public string? PickSaveFile(string title, string defaultName, string filter) => Ask($"{title} ({defaultName})");
+    public string? PickOpenFile(string title, string filter) => Ask(title);
+    public void OpenFolder(string path) => Console.WriteLine("open folder: " + path);
+    public void OpenUrl(string url) => Console.WriteLine("open url: " + url);
+    public void OpenDocument(string path) => Console.WriteLine("open document: " + path);
+    public void CopyText(string text) => Console.WriteLine("copied: " + text);
+    public void ShowError(UserFacingError error) => Console.WriteLine($"error: {error.Title}: {error.Message} {error.Action}");
+    public void ShowInfo(string title, string message) => Console.WriteLine($"info: {title}: {message}");
+    public bool Confirm(string title, string message) => Ask($"{title}: {message} [y/n]") is "y" or "yes";
+}
