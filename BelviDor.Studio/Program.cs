@@ -97,9 +97,14 @@ sealed class Shell : IDisposable
             case "go": Go(int.Parse(words[1])); break;
             case "show": Show(); break;
             case "set":
-                var p = _page.GetType().GetProperty(words[1])!;
+                // A dotted name reaches into the page, e.g. "set Case.CaseNumber C-1" or "set Jobs.0.IsIncluded false".
+                var path = words[1].Split('.');
+                object owner = _page;
+                foreach (var step in path[..^1])
+                    owner = int.TryParse(step, out var at) ? ((IList)owner)[at]! : owner.GetType().GetProperty(step)!.GetValue(owner)!;
+                var p = owner.GetType().GetProperty(path[^1])!;
                 var text = words.Length > 2 ? words[2] : "";
-                p.SetValue(_page, p.PropertyType == typeof(string) ? text : TypeDescriptor.GetConverter(p.PropertyType).ConvertFromInvariantString(text));
+                p.SetValue(owner, p.PropertyType == typeof(string) ? text : TypeDescriptor.GetConverter(p.PropertyType).ConvertFromInvariantString(text));
                 break;
             case "pick":
                 // Chooses item N of the page's list whose items fit the property.

@@ -111,7 +111,7 @@ public static class CasePdfWriter
         kicker.Format.Font.Bold = true;
         kicker.Format.Font.Size = 10;
         kicker.Format.SpaceBefore = Unit.FromPoint(10);
-        Paragraph caseNumber = section.AddParagraph("UNVERIFIED CASE");
+        Paragraph caseNumber = section.AddParagraph(r.Case?.CaseNumber is { Length: > 0 } number ? number : "UNVERIFIED CASE");
         caseNumber.Format.Font.Size = 20;
         caseNumber.Format.Font.Bold = true;
         section.AddParagraph("Recovery case report").Format.Font.Size = 13;

@@ -90,7 +90,7 @@ public class LogAndUpdateTests
         return await new HttpUpdateService(http, url, Branding.Version).CheckAsync(CancellationToken.None);
     }
 
-    private static string RepoRoot()
+    internal static string RepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "BelviDor.sln")))
@@ -108,7 +108,7 @@ public class LogAndUpdateTests
     }
 
     /// <summary>Serves one JSON text on 127.0.0.1 at a free port until disposed.</summary>
-    private sealed class FeedServer : IDisposable
+    internal sealed class FeedServer : IDisposable
     {
         private readonly HttpListener _listener = new();
 
