@@ -45,7 +45,8 @@ public sealed class CarvedBackupFile : IDisposable
     {
         (DirEntry Folder, DirEntry File)? disk = _point.Full.ReadDirectory()
             .Where(d => d.IsFolder)
-            .SelectMany(d => d.Children.Where(f => f.IsFile).Select(f => (Folder: d, File: f)))
+            // A file of size zero (a salvage that rebuilt no block of it) holds no disk to read.
+            .SelectMany(d => d.Children.Where(f => f.IsFile && f.Size > 0).Select(f => (Folder: d, File: f)))
             .OrderByDescending(e => e.File.Size)
             .Cast<(DirEntry Folder, DirEntry File)?>()
             .FirstOrDefault();
