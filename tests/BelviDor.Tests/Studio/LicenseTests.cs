@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using BelviDor.Configuration;
@@ -60,7 +59,7 @@ public class LicenseTests
     [Fact]
     public async Task Online_check_is_Invalid_only_on_an_explicit_refusal()
     {
-        int port = FreePort();
+        int port = LogAndUpdateTests.FreePort();
         using var listener = new HttpListener();
         listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         listener.Start();
@@ -79,15 +78,6 @@ public class LicenseTests
             await new HttpsLicenseService(http, $"http://127.0.0.1:{port}/").ValidateAsync("PC-1", "M-1", default));
         Assert.StartsWith("POST {\"purchaseCode\":\"PC-1\",\"machineId\":\"M-1\"", await server);
         Assert.Equal(OnlineCheck.Unreachable,
-            await new HttpsLicenseService(http, $"http://127.0.0.1:{FreePort()}/").ValidateAsync("PC-1", "M-1", default));
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
+            await new HttpsLicenseService(http, $"http://127.0.0.1:{LogAndUpdateTests.FreePort()}/").ValidateAsync("PC-1", "M-1", default));
     }
 }

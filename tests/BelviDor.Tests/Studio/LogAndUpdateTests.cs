@@ -98,7 +98,7 @@ public class LogAndUpdateTests
         return dir.FullName;
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
