@@ -131,11 +131,14 @@ sealed class Shell : IDisposable
         {
             var value = p.GetValue(_page);
             var shown = value is IEnumerable items and not string
-                ? "[" + string.Join("; ", items.Cast<object>().Take(20)) + "]"
-                : value?.ToString();
+                ? "[" + string.Join("; ", items.Cast<object>().Take(20).Select(Text)) + "]"
+                : value is null ? null : Text(value);
             Console.WriteLine($"  {p.Name} = {shown}");
         }
     }
+
+    /// <summary>A row or item by its Name where it has one, else as it prints itself.</summary>
+    private static string? Text(object item) => item.GetType().GetProperty("Name")?.GetValue(item)?.ToString() ?? item.ToString();
 
     public void Dispose()
     {
