@@ -1,4 +1,5 @@
 // Stand-in for the project's hidden string table: each member returns its own name, nothing more.
+// A member that the code parses as a GUID returns its name in that shape: zeros ending in its number.
 namespace Resources.Text;
 
 internal static class StringTable
@@ -58,29 +59,29 @@ internal static class StringTable
     public static string GetString78() => "GetString78";
     public static string GetString79() => "GetString79";
     public static string GetString80() => "GetString80";
-    public static string GetString81() => "GetString81";
-    public static string GetString82() => "GetString82";
-    public static string GetString83() => "GetString83";
+    public static string GetString81() => "00000000-0000-0000-0000-000000000081";
+    public static string GetString82() => "00000000-0000-0000-0000-000000000082";
+    public static string GetString83() => "00000000-0000-0000-0000-000000000083";
     public static string GetString84() => "GetString84";
     public static string GetString85() => "GetString85";
-    public static string GetString86() => "GetString86";
-    public static string GetString87() => "GetString87";
+    public static string GetString86() => "00000000-0000-0000-0000-000000000086";
+    public static string GetString87() => "00000000-0000-0000-0000-000000000087";
     public static string GetString88() => "GetString88";
-    public static string GetString89() => "GetString89";
+    public static string GetString89() => "00000000-0000-0000-0000-000000000089";
     public static string GetString90() => "GetString90";
-    public static string GetString91() => "GetString91";
+    public static string GetString91() => "00000000-0000-0000-0000-000000000091";
     public static string GetString92() => "GetString92";
-    public static string GetString93() => "GetString93";
+    public static string GetString93() => "00000000-0000-0000-0000-000000000093";
     public static string GetString94() => "GetString94";
-    public static string GetString95() => "GetString95";
+    public static string GetString95() => "00000000-0000-0000-0000-000000000095";
     public static string GetString96() => "GetString96";
-    public static string GetString97() => "GetString97";
-    public static string GetString98() => "GetString98";
-    public static string GetString99() => "GetString99";
+    public static string GetString97() => "00000000-0000-0000-0000-000000000097";
+    public static string GetString98() => "00000000-0000-0000-0000-000000000098";
+    public static string GetString99() => "00000000-0000-0000-0000-000000000099";
     public static string GetString100() => "GetString100";
-    public static string GetString101() => "GetString101";
+    public static string GetString101() => "00000000-0000-0000-0000-000000000101";
     public static string GetString102() => "GetString102";
-    public static string GetString103() => "GetString103";
+    public static string GetString103() => "00000000-0000-0000-0000-000000000103";
     public static string GetString104() => "GetString104";
     public static string GetString105() => "GetString105";
     public static string GetString106() => "GetString106";

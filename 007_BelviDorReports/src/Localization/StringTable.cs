@@ -1,4 +1,5 @@
 // Stand-in for the project's hidden string table: each member returns its own name, nothing more.
+// A member that the code uses as a TimeSpan format returns its name as a quoted literal, which formats to the name.
 namespace Strings.Localization;
 
 internal static class StringTable
@@ -123,7 +124,7 @@ internal static class StringTable
     public static string StringAt290() => "StringAt290";
     public static string StringAt291() => "StringAt291";
     public static string StringAt292() => "StringAt292";
-    public static string StringAt311() => "StringAt311";
+    public static string StringAt311() => "'StringAt311'";
     public static string StringAt320() => "StringAt320";
     public static string StringAt321() => "StringAt321";
     public static string StringAt322() => "StringAt322";

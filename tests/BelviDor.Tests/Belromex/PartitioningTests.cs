@@ -7,9 +7,7 @@ using Xunit;
 namespace BelviDor.Tests;
 
 /// <summary>
-/// Partition table planning, backup, guarded write and restore on a 64 MiB in-memory disk.
-/// PartitionAnalyzer.Analyze (and so Verify and the tail of Apply) is not tested: GptHeaderReader
-/// builds its signature and type GUIDs from the hidden string table, whose stand-in cannot supply them.
+/// Partition analysis, table planning, backup, guarded write and restore on a 64 MiB in-memory disk.
 /// </summary>
 public sealed class PartitioningTests : IDisposable
 {
@@ -26,6 +24,20 @@ public sealed class PartitioningTests : IDisposable
         image[510] = 0x55;
         image[511] = 0xAA;
         return new MemoryBlockDevice(image, 512, id);
+    }
+
+    /// <summary>An MBR disk with NTFS at 2048 (20480 sectors) and FAT32 at 43008 (20480 sectors), a gap between.</summary>
+    private static MemoryBlockDevice MbrDisk()
+    {
+        var disk = Disk();
+        foreach (var (slot, type, start) in new[] { (0, (byte)0x07, 2048u), (1, (byte)0x0C, 43008u) })
+        {
+            var entry = disk.Image.AsSpan(0x1BE + slot * 16, 16);
+            entry[4] = type;
+            BinaryPrimitives.WriteUInt32LittleEndian(entry[8..], start);
+            BinaryPrimitives.WriteUInt32LittleEndian(entry[12..], 20480);
+        }
+        return disk;
     }
 
     private static PartitionAnalysis Blank(bool protectiveMbr = false) => new()
@@ -53,6 +65,42 @@ public sealed class PartitioningTests : IDisposable
 
     private static AccessGrant WriteGrant(IBlockDevice disk) =>
         new SafetyEngine(new InMemoryAuditSink()).AuthorizeWrite(disk, "tester", "new partition table");
+
+    [Fact]
+    public void Analyze_MbrDisk_FindsBothPartitionsAndTheGap()
+    {
+        var analysis = PartitionAnalyzer.Analyze(MbrDisk());
+
+        Assert.Equal(PartitionScheme.Mbr, analysis.Scheme);
+        Assert.Equal(DiskSectors, analysis.TotalSectors);
+        // The type names come from the hidden table: its stand-in names the entry for 0x07 and 0x0C.
+        Assert.Equal(
+            [(2048L, 22527L, "GetString50"), (43008L, 63487L, "GetString52")],
+            analysis.Partitions.Select(p => (p.StartLba, p.EndLba, p.TypeName)).ToArray());
+        Assert.Contains(analysis.Unallocated, u => u.StartLba == 22528 && u.EndLba == 43007);
+    }
+
+    [Fact]
+    public void MbrPlan_VerifyApplyAndRestore()
+    {
+        var disk = MbrDisk();
+        var original = disk.ReadSectors(0, 1);
+        var plan = PartitionTableBuilder.Plan(disk, PartitionAnalyzer.Analyze(disk),
+            [new NewPartition(22528, 20480, FilesystemHint.Ntfs, "Added")], PartitionScheme.Mbr);
+        Assert.False(PartitionTableBuilder.Verify(disk, plan).ok);
+        var backupPath = Path.Combine(_dir, "before.bak");
+        PartitionTableWriter.SaveBackup(disk, plan, backupPath, "before the added partition");
+        var grant = WriteGrant(disk);
+
+        var result = PartitionTableWriter.Apply(disk, plan, grant, backupPath);
+
+        Assert.True(result.Success, result.Message);
+        Assert.False(result.RolledBack);
+        Assert.True(PartitionTableBuilder.Verify(disk, plan).ok);
+        Assert.Equal([2048L, 22528L, 43008L], PartitionAnalyzer.Analyze(disk).Partitions.Select(p => p.StartLba).Order().ToArray());
+        PartitionTableWriter.Restore(disk, backupPath, grant);
+        Assert.Equal(original, disk.ReadSectors(0, 1));
+    }
 
     [Fact]
     public void MbrPlan_BackupAndRestore_BringsOldSectorsBack()

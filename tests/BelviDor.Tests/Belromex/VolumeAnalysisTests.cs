@@ -12,10 +12,7 @@ public class VolumeAnalysisTests
     public void AnalyzePartition_HealthyFat32_IsHealthy()
     {
         var image = DiskImages.Fat32Disk();
-        // Built by hand: PartitionAnalyzer cannot run with the stand-in string tables (its GPT type
-        // table parses hidden texts as GUIDs).
-        var partition = new PartitionInfo(0, "MBR", image.PartitionStartLba, image.PartitionStartLba + image.PartitionSectors - 1,
-            "FAT32 LBA", "0x0C", false, false, null, null, 0, false, FilesystemHint.Fat32, true);
+        var partition = PartitionAnalyzer.Analyze(image.Device()).Partitions.Single();
 
         var report = VolumeAnalyzer.AnalyzePartition(image.Device(), partition);
 

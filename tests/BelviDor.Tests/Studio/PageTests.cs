@@ -208,13 +208,14 @@ public sealed class PageTests : IDisposable
         Assert.True(File.Exists(Path.Combine(scan.Job.OutputFolder, "scan_report.html")));
     }
 
-    // A job in the report fails inside 007: its duration is formatted with a hidden string
-    // (StringAt311/StringAt51), so the case report is tested with the analysis only.
     [Fact]
     public async Task Reports_writes_the_case_report_in_the_four_formats_but_not_beside_the_backup()
     {
         await Analyzed();
+        var scan = _app.Jobs.StartScan(_vbk, ScanKind.Quick);
+        await _app.Jobs.Manager.WhenIdle();
         var page = new ReportsViewModel(_app) { OutputFolder = Path.GetDirectoryName(_vbk)! };
+        Assert.True(Assert.Single(page.Jobs).IsIncluded);
         page.Case.CaseNumber = "C-7";
         await page.GenerateAsync();
         Assert.Single(_ui.Errors);
@@ -227,6 +228,8 @@ public sealed class PageTests : IDisposable
         Assert.All(page.GeneratedFiles, f => Assert.True(new FileInfo(f).Length > 0));
         Assert.StartsWith("C-7-", Assert.Single(page.SavedReports).Name);
         Assert.Equal("CSV, HTML, JSON, PDF", page.SavedReports[0].Formats);
+        using (var doc = JsonDocument.Parse(File.ReadAllText(page.GeneratedFiles[4])))
+            Assert.Equal(scan.Job.Operation, Assert.Single(doc.RootElement.GetProperty("diagnostics").GetProperty("statistics").EnumerateArray()).GetProperty("Operation").GetString());
         page.OpenPdfCommand.Execute(null);
         Assert.Equal([page.GeneratedFiles[0]], _ui.Opened);
     }
