@@ -3,6 +3,7 @@
 // each line names a page, sets a property, picks an item or runs a command of the current page.
 using System.Collections;
 using System.ComponentModel;
+using System.Reflection;
 using System.Windows.Input;
 using BelviDor.Configuration;
 using BelviDor.Core;
@@ -30,6 +31,7 @@ string? line;
 while ((line = Console.ReadLine()) is not null && line.Trim() != "quit")
 {
     try { await shell.RunAsync(line.Trim()); }
+    catch (MissingMemberException ex) { Console.WriteLine(ex.Message); }
     catch (Exception ex) { Console.WriteLine("! " + ex.Message); }
 }
 shell.Dispose();
@@ -89,7 +91,7 @@ sealed class Shell : IDisposable
         switch (words[0])
         {
             case "help":
-                Console.WriteLine("pages | go N | show | set Prop value | pick Prop N | do Command | wait | quit");
+                Console.WriteLine("pages | go N | show | set Prop value | pick Prop N|Path | do Command | wait | quit");
                 break;
             case "pages":
                 for (int i = 0; i < _items.Count; i++) Console.WriteLine($"{i}: {_items[i].Title}");
@@ -99,24 +101,25 @@ sealed class Shell : IDisposable
             case "set":
                 // A dotted name reaches into the page, e.g. "set Case.CaseNumber C-1" or "set Jobs.0.IsIncluded false".
                 var path = words[1].Split('.');
-                object owner = _page;
-                foreach (var step in path[..^1])
-                    owner = int.TryParse(step, out var at) ? ((IList)owner)[at]! : owner.GetType().GetProperty(step)!.GetValue(owner)!;
-                var p = owner.GetType().GetProperty(path[^1])!;
+                var owner = Resolve(path[..^1]);
+                var p = Property(owner, path[^1]);
                 var text = words.Length > 2 ? words[2] : "";
                 p.SetValue(owner, p.PropertyType == typeof(string) ? text : TypeDescriptor.GetConverter(p.PropertyType).ConvertFromInvariantString(text));
                 break;
             case "pick":
-                // Chooses item N of the page's list whose items fit the property.
-                var target = _page.GetType().GetProperty(words[1])!;
+                // Chooses item N of the page's list whose items fit the property, or the item at a
+                // dotted path as "set" reaches it, e.g. "pick SelectedFolder Tree.0.Children.1".
+                var target = Property(_page, words[1]);
+                if (!int.TryParse(words[2], out var n)) { target.SetValue(_page, Resolve(words[2].Split('.'))); break; }
                 var list = _page.GetType().GetProperties()
                     .Where(q => q.PropertyType != typeof(string) && typeof(IEnumerable).IsAssignableFrom(q.PropertyType))
                     .Select(q => ((IEnumerable?)q.GetValue(_page))?.Cast<object>().ToList())
                     .First(l => l is { Count: > 0 } && target.PropertyType.IsInstanceOfType(l[0]))!;
-                target.SetValue(_page, list[int.Parse(words[2])]);
+                target.SetValue(_page, list[n]);
                 break;
             case "do":
-                var command = (ICommand)_page.GetType().GetProperty(words[1])!.GetValue(_page)!;
+                var command = _page.GetType().GetProperty(words[1])?.GetValue(_page) as ICommand
+                    ?? throw new MissingMemberException("? no command " + words[1]);
                 if (!command.CanExecute(null)) { Console.WriteLine("(not available now)"); break; }
                 if (command is AsyncRelayCommand run) await run.ExecuteAsync(); else command.Execute(null);
                 break;
@@ -131,14 +134,37 @@ sealed class Shell : IDisposable
         {
             var value = p.GetValue(_page);
             var shown = value is IEnumerable items and not string
-                ? "[" + string.Join("; ", items.Cast<object>().Take(20).Select(Text)) + "]"
-                : value is null ? null : Text(value);
+                ? "[" + string.Join("", items.Cast<object>().Take(20).Select(i => "\n    " + Text(i))) + "]"
+                : Text(value);
             Console.WriteLine($"  {p.Name} = {shown}");
         }
     }
 
-    /// <summary>A row or item by its Name where it has one, else as it prints itself.</summary>
-    private static string? Text(object item) => item.GetType().GetProperty("Name")?.GetValue(item)?.ToString() ?? item.ToString();
+    /// <summary>The page, or what a dotted path of property names and list indexes reaches from it.</summary>
+    private object Resolve(IEnumerable<string> steps) => steps.Aggregate(_page, (owner, step) =>
+        int.TryParse(step, out var at) ? ((IList)owner)[at]! : Property(owner, step).GetValue(owner)!);
+
+    private static PropertyInfo Property(object owner, string name) =>
+        owner.GetType().GetProperty(name) ?? throw new MissingMemberException("? no property " + name);
+
+    /// <summary>A simple value as it prints itself; an object as its readable simple properties,
+    /// e.g. "Name=Working directory State=Ok Detail=/data/work", or as it prints itself when it has none.</summary>
+    private static string? Text(object? value)
+    {
+        if (value is null || IsSimple(value.GetType())) return value?.ToString();
+        var shown = string.Join(" ", value.GetType().GetProperties()
+            .Where(p => p.GetIndexParameters().Length == 0 && IsSimple(p.PropertyType))
+            .Select(p => $"{p.Name}={p.GetValue(value)}"));
+        return shown.Length > 0 ? shown : value.ToString();
+    }
+
+    /// <summary>Strings, numbers, booleans, enums and dates, or a nullable one of them.</summary>
+    private static bool IsSimple(Type type)
+    {
+        type = Nullable.GetUnderlyingType(type) ?? type;
+        return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal)
+            || type == typeof(DateTime) || type == typeof(DateTimeOffset) || type == typeof(TimeSpan);
+    }
 
     public void Dispose()
     {
