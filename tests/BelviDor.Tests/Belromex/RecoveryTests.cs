@@ -1,5 +1,6 @@
 using Belromex.Core.Contracts;
 using Belromex.Core.Safety;
+using Belromex.Engines.Filesystem.ExFat;
 using Belromex.Engines.Filesystem.Ntfs;
 using Belromex.Recovery;
 using Xunit;
@@ -110,6 +111,20 @@ public class RecoveryTests
             Enumerable.Range(0, sectorCount).Any(s => bad.Contains(startLba + s))
                 ? throw new IOException($"bad sector in LBA {startLba} + {sectorCount}")
                 : inner.ReadSectors(startLba, sectorCount);
+    }
+
+    [Fact]
+    public void ExFat_deleted_file_whose_cluster_a_live_file_took_is_overwritten()
+    {
+        var image = DiskImages.ExFatDisk([.. DiskImages.SampleFiles, new("reused.dat", DiskImages.Pattern(100, 17), Deleted: true)]);
+        var entries = new ExFatVolumeReader(image.Device(), image.PartitionByteOffset).EnumerateEntries().ToDictionary(e => e.Path);
+        // The deleted entry's first cluster (in its stream extension, 32 bytes on) now holds readme.txt.
+        BitConverter.GetBytes(entries[@"\readme.txt"].FirstCluster).CopyTo(image.Bytes, entries[@"\reused.dat"].PrimaryEntryPhysicalOffset + 32 + 20);
+        var session = new RecoverySession(image.Device());
+
+        var files = session.Scan(session.Volumes.Single()).Files.ToDictionary(f => f.Path);
+
+        Assert.Equal((RecoveryQuality.Overwritten, RecoveryQuality.Recoverable), (files["reused.dat"].Quality, files["deleted.dat"].Quality));
     }
 
     [Fact]

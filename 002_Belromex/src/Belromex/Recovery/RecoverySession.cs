@@ -171,9 +171,11 @@ public sealed class RecoverySession
         foreach (var entry in reader.EnumerateEntries())
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // exFAT has no reader of its allocation bitmap here, so a deleted entry is taken as recoverable.
+            var quality = entry.InUse ? RecoveryQuality.Intact
+                : reader.AnyClusterAllocated(entry) ? RecoveryQuality.Overwritten
+                : RecoveryQuality.Recoverable;
             files.Add(Entry(entry.Path, entry.IsDirectory, !entry.InUse, entry.IsDirectory ? 0 : entry.DataLength, entry.Modified,
-                entry.InUse ? RecoveryQuality.Intact : RecoveryQuality.Recoverable, [], () => reader.GetDataExtents(entry)));
+                quality, [], () => reader.GetDataExtents(entry)));
             if (files.Count % ReportEvery == 0)
                 progress?.Report(new ScanProgress(0, files.Count));
         }

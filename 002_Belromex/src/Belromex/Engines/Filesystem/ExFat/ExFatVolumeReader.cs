@@ -191,6 +191,45 @@ public sealed class ExFatVolumeReader
         return extents;
     }
 
+    private ExFatBitmap? bitmap;
+
+    public bool AnyClusterAllocated(ExFatEntry entry)
+    {
+        bitmap ??= ReadBitmap();
+        // Uses the same consecutive layout assumed for deleted files; a set bit means a cluster has
+        // been given to another file.
+        long clustersNeeded = (entry.DataLength + bytesPerCluster - 1) / bytesPerCluster;
+        for (long k = 0; k < clustersNeeded; k++)
+        {
+            long c = entry.FirstCluster + k;
+            if (c < 2 || c >= clusterCount + 2 || bitmap.IsAllocated(c))
+            {
+                return true; // out-of-range → be suspicious, let the caller surface it
+            }
+        }
+        return false;
+    }
+
+    /// <summary>
+    /// The allocation bitmap named by the root directory's bitmap entry (type 0x81), read as
+    /// consecutive clusters. Flag bit 0 set marks the second bitmap of a two-FAT volume, which is passed over.
+    /// </summary>
+    private ExFatBitmap ReadBitmap()
+    {
+        byte[] root = ReadClusters(ChainFrom(rootCluster), out _);
+        for (int i = 0; i + DirEntrySize <= root.Length && root[i] != 0x00; i += DirEntrySize)
+        {
+            if (root[i] == 0x81 && (root[i + 1] & 0x01) == 0)
+            {
+                uint first = BitConverter.ToUInt32(root, i + 20);
+                long length = (long)BitConverter.ToUInt64(root, i + 24);
+                byte[] bits = ReadClusters(ClustersOf(first, length, true), out _);
+                return new ExFatBitmap(bits[..(int)Math.Min(bits.Length, length)]);
+            }
+        }
+        throw new InvalidDataException("The root directory has no allocation bitmap entry.");
+    }
+
     /// <summary>Clusters holding dataLength bytes: consecutive ones when contiguous, else the FAT chain.</summary>
     private List<uint> ClustersOf(uint firstCluster, long dataLength, bool contiguous)
     {
