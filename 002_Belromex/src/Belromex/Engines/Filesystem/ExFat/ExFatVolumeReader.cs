@@ -197,14 +197,14 @@ public sealed class ExFatVolumeReader
     {
         bitmap ??= ReadBitmap();
         // Uses the same consecutive layout assumed for deleted files; a set bit means a cluster has
-        // been given to another file.
+        // been given to another file, and a cluster outside the heap is suspect as well.
         long clustersNeeded = (entry.DataLength + bytesPerCluster - 1) / bytesPerCluster;
         for (long k = 0; k < clustersNeeded; k++)
         {
             long c = entry.FirstCluster + k;
             if (c < 2 || c >= clusterCount + 2 || bitmap.IsAllocated(c))
             {
-                return true; // out-of-range → be suspicious, let the caller surface it
+                return true;
             }
         }
         return false;
