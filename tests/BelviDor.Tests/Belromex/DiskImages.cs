@@ -204,17 +204,20 @@ public static partial class DiskImages
     private static long FileReference(long rec) => rec | (long)Sequence(rec) << 48;
 
     /// <summary>One 1 KiB FILE record: header, update sequence array at 0x30, attributes from 0x38, fixups applied.</summary>
-    private static byte[] MftRecord(long number, ushort flags, params byte[][] attributes)
+    private static byte[] MftRecord(long number, ushort flags, params byte[][] attributes) => MftRecord(1024, number, flags, attributes);
+
+    /// <summary>A FILE record of <paramref name="size"/> bytes: one update sequence entry per 512-byte stride at 0x30, attributes after it.</summary>
+    internal static byte[] MftRecord(int size, long number, ushort flags, params byte[][] attributes)
     {
-        var r = new byte[1024];
+        var r = new byte[size];
+        int off = Align8(0x30 + 2 * (size / 512 + 1));
         Ascii(r, 0, "FILE");
         W16(r, 0x04, 0x30);
-        W16(r, 0x06, 3);
+        W16(r, 0x06, size / 512 + 1);
         W16(r, 0x10, Sequence(number));
         W16(r, 0x12, 1);
-        W16(r, 0x14, 0x38);
+        W16(r, 0x14, off);
         W16(r, 0x16, flags);
-        int off = 0x38;
         ushort id = 0;
         foreach (byte[] a in attributes)
         {
@@ -246,7 +249,7 @@ public static partial class DiskImages
         }
     }
 
-    private static byte[] Resident(uint type, byte[] value, string name = "", bool indexed = false)
+    internal static byte[] Resident(uint type, byte[] value, string name = "", bool indexed = false)
     {
         int valueOffset = Align8(0x18 + name.Length * 2);
         var a = new byte[Align8(valueOffset + value.Length)];

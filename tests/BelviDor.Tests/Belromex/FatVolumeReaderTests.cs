@@ -27,6 +27,7 @@ public class FatVolumeReaderTests
         var longName = entries["/Long File Name Example.bin"];
         var deleted = entries["/_eleted.dat"];
         Assert.True(entries["/Docs"].IsDirectory);
+        Assert.DoesNotContain(entries.Keys, path => path.EndsWith("/.") || path.EndsWith("/.."));
         Assert.True(longName.InUse && !longName.NameIncomplete);
         Assert.Equal(DiskImages.FileTime, longName.Modified);
         Assert.True(!deleted.InUse && deleted.NameIncomplete);

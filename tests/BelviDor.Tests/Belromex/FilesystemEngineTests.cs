@@ -3,6 +3,7 @@ using Belromex.Core.Orchestration;
 using Belromex.Core.Safety;
 using Belromex.Engines.Filesystem;
 using Belromex.Engines.Filesystem.ExFat;
+using Belromex.Engines.Filesystem.Ntfs;
 using Xunit;
 
 namespace BelviDor.Tests;
@@ -67,6 +68,16 @@ public class FilesystemEngineTests
         Assert.Equal(ConfidenceLevel.Unknown, broken.Confidence);
         Assert.True(broken.Metadata!.ContainsKey("Error"));
         Assert.Equal(DiskImages.SampleFiles.Count - 1, result.Objects.Count(o => !o.Metadata!.ContainsKey("Error")));
+    }
+
+    [Fact]
+    public void Ntfs_record_of_4096_bytes_is_fixed_up_at_every_512_byte_stride()
+    {
+        byte[] data = DiskImages.Pattern(3000, 9);
+        var record = NtfsFileRecordParser.Parse(DiskImages.MftRecord(4096, 40, 1, DiskImages.Resident(0x80, data)), 40, 4096)!;
+
+        Assert.True(record.FixupValid);
+        Assert.Equal(data, record.ResidentData);
     }
 
     [Fact]

@@ -314,6 +314,9 @@ public sealed class PageTests : IDisposable
         Assert.StartsWith("5 файлов, 3 папок.", page.StatusText);
         Assert.Equal(["Long File Name Example.bin", "deleted.dat", "readme.txt"], page.Rows.Select(r => r.Name).Order(StringComparer.Ordinal));
         Assert.True(page.Rows.Single(r => r.Name == "deleted.dat").File.IsDeleted);
+        page.ExtensionFilter = "*.TXT";
+        Assert.Equal(["notes.txt", "plan.txt", "readme.txt"], page.Rows.Select(r => r.Name).Order(StringComparer.Ordinal));
+        page.ExtensionFilter = "";
 
         await page.LoadPreviewAsync(page.Rows.Single(r => r.Name == "readme.txt"));
         Assert.Equal("Hello from the test volume.\r\n", page.PreviewText);

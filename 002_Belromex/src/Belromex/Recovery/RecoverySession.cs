@@ -150,10 +150,6 @@ public sealed class RecoverySession
         foreach (var entry in reader.EnumerateEntries())
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // Every sub-folder starts with "." and "..", which name the folder itself and its parent.
-            if (entry.Path.EndsWith("/.", StringComparison.Ordinal) || entry.Path.EndsWith("/..", StringComparison.Ordinal))
-                continue;
-
             var quality = entry.InUse ? RecoveryQuality.Intact
                 : reader.AnyClusterAllocated(entry) ? RecoveryQuality.Overwritten
                 : RecoveryQuality.Recoverable;

@@ -182,6 +182,12 @@ public sealed class FatVolumeReader
                 pending.Clear();
                 continue; // volume label
             }
+            // A sub-folder's "." and ".." records name the folder itself and its parent.
+            if (first == (byte)'.')
+            {
+                pending.Clear();
+                continue;
+            }
 
             string shortName = DecodeShortName(buffer, i, inUse, out bool firstCharacterLost);
             string name = ReassembleLongName(pending, ShortNameChecksum(buffer, i)) ?? shortName;

@@ -25,7 +25,7 @@ public static class NtfsFileRecordParser
             return null;
 
         // Fixups must be applied before any attribute is read, because the last two bytes of every
-        // sector hold check values instead of record data until restored.
+        // 512-byte stride hold check values instead of record data until restored.
         bool fixupOk = ApplyFixups(record, bytesPerSector);
 
         ushort flags = BitConverter.ToUInt16(record, 22);
@@ -170,12 +170,12 @@ public static class NtfsFileRecordParser
         byte checkHigh = rec[usaOffset + 1];
         bool valid = true;
 
-        // The first array entry is the check value, so count - 1 sectors are fixed.
+        // The first array entry is the check value, so count - 1 strides are fixed.
         for (int i = 0; i < usaCount - 1; i++)
         {
-            // Each sector's last two bytes: with 512-byte sectors, sector 0 ends at 510 and sector
-            // 1 at 1022.
-            int sectorEnd = (i + 1) * bytesPerSector - 2;
+            // Each 512-byte stride's last two bytes, whatever the sector size: stride 0 ends at 510
+            // and stride 1 at 1022.
+            int sectorEnd = (i + 1) * 512 - 2;
             int fixupPos = usaOffset + 2 + i * 2;
             if (sectorEnd + 2 > rec.Length || fixupPos + 2 > rec.Length)
                 break;
