@@ -131,6 +131,7 @@ public sealed class VmRecoveryViewModel : ObservableObject
         loading = true;
         LoadCommand.Refresh();
         Vms.Clear();
+        SelectedVm = null;
         StatusText = Resources.Strings.W70A2EB134BC5C56F_;
         // The path is captured before the background work starts, so a later edit to BackupPath
         // cannot change which file this load reads.
@@ -244,8 +245,7 @@ public sealed class VmRecoveryViewModel : ObservableObject
             {
                 context.SetStatus(JobStatus.Running);
                 using RestorePoint point = RestorePoint.Open(path, context.Token);
-                // Verified starts as true and nothing in the loop sets it back, so the merged
-                // result always reports verified.
+                // Verified starts as true and stays true only while every part is verified.
                 var result = new ScanResult
                 {
                     Kind = ScanKind.Recovery,
@@ -266,6 +266,7 @@ public sealed class VmRecoveryViewModel : ObservableObject
                     // copied files, warnings and objects together.
                     result.Disks.AddRange(part.Disks);
                     result.Artifacts.AddRange(part.Artifacts);
+                    result.Verified &= part.Verified;
                     foreach (string warning in part.Result.Warnings) result.Result.Warn(warning);
                     foreach (RecoveredObject item in part.Result.Objects) result.Result.Add(item);
                 }

@@ -104,7 +104,7 @@ internal sealed record ExFatBootSector(int BytesPerSector, int SectorsPerCluster
             issues.Add($"{StringTable.GetString55()}{fatOffset}{StringTable.GetString56()}");
         }
 
-        if (clusterHeapOffset < fatOffset + fatLength)
+        if (clusterHeapOffset < fatOffset + fatLength * fatCount)
         {
             issues.Add(StringTable.GetString57());
         }

@@ -8,6 +8,7 @@ public static class ScanKindInfo
     {
         ScanKind.Quick => "Quick scan",
         ScanKind.Deep => "Deep scan",
+        ScanKind.Advanced => "Advanced scan",
         _ => "Scan",
     };
 
@@ -16,6 +17,7 @@ public static class ScanKindInfo
     {
         ScanKind.Quick => "Surveys the backup to catalogue the data the file index cannot reach. Leaves no file behind.",
         ScanKind.Deep => "Reads and verifies the data the file index cannot reach, then writes a file you can mount.",
+        ScanKind.Advanced => "Verifies like a Deep scan, lists every block in a table and looks for valid blocks no file refers to.",
         _ => string.Empty,
     };
 }

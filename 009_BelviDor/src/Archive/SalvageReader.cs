@@ -963,8 +963,8 @@ namespace Archive
             long bootSlot = from / blockSize;
             bool restored = false;
             // Only a block that holds no data is written; block 0 is left to the partition table
-            // step.
-            if (IsReserved(bootSlot, ref context) && bootSlot != 0)
+            // step, unless the volume itself starts at offset 0 and the disk has no table.
+            if (IsReserved(bootSlot, ref context) && (bootSlot != 0 || from == 0))
             {
                 byte[] block = new byte[blockSize];
                 boot.CopyTo(block, (int)(from % blockSize));
@@ -974,9 +974,9 @@ namespace Archive
 
             bool partitioned = false;
             List<string> partitions = [];
-            // The partition table needs block 0 free and the start and length to fit uint32 sector
-            // fields.
-            if (IsReserved(0, ref context) && from / 512 <= 4294967295L && sectors + 1 <= 4294967295L)
+            // The partition table needs a volume after sector 0, block 0 free and the start and
+            // length to fit uint32 sector fields.
+            if (from > 0 && IsReserved(0, ref context) && from / 512 <= 4294967295L && sectors + 1 <= 4294967295L)
             {
                 byte[] block = new byte[blockSize];
                 // The disk signature is the low 32 bits of the serial.

@@ -79,6 +79,9 @@ public static class VeeamFileName
 
         // The search ignores case because Kind compared the lower-cased name.
         var at = file.LastIndexOf(kind, StringComparison.OrdinalIgnoreCase);
+        // Kind took the last match that ends the name or is followed by a dot.
+        while (at + kind.Length < file.Length && file[at + kind.Length] != '.')
+            at = file.LastIndexOf(kind, at - 1, StringComparison.OrdinalIgnoreCase);
         var suffix = file[(at + kind.Length)..];
         return suffix.Length > 0 ? suffix : null;
     }

@@ -133,12 +133,12 @@ public sealed class DiskMap
                 ct.ThrowIfCancellationRequested();
                 if ((long)idx >= map.Count) continue;
                 map.Put((long)idx, i, b);
-                map.ChangedBlocks++;
             }
 
             map.IncrementsApplied++;
         }
 
+        map.ChangedBlocks = map._index.LongCount(s => s > 0);
         return map;
     }
 
