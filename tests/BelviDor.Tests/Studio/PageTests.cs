@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
@@ -42,6 +43,36 @@ public sealed class PageTests : IDisposable
         public void ShowError(UserFacingError error) => Errors.Add(error);
         public void ShowInfo(string title, string message) => Infos.Add(title);
         public bool Confirm(string title, string message) => Agree;
+    }
+
+    /// <summary>
+    /// Runs an async page method as a UI thread would: every callback posted back (progress reports,
+    /// continuations) runs on this thread, one at a time, in the order posted.
+    /// </summary>
+    private sealed class UiThread : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Callback, object? State)> _posted = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _posted.Add((d, state));
+
+        public static void Run(Func<Task> work)
+        {
+            var previous = Current;
+            var ui = new UiThread();
+            SetSynchronizationContext(ui);
+            try
+            {
+                Task task = work();
+                task.ContinueWith(_ => ui._posted.CompleteAdding(), TaskScheduler.Default);
+                foreach (var (callback, state) in ui._posted.GetConsumingEnumerable())
+                    callback(state);
+                task.GetAwaiter().GetResult();
+            }
+            finally
+            {
+                SetSynchronizationContext(previous);
+            }
+        }
     }
 
     private readonly TempFolder _tmp = new();
@@ -141,7 +172,7 @@ public sealed class PageTests : IDisposable
             gz.Write(Encoding.UTF8.GetBytes(xml));
         var page = new ChainViewModel(_app);
 
-        await page.AnalyzeAsync();
+        UiThread.Run(page.AnalyzeAsync);
 
         var group = Assert.Single(page.Groups);
         Assert.Equal(("Nightly", "via Nightly.vbm", 1, 1), (group.Name, group.Source, group.Files, group.Missing));
