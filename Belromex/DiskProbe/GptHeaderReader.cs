@@ -11,15 +11,15 @@ internal static class GptHeaderReader
     public const int HeaderSize = 92;
     private static readonly byte[] Signature = Encoding.ASCII.GetBytes(StringTable.GetString80());
 
-    public static readonly Guid FirstKnownTypeGuid = new(StringTable.GetString81());
+    public static readonly Guid EfiSystemTypeGuid = new(StringTable.GetString81());
     public static readonly Guid SecondKnownTypeGuid = new(StringTable.GetString82());
-    public static readonly Guid PrimaryTypeGuid = new(StringTable.GetString83());
+    public static readonly Guid BasicDataTypeGuid = new(StringTable.GetString83());
 
     private static readonly Dictionary<Guid, string> KnownTypeNames = new()
     {
-        [FirstKnownTypeGuid] = StringTable.GetString63(),
+        [EfiSystemTypeGuid] = StringTable.GetString63(),
         [SecondKnownTypeGuid] = StringTable.GetString84(),
-        [PrimaryTypeGuid] = StringTable.GetString85(),
+        [BasicDataTypeGuid] = StringTable.GetString85(),
         [new Guid(StringTable.GetString86())] = StringTable.GetString55(),
         [new Guid(StringTable.GetString87())] = StringTable.GetString88(),
         [new Guid(StringTable.GetString89())] = StringTable.GetString90(),
@@ -125,6 +125,6 @@ internal static class GptHeaderReader
             ? name
             : $"{StringTable.GetString79()}{typeGuid}";
 
-    public static bool IsKnownTypeGuid(Guid typeGuid)
-        => typeGuid == PrimaryTypeGuid || typeGuid == FirstKnownTypeGuid;
+    public static bool IsExpectedToHoldFilesystem(Guid typeGuid)
+        => typeGuid == BasicDataTypeGuid || typeGuid == EfiSystemTypeGuid;
 }

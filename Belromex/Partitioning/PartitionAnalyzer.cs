@@ -183,7 +183,7 @@ public static class PartitionAnalyzer
                     entry.LastLba,
                     GptHeaderReader.PartitionTypeName(entry.TypeGuid),
                     entry.TypeGuid.ToString(),
-                    entry.TypeGuid == GptHeaderReader.FirstKnownTypeGuid,
+                    entry.TypeGuid == GptHeaderReader.EfiSystemTypeGuid,
                     (entry.Attributes & 4ul) != 0ul,
                     entry.Name,
                     entry.UniqueGuid,

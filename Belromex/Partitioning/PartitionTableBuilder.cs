@@ -242,7 +242,7 @@ public static class PartitionTableBuilder
                 kept_.GptAttributes, false, false));
         }
         foreach (var add in additions)
-            entries.Add(new PlanEntry(add.StartLba, add.EndLba, 0, GptHeaderReader.PrimaryTypeGuid,
+            entries.Add(new PlanEntry(add.StartLba, add.EndLba, 0, GptHeaderReader.BasicDataTypeGuid,
                 newGuid(), add.Label, 0, false, true));
 
         // The array has a fixed 128 slots. More entries would write past entryArrayBytes.

@@ -55,7 +55,7 @@ public sealed record PartitionInfo(
 				// A TypeId that fails to parse as a GUID answers false rather than throwing, so a
 				// malformed entry simply counts as not expecting a volume.
 				return Guid.TryParse(TypeId, out Guid guid)
-					&& GptHeaderReader.IsKnownTypeGuid(guid);
+					&& GptHeaderReader.IsExpectedToHoldFilesystem(guid);
 			}
 			// The length check limits TypeId to a two-character prefix plus exactly two hex
 			// digits, and parsing starts after the prefix; for example "0x83" parses as byte 0x83,
