@@ -33,13 +33,13 @@ internal static class GptHeaderReader
         [new Guid(StringTable.GetString103())] = StringTable.GetString104(),
     };
 
-    public static bool IsValidHeader(ReadOnlySpan<byte> sector)
+    public static bool HasSignature(ReadOnlySpan<byte> sector)
         => sector.Length >= HeaderSize
            && sector.Slice(0, 8).SequenceEqual(Signature);
 
     public static GptHeader? ParseHeader(ReadOnlySpan<byte> buffer)
     {
-        if (!IsValidHeader(buffer)) return null;
+        if (!HasSignature(buffer)) return null;
         var headerSize = BitConverter.ToUInt32(buffer.Slice(12, 4));
         var crcValid = false;
         // The header's own size field bounds the checksum range; a value below 92 or past the

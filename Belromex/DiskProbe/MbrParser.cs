@@ -62,7 +62,7 @@ namespace DiskProbe
         public bool IsEmpty
             => this.GetPartitionType() == 0 && this.GetSectorCount() == 0 && this.GetStartLba() == 0;
 
-        public bool IsBootable()
+        public bool HasValidBootIndicator()
         {
             byte value = GetStatus();
             return value == 0 || value == 0x80;
@@ -106,7 +106,7 @@ namespace DiskProbe
             builder.Append(StringTable.GetString42());
             builder.Append(this.IsEmpty);
             builder.Append(StringTable.GetString43());
-            builder.Append(this.IsBootable());
+            builder.Append(this.HasValidBootIndicator());
             builder.Append(StringTable.GetString44());
             builder.Append(this.IsExtended());
             builder.Append(StringTable.GetString45());

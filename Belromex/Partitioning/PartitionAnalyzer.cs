@@ -366,7 +366,7 @@ public static class PartitionAnalyzer
             // their number, so the slots stay 1–4.
             int slot = entry.GetIndex() + 1;
 
-            if (!entry.IsBootable())
+            if (!entry.HasValidBootIndicator())
             {
                 Report(FindingSeverity.Error,
                     StringTable.GetString162() + slot,
