@@ -579,7 +579,7 @@ public static class PartitionAnalyzer
 
         // 92 bytes is the smallest GPT header size accepted. A header larger than one logical
         // sector cannot fit in the sector that was read.
-        if (header.HeaderSize < 92u || header.HeaderSize > device.LogicalSectorSize)
+        if (header.HeaderSize < GptHeaderReader.HeaderSize || header.HeaderSize > device.LogicalSectorSize)
         {
             problems.Add(StringTable.GetString202() + header.HeaderSize);
         }

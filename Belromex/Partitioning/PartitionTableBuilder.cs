@@ -324,7 +324,7 @@ public static class PartitionTableBuilder
         var h = new byte[sectorSize];
         Encoding.ASCII.GetBytes(StringTable.GetString80()).CopyTo(h, 0);
         BitConverter.GetBytes(0x00010000u).CopyTo(h, 8);
-        BitConverter.GetBytes(92u).CopyTo(h, 12);
+        BitConverter.GetBytes(GptHeaderReader.HeaderSize).CopyTo(h, 12);
         BitConverter.GetBytes(currentLba).CopyTo(h, 24);
         BitConverter.GetBytes(backupLba).CopyTo(h, 32);
         BitConverter.GetBytes(first).CopyTo(h, 40);
@@ -337,7 +337,7 @@ public static class PartitionTableBuilder
         // The header CRC is computed over the 92 header bytes while offset 16 is still zero. It
         // must stay the last field written, because any field set after it would make the stored
         // CRC wrong.
-        BitConverter.GetBytes(Crc32.Compute(h.AsSpan(0, 92))).CopyTo(h, 16);
+        BitConverter.GetBytes(Crc32.Compute(h.AsSpan(0, GptHeaderReader.HeaderSize))).CopyTo(h, 16);
         return h;
     }
 
