@@ -135,7 +135,7 @@ public static class PartitionTableBuilder
         // A slot is free only when both its type byte and its sector count are zero. A slot that
         // has a type but a zero length is still treated as in use.
         var freeSlots = Enumerable.Range(0, 4)
-            .Where(p => mbr[0x1BE + p * 16 + 4] == 0 && BitConverter.ToUInt32(mbr, 0x1BE + p * 16 + 12) == 0)
+            .Where(slot => mbr[0x1BE + slot * 16 + 4] == 0 && BitConverter.ToUInt32(mbr, 0x1BE + slot * 16 + 12) == 0)
             .ToList();
         // Additions fill free slots in start order. Each addition needs its own slot, because a
         // primary MBR table has only four.
@@ -229,17 +229,17 @@ public static class PartitionTableBuilder
             notes.Add(StringTable.GetString270());
 
         var entries = new List<PlanEntry>();
-        foreach (var kept_ in kept)
+        foreach (var partition in kept)
         {
-            if (!Guid.TryParse(kept_.TypeId, out var typeGuid))
-                throw new PartitionPlanException(StringTable.GetString271() + kept_.Index + StringTable.GetString272());
+            if (!Guid.TryParse(partition.TypeId, out var typeGuid))
+                throw new PartitionPlanException(StringTable.GetString271() + partition.Index + StringTable.GetString272());
             // Kept partitions must lie inside the GPT usable range. Under an MBR layout, a
             // partition that starts at LBA 1 through 33 would overlap the GPT structures.
-            if (kept_.StartLba < first || kept_.EndLba > last)
-                throw new PartitionPlanException(StringTable.GetString271() + kept_.Index + StringTable.GetString273());
-            entries.Add(new PlanEntry(kept_.StartLba, kept_.EndLba, 0, typeGuid,
-                kept_.UniqueId ?? newGuid(), kept_.Name ?? StringTable.GetString252(),
-                kept_.GptAttributes, false, false));
+            if (partition.StartLba < first || partition.EndLba > last)
+                throw new PartitionPlanException(StringTable.GetString271() + partition.Index + StringTable.GetString273());
+            entries.Add(new PlanEntry(partition.StartLba, partition.EndLba, 0, typeGuid,
+                partition.UniqueId ?? newGuid(), partition.Name ?? StringTable.GetString252(),
+                partition.GptAttributes, false, false));
         }
         foreach (var add in additions)
             entries.Add(new PlanEntry(add.StartLba, add.EndLba, 0, GptHeaderReader.BasicDataTypeGuid,
