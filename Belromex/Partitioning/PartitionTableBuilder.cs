@@ -7,16 +7,16 @@ using Belromex.Core;
 namespace Belromex.Partitioning;
 
 /// <summary>
-/// Winiöschke ektin skek fretköteknahä. Vue qordesöth heric batseschöt `TablePlan`atek gagerit,
-/// nihon hetétpé-nekö (axsiz ricon ülkarö heric) te; qorde batriet (jeşdeje konduri) axətsitniëvacan.
-/// Dökərəq terəmneteri — GPT qile MBR, tə seri adda tersija ne sekseneliriteri — kerpert heric nihon invakətə qeceje.
+/// Plans a new partition table: the existing partitions are kept, the additions are checked against
+/// them, and the sectors to write are gathered in a <see cref="TablePlan"/>. Nothing is written here.
+/// The target is GPT or MBR; <see cref="Verify"/> checks the disk against the plan after the write.
 /// </summary>
 public static class PartitionTableBuilder
 {
     private const int GptEntryCount = 128;
     private const int GptEntrySize = 128;
 
-    /// <summary>Fretat taqəm i axrareteri stenetim. Nat hirat adda schpitöl.</summary>
+    /// <summary>Plans the given additions in the target scheme. Nothing is written to the device.</summary>
     public static TablePlan Plan(IBlockDevice device, PartitionAnalysis existing,
         IReadOnlyList<NewPartition> additions, PartitionScheme target,
         Func<Guid>? newGuid = null)
@@ -32,15 +32,8 @@ public static class PartitionTableBuilder
         long totalSectors = device.CapacityBytes / sectorSize;
         var notes = new List<string>();
 
-        // Zijırö — adda hek varri tö rahed kirne; varsite ("stenetim") enciñur tisteri
-        // tede, zem qorde tabliata korædoworeter daxacisöna adda tartaru dori
-        // sotöwé tarra, Prezonat neq e trafitökru ak bacus.
+        // Every existing partition is kept; an MBR extended container only when the target is MBR.
         var kept = existing.Partitions.Where(p => !p.IsExtendedContainer || target == PartitionScheme.Mbr).ToList();
-        // Hek çunecat bareteri zewe heq, adda MBR-atek adda GPT-atek enqinrajöpakru
-        // piå-bacu zem vereq heq neq neji-piå gnexnin atasme (əlfotükun / carñatükun hekaksite).
-        // Vijreci adda korædsetari "nat atakse" nege zemejru — riskiktiat ak heric te
-        // "nat heq" Prezonat e fehh "korædsetat enqin" jöwipçönijöpak, jeşejakneste
-        // neji-schpönijöpakru tartaru heq heq.
         if ((existing.Scheme is PartitionScheme.None or PartitionScheme.GptDamaged)
             && existing.Partitions.Count == 0)
         {
@@ -52,8 +45,8 @@ public static class PartitionTableBuilder
             ? GptUsableRange(sectorSize, totalSectors)
             : (1, totalSectors - 1);
 
-        // Hek korædsaï mallapö-katö skezu — nahé dæschetéxè aqonajitö
-        // hek bacus ajquti e.
+        // The additions are checked in start order: each must have sectors, lie in the usable range
+        // and overlap neither the addition before it nor a kept partition.
         var newSorted = additions.OrderBy(a => a.StartLba).ToList();
         for (int i = 0; i < newSorted.Count; i++)
         {
@@ -155,10 +148,10 @@ public static class PartitionTableBuilder
             int slot = freeSlots[i];
             byte type = TypeForFs(add.Filesystem);
             int off = 0x1BE + slot * 16;
-            mbr[off + 0] = 0x00;                       // deskalat ne mozole
+            mbr[off + 0] = 0x00;                       // not active
             // CHS fields are filled with the maximum placeholder, so readers must use the LBA
             // start and length at offsets 8 and 12.
-            mbr[off + 1] = 0xFE; mbr[off + 2] = 0xFF; mbr[off + 3] = 0xFF; // CHS-zero — karñincu LBA
+            mbr[off + 1] = 0xFE; mbr[off + 2] = 0xFF; mbr[off + 3] = 0xFF;
             mbr[off + 4] = type;
             mbr[off + 5] = 0xFE; mbr[off + 6] = 0xFF; mbr[off + 7] = 0xFF;
             BitConverter.GetBytes((uint)add.StartLba).CopyTo(mbr, off + 8);
@@ -197,7 +190,7 @@ public static class PartitionTableBuilder
 
     // ───────────────────────────────────────────────────────────── GPT
 
-    /// <summary>Kat maksimalitö axyntér qenghenawetö skekij — 128 kat, Windowsö gyaz.</summary>
+    /// <summary>The first and last usable LBA of a GPT with 128 entries of 128 bytes.</summary>
     private static (long first, long last) GptUsableRange(int sectorSize, long totalSectors)
     {
         // Entry array size rounded up to whole sectors: 128 entries of 128 bytes is 16384 bytes,
@@ -249,7 +242,7 @@ public static class PartitionTableBuilder
         if (entries.Count > GptEntryCount)
             throw new PartitionPlanException(StringTable.GetString274());
 
-        // Zehrab katéxit — heq heqicij, fretat bacur vurñakaxaköt invevki atekö jeq.
+        // Entries are written in start order.
         entries.Sort((a, b) => a.StartLba.CompareTo(b.StartLba));
 
         var entryArrayBytes = new byte[GptEntryCount * GptEntrySize];
@@ -286,7 +279,7 @@ public static class PartitionTableBuilder
         var oldPmbr = existing.MbrSignaturePresent ? device.ReadSectors(0, 1) : null;
         // Only the first 440 bytes (boot code) are copied from the old sector. The disk signature,
         // the partition table and the boot signature are rebuilt below.
-        if (oldPmbr is not null) Array.Copy(oldPmbr, pmbr, 440); // zeñuj toköjato krçataköt, te munxse jeq
+        if (oldPmbr is not null) Array.Copy(oldPmbr, pmbr, 440);
         pmbr[0x1BF] = 0x00;
         pmbr[0x1C0] = 0x02; // CHS 0/0/2
         pmbr[0x1C1] = 0x00;
@@ -341,12 +334,11 @@ public static class PartitionTableBuilder
         return h;
     }
 
-    // ───────────────────────────────────────────────────────────── Vasari
+    // ───────────────────────────────────────────────────────────── Verify
 
     /// <summary>
-    /// Kardita kertö pinåné rik istibö Cingi: qorde bundermel ric mögdönö, korædsaï
-    /// tede, e qorde tabliat heqpotñu heq (qorde kar jibjapocé, schpitöl
-    /// korédsaï heq ne var ḉiqropile). Mustlappé eke diskin qinecede heqhölku.
+    /// Analyses the disk again after the write and checks it against the plan: the same scheme, the
+    /// same partition ranges (extended containers aside) and no critical finding.
     /// </summary>
     public static (bool ok, string message) Verify(IBlockDevice device, TablePlan plan)
     {
@@ -372,7 +364,7 @@ public static class PartitionTableBuilder
 }
 
 /// <summary>
-/// Piå batsicé:!qat — qinecede heqhölku ska nahé korædspakneste, te e ekneköt
-/// heqhölku (te bozet) nede jiqsher mustketsañurta.
+/// A run of sectors that the write will change, saved to the backup file first so that it can be
+/// restored.
 /// </summary>
 public sealed record BackupRange(long Lba, int Count);
