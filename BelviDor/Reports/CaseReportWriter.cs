@@ -117,8 +117,8 @@ public static class CaseReportWriter
         object export = new
         {
             ToolName.Product,
-            ToolName.Victem,
-            ToolName.Vuss,
+            Victem = ToolName.ReportKind,
+            Vuss = ToolName.Heading,
             generated = r.Generated,
             softwareVersion = r.SoftwareVersion,
             license = r.LicenseEdition,
@@ -266,8 +266,8 @@ public static class CaseReportWriter
         sb.Append("<!DOCTYPE html><html><head><meta charset=\"utf-8\">");
         var logo = LogoBytes();
         sb.Append("<meta name=\"viewport\" content=\"width=device-width, initial-scale=1\">")
-            .Append($"<title>{EncodeHtml(ReportLayout.Product)} {EncodeHtml(ReportLayout.Victem)}</title></head><body><header>")
-            .Append($"<div class=\"t1\">{EncodeHtml(ReportLayout.Vuss)}</div><p class=\"meta\">Generated {ReportLayout.Date(r.Generated)}<br>" +
+            .Append($"<title>{EncodeHtml(ReportLayout.Product)} {EncodeHtml(ReportLayout.ReportKind)}</title></head><body><header>")
+            .Append($"<div class=\"t1\">{EncodeHtml(ReportLayout.Heading)}</div><p class=\"meta\">Generated {ReportLayout.Date(r.Generated)}<br>" +
                 $"Version {EncodeHtml(r.SoftwareVersion)} · Licence Edition: {EncodeHtml(r.LicenseEdition)}</p>");
         if (logo != null)
             sb.Append($"<img class=\"logo\" alt=\"{EncodeHtml("Logo")}\" src=\"data:image/eps;base64,{Convert.ToBase64String(logo)}\">");

@@ -8,7 +8,7 @@ public static class ToolName
 {
     public const string Product = "AS VBK Recovery Studio";
 
-    public const string Victem = "Case report";
+    public const string ReportKind = "Case report";
 
-    public const string Vuss = "Recovery case report";
+    public const string Heading = "Recovery case report";
 }
