@@ -42,7 +42,7 @@ public static partial class ReportLayout
     /// Blank or whitespace-only values are replaced with the placeholder so empty cells are never
     /// drawn.
     /// </summary>
-    private static string A(string? s) => string.IsNullOrWhiteSpace(s) ? StringTable.StringAt125() : s;
+    private static string OrPlaceholder(string? s) => string.IsNullOrWhiteSpace(s) ? StringTable.StringAt125() : s;
 
     public static IReadOnlyList<ReportSection> Build(CaseReport r)
     {
@@ -63,13 +63,13 @@ public static partial class ReportLayout
             {
                 new ReportKeyValues(new (string, string)[]
                 {
-                    (StringTable.StringAt237(), A(info.CustomerName)),
-                    (StringTable.StringAt33(), A(info.Company)),
-                    (StringTable.StringAt34(), A(info.CaseNumber)),
-                    (StringTable.StringAt35(), A(info.Email)),
-                    (StringTable.StringAt36(), A(info.Phone)),
-                    (StringTable.StringAt37(), A(info.Technician)),
-                    (StringTable.StringAt38(), A(info.Notes)),
+                    (StringTable.StringAt237(), OrPlaceholder(info.CustomerName)),
+                    (StringTable.StringAt33(), OrPlaceholder(info.Company)),
+                    (StringTable.StringAt34(), OrPlaceholder(info.CaseNumber)),
+                    (StringTable.StringAt35(), OrPlaceholder(info.Email)),
+                    (StringTable.StringAt36(), OrPlaceholder(info.Phone)),
+                    (StringTable.StringAt37(), OrPlaceholder(info.Technician)),
+                    (StringTable.StringAt38(), OrPlaceholder(info.Notes)),
                 }),
             }));
         }
@@ -78,7 +78,7 @@ public static partial class ReportLayout
 
         var detail = new List<(string, string)>
         {
-            (StringTable.StringAt238(), A(r.SourcePath)),
+            (StringTable.StringAt238(), OrPlaceholder(r.SourcePath)),
             (StringTable.StringAt239(), r.SourceSize is { } size
                 ? ByteSize.Format(size) + StringTable.StringAt50() + size.ToString(StringTable.StringAt51(), CultureInfo.InvariantCulture) + StringTable.StringAt52()
                 : StringTable.StringAt125()),
@@ -92,12 +92,12 @@ public static partial class ReportLayout
         // single explanatory paragraph, so the report always has the same section order.
         if (report != null)
         {
-            var a = new List<(string, string)>
+            var facts = new List<(string, string)>
             {
                 (StringTable.StringAt244(), AnalysisReportWriter.Label(report.Outcome) + StringTable.StringAt60() + report.OutcomeText),
-                (StringTable.StringAt62(), A(report.BackupType)),
-                (StringTable.StringAt63(), A(report.JobName)),
-                (StringTable.StringAt64(), A(report.VmName)),
+                (StringTable.StringAt62(), OrPlaceholder(report.BackupType)),
+                (StringTable.StringAt63(), OrPlaceholder(report.JobName)),
+                (StringTable.StringAt64(), OrPlaceholder(report.VmName)),
                 (StringTable.StringAt65(), Date(report.BackupDate)),
                 (StringTable.StringAt245(), report.JobRecordedAsFailed == true ? StringTable.StringAt66() : report.JobRecordedAsFailed == false ? StringTable.StringAt67() : StringTable.StringAt68()),
                 (StringTable.StringAt70(), report.BackupEncrypted == true ? StringTable.StringAt66() : report.BackupEncrypted == false ? StringTable.StringAt67() : StringTable.StringAt68()),
@@ -108,9 +108,9 @@ public static partial class ReportLayout
             // The repairs row is left out entirely when no repairs were made.
             if (report.Repairs.Count > 0)
             {
-                a.Add((StringTable.StringAt246(), string.Join(StringTable.StringAt201(), report.Repairs)));
+                facts.Add((StringTable.StringAt246(), string.Join(StringTable.StringAt201(), report.Repairs)));
             }
-            sections.Add(new(StringTable.StringAt247(), new ReportBlock[] { new ReportKeyValues(a) }));
+            sections.Add(new(StringTable.StringAt247(), new ReportBlock[] { new ReportKeyValues(facts) }));
         }
         else
         {
@@ -131,7 +131,7 @@ public static partial class ReportLayout
                     new[] { StringTable.StringAt64(), StringTable.StringAt249(), StringTable.StringAt250(), StringTable.StringAt251() },
                     new[] { 3, 3, 1, 1.2 },
                     new[] { false, false, true, true },
-                    vms.Select(v => new[] { A(v.Item2), v.Item1, v.Item3.ToString(CultureInfo.InvariantCulture), v.Item4.ToString(CultureInfo.InvariantCulture) }).ToList()),
+                    vms.Select(v => new[] { OrPlaceholder(v.VmName), v.FolderName, v.Files.ToString(CultureInfo.InvariantCulture), v.ChangeSets.ToString(CultureInfo.InvariantCulture) }).ToList()),
             }));
 
         // Per-disk detail. A changed-sector disk is flagged in the notes column
