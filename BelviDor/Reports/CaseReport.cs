@@ -33,7 +33,7 @@ public sealed class CaseReport
     /// Falls back to the first analysis carried by any job, so a report built only from recovery
     /// runs still describes the source machines and disks.
     /// </summary>
-    public AnalysisReport? EffectiveAnalysis => Analysis ?? Jobs.Select(j => j.Result.Analysis).FirstOrDefault(j => j != null);
+    public AnalysisReport? EffectiveAnalysis => Analysis ?? Jobs.Select(j => j.Result.Analysis).FirstOrDefault(a => a != null);
 
     public string? SourcePath => EffectiveAnalysis?.FilePath
         ?? Jobs.FirstOrDefault()?.Result.SourcePath;
@@ -63,18 +63,18 @@ public sealed class CaseReport
     }
 
     public DateTime? AnalysisDate => EffectiveAnalysis?.AnalyzedAt
-        ?? Jobs.Select(j => j.Finished).Where(j => j.HasValue).Min();
+        ?? Jobs.Select(j => j.Finished).Where(f => f.HasValue).Min();
 
     public IReadOnlyList<(string FolderName, string VmName, int Files, int ChangeSets)> Vms =>
-        EffectiveAnalysis?.Vms.Select(j =>
-                (j.FolderName, j.VmName, j.Files.Count, j.Files.Count(i => i.IsChangeSet)))
+        EffectiveAnalysis?.Vms.Select(vm =>
+                (vm.FolderName, vm.VmName, vm.Files.Count, vm.Files.Count(f => f.IsChangeSet)))
             .ToList()
         ?? [];
 
     public IReadOnlyList<ReportDisk> Disks => EffectiveAnalysis?.Vms
-        .SelectMany(j => j.Files.Where(i => i.Role == StringTable.StringAt354()).Select(i =>
-            new ReportDisk(j.VmName ?? j.FolderName, i.Name, i.Role, i.Size, i.FullDiskSize, i.StoredEntries,
-                i.IsChangeSet, i.TableError)))
+        .SelectMany(vm => vm.Files.Where(f => f.Role == StringTable.StringAt354()).Select(f =>
+            new ReportDisk(vm.VmName ?? vm.FolderName, f.Name, f.Role, f.Size, f.FullDiskSize, f.StoredEntries,
+                f.IsChangeSet, f.TableError)))
         .ToList()
         ?? [];
 
@@ -100,7 +100,7 @@ public sealed class CaseReport
     /// </summary>
     public IReadOnlyList<ReportObject> CorruptedObjects => (EffectiveAnalysis?.Objects
         .Where(IsCorrupted)
-        .Select(j => new ReportObject(StringTable.StringAt55(), j))
+        .Select(o => new ReportObject(StringTable.StringAt55(), o))
         ?? Enumerable.Empty<ReportObject>())
         .Concat(Jobs.SelectMany(j => j.Result.Result.Objects.Where(IsCorrupted).Select(k => new ReportObject(j.JobId, k))))
         .ToList();
@@ -155,8 +155,8 @@ public sealed class CaseReport
     /// differing only in case are merged.
     /// </summary>
     public IReadOnlyList<string> OutputLocations => new[] { OutputLocation }.Concat(Jobs.Select(j => j.OutputFolder))
-        .Where(j => !string.IsNullOrWhiteSpace(j))
-        .Select(j => j!)
+        .Where(p => !string.IsNullOrWhiteSpace(p))
+        .Select(p => p!)
         .Distinct(StringComparer.OrdinalIgnoreCase)
         .ToList();
 
