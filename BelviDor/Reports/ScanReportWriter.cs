@@ -117,17 +117,17 @@ public static class ScanReportWriter
 		AppendRow(b, "Job ID", jobId);
 		AppendRow(b, "Тип", ScanKindInfo.Title(r.Kind));
 		AppendRow(b, "Источник", r.SourcePath);
-		var ao = r.Analysis;
-		AppendRow(b, "Размер образа", ao is null ? null :
-			$"{ByteSize.Format(ao.FileSize)} ({ao.FileSize:N0} байт)");
+		var analysis = r.Analysis;
+		AppendRow(b, "Размер образа", analysis is null ? null :
+			$"{ByteSize.Format(analysis.FileSize)} ({analysis.FileSize:N0} байт)");
 		AppendRow(b, "Начало — конец", $"{r.Started:yyyy-MM-dd HH:mm:ss} — {r.Finished:yyyy-MM-dd HH:mm:ss} " +
 			$"({r.Finished - r.Started:hh\\:mm\\:ss})");
 		// Вердикт по копии — в основном описании, а не только в отдельном отчете анализа.
-		AppendRow(b, "Копия (по VRB)", ao is null ? null : AnalysisReportWriter.Label(ao.Outcome) +
-			" — " + ao.OutcomeText);
-		AppendRow(b, "Копия (по метаданным)", ao is null ? null :
-			$"{ao.BackupType}, задание «{ao.JobName ?? "—"}», ВМ «{ao.VmName ?? "—"}», " +
-			$"{ao.BackupDate:yyyy-MM-dd HH:mm}");
+		AppendRow(b, "Копия (по VRB)", analysis is null ? null : AnalysisReportWriter.Label(analysis.Outcome) +
+			" — " + analysis.OutcomeText);
+		AppendRow(b, "Копия (по метаданным)", analysis is null ? null :
+			$"{analysis.BackupType}, задание «{analysis.JobName ?? "—"}», ВМ «{analysis.VmName ?? "—"}», " +
+			$"{analysis.BackupDate:yyyy-MM-dd HH:mm}");
 		// The unreferenced-block count only means something for a whole-file scan without carving,
 		// so the row is left out for every other kind of scan.
 		if (r.Kind == ScanKind.Advanced && !r.Carved)
