@@ -132,7 +132,7 @@ public static class CasePdfWriter
                 {
                     // This case must stay ahead of the general ReportParagraph case, because the
                     // first matching pattern wins.
-                    case ReportParagraph { Kind: "Note" } note:
+                    case ReportParagraph { Kind: ReportLayout.KindVerdict } note:
                         Paragraph noteParagraph = section.AddParagraph(note.Text);
                         noteParagraph.Format.Shading.Color = NoteFill;
                         noteParagraph.Format.Borders.Distance = 5;
@@ -144,7 +144,7 @@ public static class CasePdfWriter
                         break;
                     case ReportParagraph plain:
                         Paragraph paragraph = section.AddParagraph(plain.Text);
-                        if (plain.Kind == "Footnote")
+                        if (plain.Kind == ReportLayout.KindIssue)
                         {
                             paragraph.Format.Font.Color = Muted;
                             paragraph.Format.Font.Size = 8;
