@@ -129,7 +129,7 @@ public static class DiskExporter
 
         // Counts only non-empty blocks, so the space estimate reflects stored data rather than the
         // full disk size.
-        long allocatedSourceBytes = Enumerable.Range(0, (int)dmap.Count).LongCount(i => !dmap.IsEmpty(i)) * (long)dmap.BlockSize;
+        long allocatedSourceBytes = Enumerable.Range(0, (int)dmap.Count).LongCount(i => !dmap.IsEmpty(i)) * dmap.BlockSize;
         DiskScanResult disk = new()
         {
             Vm = request.VmFolder,
@@ -149,7 +149,7 @@ public static class DiskExporter
             // tables, plus 4 MiB; a flat file needs the data if sparse, else the whole disk.
             long need = request.Format == DiskExportFormat.Vhdx ? allocatedSourceBytes * 2 + 8L * 1024 * 1024
                 : request.Format == DiskExportFormat.Vhd ? allocatedSourceBytes + allocatedSourceBytes / 64 + 4L * 1024 * 1024
-                : sparse ? allocatedSourceBytes : (long)outSize;
+                : sparse ? allocatedSourceBytes : outSize;
             long free = new DriveInfo(Path.GetPathRoot(outPath)!).AvailableFreeSpace;
             // A 1 GiB margin is kept on top of the estimate; on failure the empty new file is
             // removed so no stub is left behind.
@@ -166,15 +166,15 @@ public static class DiskExporter
 
             IBlockWriter writer = request.Format switch
             {
-                DiskExportFormat.Vhd => new VhdWriter(fs, (long)outSize),
-                DiskExportFormat.Vhdx => new VhdxWriter(fs, (long)outSize),
+                DiskExportFormat.Vhd => new VhdWriter(fs, outSize),
+                DiskExportFormat.Vhdx => new VhdxWriter(fs, outSize),
                 _ => new RawImageWriter(fs),
             };
             log($"Writing {Path.GetFileName(outPath)} ({ByteSize.Format(outSize)}, {FormatText(request.Format)})…");
             Run(restorePoint, dmap, writer, disk, request.Threads, request.ReadSize, progress, pause, ct);
             // Must run after all blocks are written: it extends or trims the file to the output
             // size and writes any trailing structures.
-            writer.Discard((long)outSize); // size the file, write footers/headers
+            writer.Discard(outSize); // size the file, write footers/headers
         }
         result.Artifacts.Add(outPath);
 
@@ -185,11 +185,11 @@ public static class DiskExporter
             // The backup's descriptor is reused only when the output size matches its capacity; a
             // padded or differently sized output gets a synthesized one so the sector count
             // matches.
-            string descriptor = descriptorText is not null && (long)outSize == (long)descriptorCapacity.GetValueOrDefault()
+            string descriptor = descriptorText is not null && outSize == (long)descriptorCapacity.GetValueOrDefault()
                 ? Regex.Replace(descriptorText, @"(\s)([^\s]*-flat\.vmdk""?)",
                     m => m.Groups[1].Value + '"' + flatName + '"',
                     RegexOptions.NonBacktracking)
-                : MakeDescriptor((long)outSize, flatName);
+                : MakeDescriptor(outSize, flatName);
             File.WriteAllText(descPath, descriptor, new UTF8Encoding(false));
             result.Artifacts.Add(descPath);
             log($"Wrote {Path.GetFileName(descPath)}" + (descriptorText is not null ? " (from the backup's descriptor)" : " (synthesized)"));
