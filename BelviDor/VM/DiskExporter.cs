@@ -28,7 +28,7 @@ public sealed record DiskExportRequest(
 public static class DiskExporter
 {
     /// <summary>Blocks per read batch.</summary>
-    const int BlocksPerStorage = 64;
+    const int BlocksPerBatch = 64;
 
     /// <summary>Largest .vhd, by the spec.</summary>
     public const long VhdMaxBytes = 0xFF000000L * 512;
@@ -85,14 +85,14 @@ public static class DiskExporter
         }
         // For a .vmdk source the extension is cut off to build the descriptor's flat name;
         // otherwise the stem is used as the base name.
-        string raw = vmdkSource ? request.FileName[..^VirtualDisk.VmdkExtension.Length] : Path.GetFileNameWithoutExtension(request.FileName);
+        string stem = vmdkSource ? request.FileName[..^VirtualDisk.VmdkExtension.Length] : Path.GetFileNameWithoutExtension(request.FileName);
         ulong? descriptorCapacity = null;
         string? descriptorText = null;
         if (vmdkSource)
         {
             // The descriptor is read only up to 1 MiB; a missing, oversized or non-file entry
             // leaves the capacity unknown and a descriptor is synthesized later.
-            DirEntry? descriptor = DiskMap.FindEntry(restorePoint.Full, request.VmFolder, raw + VirtualDisk.VmdkFlatSuffix);
+            DirEntry? descriptor = DiskMap.FindEntry(restorePoint.Full, request.VmFolder, stem + VirtualDisk.VmdkFlatSuffix);
             if (descriptor?.IsFile == true
                 && restorePoint.Full.ReadSmallFile(descriptor, 1024 * 1024) is { } descriptorData)
             {
@@ -111,7 +111,7 @@ public static class DiskExporter
         }
 
         Directory.CreateDirectory(request.OutputFolder);
-        string baseName = PathSafety.SanitizeFileName(raw);
+        string baseName = PathSafety.SanitizeFileName(stem);
         string outName = request.Format switch
         {
             DiskExportFormat.Native => PathSafety.SanitizeFileName(request.FileName),
@@ -224,23 +224,23 @@ public static class DiskExporter
         PauseGate? pause,
         CancellationToken ct)
     {
-        long fullSize = disk.BlockSize;
-        DamageCollector damage = new(fullSize);
+        long blockSize = disk.BlockSize;
+        DamageCollector damage = new(blockSize);
 
         // Decompression outputs, one per block slot of a batch; rented buffers grow as needed.
-        byte[][] bufs = new byte[BlocksPerStorage][];
-        int[] rawSizes = new int[BlocksPerStorage];
-        string?[] badness = new string[BlocksPerStorage];
+        byte[][] bufs = new byte[BlocksPerBatch][];
+        int[] rawSizes = new int[BlocksPerBatch];
+        string?[] badness = new string[BlocksPerBatch];
         try
         {
-            for (long start = 0; start < disk.Count; start += BlocksPerStorage)
+            for (long start = 0; start < disk.Count; start += BlocksPerBatch)
             {
                 ct.ThrowIfCancellationRequested();
                 pause?.WaitIfPaused(ct);
                 // The last batch can be shorter than 64 blocks.
-                int n = (int)Math.Min(BlocksPerStorage, disk.Count - start);
+                int n = (int)Math.Min(BlocksPerBatch, disk.Count - start);
                 // Per batch: the storage index, the block and its map payload (null for empty or unreadable blocks).
-                (int File, StoreBlock Block, byte[] Data)?[] task = new (int, StoreBlock, byte[])?[n];
+                (int File, StoreBlock Block, byte[] Data)?[] batch = new (int, StoreBlock, byte[])?[n];
                 for (int i = 0; i < n; i++)
                 {
                     long at = start + i;
@@ -251,7 +251,7 @@ public static class DiskExporter
                     if (disk.IsEmpty(at))
                     {
                         result.Sparse++;
-                        task[i] = null;
+                        batch[i] = null;
                         continue;
                     }
                     (int file, ulong id, ReadOnlyMemory<byte> data) = disk.Get(at);
@@ -259,30 +259,30 @@ public static class DiskExporter
                     {
                         // The payload is copied because the map's memory may not outlive this
                         // batch.
-                        task[i] = (file, restorePoint.Storages[file].GetStoreBlock(id), data.ToArray());
+                        batch[i] = (file, restorePoint.Storages[file].GetStoreBlock(id), data.ToArray());
                     }
                     catch (VbkMetadataException)
                     {
                         // One unrecoverable block, not a disk full of them.
                         result.Failed++;
-                        result.FailedBytes += fullSize;
-                        damage.Add(at, fullSize, "Block store unreadable");
+                        result.FailedBytes += blockSize;
+                        damage.Add(at, blockSize, "Block store unreadable");
                     }
                 }
 
                 // Read each storage's blocks of the batch in one pass.
-                foreach (IGrouping<int, int> job in Enumerable.Range(0, n)
-                             .Where(i => task[i] is not null).GroupBy(i => task[i]!.Value.File))
+                foreach (IGrouping<int, int> group in Enumerable.Range(0, n)
+                             .Where(i => batch[i] is not null).GroupBy(i => batch[i]!.Value.File))
                 {
-                    int[] members = job.ToArray();
-                    VbkStorage storage = restorePoint.Storages[job.Key];
+                    int[] members = group.ToArray();
+                    VbkStorage storage = restorePoint.Storages[group.Key];
                     SequentialBlockReader.Run(storage.View, members.Length,
-                        k => task[members[k]]!.Value.Block.Offset,
-                        k => (int)Math.Min(task[members[k]]!.Value.Block.CompressedSize, 64u * 1024 * 1024),
+                        k => batch[members[k]]!.Value.Block.Offset,
+                        k => (int)Math.Min(batch[members[k]]!.Value.Block.CompressedSize, 64u * 1024 * 1024),
                         threads, (k, data) =>
                         {
                             int i = members[k];
-                            (_, StoreBlock block, byte[] payload) = task[i]!.Value;
+                            (_, StoreBlock block, byte[] payload) = batch[i]!.Value;
                             // The raw size is a cost estimate only: a damaged header must not be
                             // able to demand a huge buffer for one block.
                             int need = (int)Math.Clamp(block.SourceSize, 1u, 64u * 1024 * 1024);
@@ -306,12 +306,12 @@ public static class DiskExporter
                 // Write in order, within the disk.
                 for (int i = 0; i < n; i++)
                 {
-                    if (task[i] is null) continue;
+                    if (batch[i] is null) continue;
                     long at = start + i;
-                    long at2 = at * fullSize;
+                    long offset = at * blockSize;
                     // The final block is trimmed to the disk size; e.g. a 10 MiB disk with 4 MiB
                     // blocks leaves 2 MiB for block 2.
-                    long len = Math.Min(fullSize, (long)disk.Size - at2);
+                    long len = Math.Min(blockSize, (long)disk.Size - offset);
                     if (badness[i] is null)
                     {
                         // All-zero blocks are left unwritten.
@@ -320,7 +320,7 @@ public static class DiskExporter
                         {
                             // Skipping zero blocks keeps sparse or block-based outputs small,
                             // since unwritten regions read as zero.
-                            writer.Write(at2, block);
+                            writer.Write(offset, block);
                         }
                         result.Good++;
                         result.GoodBytes += block.Length;
