@@ -285,7 +285,7 @@ public static class DiskExporter
                             (_, StoreBlock block, byte[] payload) = batch[i]!.Value;
                             // The raw size is a cost estimate only: a damaged header must not be
                             // able to demand a huge buffer for one block.
-                            int need = (int)Math.Clamp(block.SourceSize, 1u, 64u * 1024 * 1024);
+                            int need = (int)Math.Clamp(block.SourceSize, 1u, VbkConst.MaxBlockSource);
                             // Buffers are only grown, never shrunk, so one large block keeps its
                             // slot's buffer for later batches.
                             if (bufs[i] is null || bufs[i].Length < need)
