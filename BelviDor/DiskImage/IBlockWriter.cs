@@ -7,5 +7,5 @@ internal interface IBlockWriter
 {
     void Write(long position, ReadOnlySpan<byte> data);
 
-    void Discard(long length);
+    void Finish(long length);
 }

@@ -12,7 +12,7 @@ sealed class RawImageWriter(FileStream file) : IBlockWriter
         file.Write(data);
     }
 
-    public void Discard(long size)
+    public void Finish(long size)
     {
         file.Flush();
         // Writing one byte at the last offset extends the file without filling the gap, so it

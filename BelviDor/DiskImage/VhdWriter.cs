@@ -9,7 +9,7 @@ namespace DiskImage;
 /// </summary>
 /// <remarks>
 /// The output is opened write-only, so every table is kept in memory and nothing is read back;
-/// the file is only valid once <see cref="Discard"/> has written the tables and the footer.
+/// the file is only valid once <see cref="Finish"/> has written the tables and the footer.
 /// </remarks>
 sealed class VhdWriter : IBlockWriter
 {
@@ -57,7 +57,7 @@ sealed class VhdWriter : IBlockWriter
     }
 
     /// <summary>Writes the tables and the footer; <paramref name="length"/> is the virtual size given to the constructor.</summary>
-    public void Discard(long length)
+    public void Finish(long length)
     {
         byte[] footer = Footer();
         byte[] header = new byte[1024];

@@ -11,7 +11,7 @@ namespace DiskImage;
 /// </summary>
 /// <remarks>
 /// Blocks never written stay NOT_PRESENT and read as zeros. The output is opened write-only, so the
-/// table is kept in memory; the file is only valid once <see cref="Discard"/> has written the
+/// table is kept in memory; the file is only valid once <see cref="Finish"/> has written the
 /// structures.
 /// </remarks>
 sealed class VhdxWriter : IBlockWriter
@@ -74,7 +74,7 @@ sealed class VhdxWriter : IBlockWriter
     }
 
     /// <summary>Writes every structure but the blocks; <paramref name="length"/> is the virtual size given to the constructor.</summary>
-    public void Discard(long length)
+    public void Finish(long length)
     {
         byte[] identifier = new byte[64 * 1024];
         Encoding.ASCII.GetBytes("vhdxfile", identifier);

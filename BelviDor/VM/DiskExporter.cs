@@ -174,7 +174,7 @@ public static class DiskExporter
             Run(restorePoint, dmap, writer, disk, request.Threads, request.ReadSize, progress, pause, ct);
             // Must run after all blocks are written: it extends or trims the file to the output
             // size and writes any trailing structures.
-            writer.Discard(outSize); // size the file, write footers/headers
+            writer.Finish(outSize); // size the file, write footers/headers
         }
         result.Artifacts.Add(outPath);
 
