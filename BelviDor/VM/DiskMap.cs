@@ -68,7 +68,7 @@ public sealed class DiskMap
 
     /// <summary>The block's storage index, block id and recorded content hash.</summary>
     public (int Storage, ulong BlockId, ReadOnlyMemory<byte> Hash) Get(long index) =>
-        ((int)_index[index], _blockId[index], _hashes.AsMemory((int)(index * 16), 16));
+        (_index[index], _blockId[index], _hashes.AsMemory((int)(index * 16), 16));
 
     public static DiskMap Build(RestorePoint rp, string vmFolder, string fileName,
         CancellationToken ct = default)
@@ -154,8 +154,7 @@ public sealed class DiskMap
         _blockId[b] = block.BlockId;
 
         // Content hash, copied only when the block carries a 16-byte digest.
-        var d = block.Digest;
-        if (d is { Length: 16 })
+        if (block.Digest is { Length: 16 })
             block.Digest.CopyTo(_hashes, (int)(b * 16));
     }
 
