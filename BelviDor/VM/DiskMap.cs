@@ -76,19 +76,19 @@ public sealed class DiskMap
         var full = rp.Full;
 
         // The disk's full size and block list come from the full backup itself.
-        var fullDir = FindEntry(full, vmFolder, fileName)
+        var fullDisk = FindEntry(full, vmFolder, fileName)
             ?? throw new RestorePointException($"{fileName} was not found in the VM \"{vmFolder}\" of the full backup.");
-        if (!fullDir.IsFile)
+        if (!fullDisk.IsFile)
             throw new RestorePointException($"{fileName} in the VM \"{vmFolder}\" of the full backup is not a disk file.");
 
         uint bs = full.BlockSize;
-        long count = (long)((fullDir.Size + bs - 1) / bs);
+        long count = (long)((fullDisk.Size + bs - 1) / bs);
 
-        var map = new DiskMap(vmFolder, fileName, fullDir.Size, bs, count);
+        var map = new DiskMap(vmFolder, fileName, fullDisk.Size, bs, count);
 
         // The full backup's whole block table: block i lives in storage 0.
         long fromFull = 0;
-        foreach (var b in full.ReadBlockTable(fullDir))
+        foreach (var b in full.ReadBlockTable(fullDisk))
         {
             ct.ThrowIfCancellationRequested();
             if (fromFull >= count) break;
