@@ -20,19 +20,19 @@ public static partial class VmInventory
     public static IReadOnlyList<VmDescription> Read(RestorePoint rp)
     {
         var vms = new List<VmDescription>();
-        foreach (var f in rp.Full.ReadDirectory().Where(static d => d.IsFolder))
+        foreach (var folder in rp.Full.ReadDirectory().Where(static d => d.IsFolder))
         {
             string? display = null, guestOs = null, hwVersion = null;
             int? cpu = null, memory = null;
             var disks = new List<VirtualDiskInfo>();
-            var filePs = new List<string>();
-            foreach (var c in f.Children)
+            var configFiles = new List<string>();
+            foreach (var entry in folder.Children)
             {
-                var cl = c.Name.ToLowerInvariant();
-                if (cl.EndsWith(StringTable.GetString111()) && c.IsFile)
+                var lowerName = entry.Name.ToLowerInvariant();
+                if (lowerName.EndsWith(StringTable.GetString111()) && entry.IsFile)
                 {
-                    string vmFolder = f.Name;
-                    var (owner, latest) = ResolveLatest(rp, vmFolder, c);
+                    string vmFolder = folder.Name;
+                    var (owner, latest) = ResolveLatest(rp, vmFolder, entry);
                     var small = owner.ReadSmallFile(latest, 4 << 20);
                     if (small is not null)
                     {
@@ -46,9 +46,9 @@ public static partial class VmInventory
                         if (memory is null && int.TryParse(ReadValue(text, StringTable.GetString116()), NumberStyles.Integer, CultureInfo.InvariantCulture, out var parsedMemory)) memory = parsedMemory;
                     }
                 }
-                if (cl == StringTable.GetString117() && c.IsFile)
+                if (lowerName == StringTable.GetString117() && entry.IsFile)
                 {
-                    var raw = rp.Full.ReadSmallFile(c, 16 << 20);
+                    var raw = rp.Full.ReadSmallFile(entry, 16 << 20);
                     if (raw is not null)
                     {
                         var nameMatch = Regex.Match(Encoding.UTF8.GetString(raw), StringTable.GetString118(), RegexOptions.NonBacktracking);
@@ -57,17 +57,17 @@ public static partial class VmInventory
                         if (nameMatch.Success && display is null) display = WebUtility.HtmlDecode(nameMatch.Groups[1].Value);
                     }
                 }
-                if (c.IsVirtualDisk)
+                if (entry.IsVirtualDisk)
                 {
-                    var kind = cl.EndsWith(StringTable.GetString022()) ? DiskKind.VmwareDescriptor : DiskKind.VmwareFlat;
+                    var kind = lowerName.EndsWith(StringTable.GetString022()) ? DiskKind.VmwareDescriptor : DiskKind.VmwareFlat;
                     ulong? capacity = null;
                     string? flatName = null;
                     if (kind == DiskKind.VmwareDescriptor)
                     {
                         // Swaps the descriptor suffix for the companion suffix and reads capacity
                         // from that file, read with a 1 MiB cap.
-                        var flatCandidate = c.Name[..^StringTable.GetString022().Length] + StringTable.GetString024();
-                        var flat = f.Children.FirstOrDefault(fr => fr.Name == flatCandidate && fr.IsFile);
+                        var flatCandidate = entry.Name[..^StringTable.GetString022().Length] + StringTable.GetString024();
+                        var flat = folder.Children.FirstOrDefault(fr => fr.Name == flatCandidate && fr.IsFile);
                         if (flat is not null)
                         {
                             flatName = flatCandidate;
@@ -75,22 +75,22 @@ public static partial class VmInventory
                             if (small is not null) capacity = DescriptorCapacity(Encoding.UTF8.GetString(small));
                         }
                     }
-                    var liveSize = LatestSize(rp, f.Name, c);
+                    var liveSize = LatestSize(rp, folder.Name, entry);
                     // Capacity and companion name stay null for flat disks and for descriptors
                     // whose companion file is missing or unreadable.
-                    disks.Add(new VirtualDiskInfo(c.Name, kind, liveSize, capacity, flatName, kind == DiskKind.VmwareFlat));
+                    disks.Add(new VirtualDiskInfo(entry.Name, kind, liveSize, capacity, flatName, kind == DiskKind.VmwareFlat));
                     continue;
                 }
-                if (!c.IsFile) continue;
+                if (!entry.IsFile) continue;
                 // Files matching the second listed name are left out of the configuration list
                 // even though they share an accepted suffix.
-                if (cl.EndsWith(StringTable.GetString111()) || cl.EndsWith(StringTable.GetString119()) || cl.EndsWith(StringTable.GetString120()) || cl.EndsWith(StringTable.GetString024()) || cl.EndsWith(StringTable.GetString121()) || cl.EndsWith(StringTable.GetString122()) || (cl.EndsWith(StringTable.GetString123()) && !cl.Equals(StringTable.GetString117()))) filePs.Add(c.Name);
+                if (lowerName.EndsWith(StringTable.GetString111()) || lowerName.EndsWith(StringTable.GetString119()) || lowerName.EndsWith(StringTable.GetString120()) || lowerName.EndsWith(StringTable.GetString024()) || lowerName.EndsWith(StringTable.GetString121()) || lowerName.EndsWith(StringTable.GetString122()) || (lowerName.EndsWith(StringTable.GetString123()) && !lowerName.Equals(StringTable.GetString117()))) configFiles.Add(entry.Name);
             }
             // The first pattern's group wins; the second match is used whole only when the first
             // fails, otherwise the field is null.
-            var m = Regex.Match(f.Name, StringTable.GetString124(), RegexOptions.NonBacktracking);
-            var ce = Regex.Match(f.Name, StringTable.GetString125());
-            vms.Add(new VmDescription(f.Name, display ?? f.Name, m.Success ? m.Groups[1].Value : (ce.Success ? ce.Value : null), null, guestOs, cpu, memory, disks, filePs));
+            var idMatch = Regex.Match(folder.Name, StringTable.GetString124(), RegexOptions.NonBacktracking);
+            var fallbackMatch = Regex.Match(folder.Name, StringTable.GetString125());
+            vms.Add(new VmDescription(folder.Name, display ?? folder.Name, idMatch.Success ? idMatch.Groups[1].Value : (fallbackMatch.Success ? fallbackMatch.Value : null), null, guestOs, cpu, memory, disks, configFiles));
         }
         return vms;
     }
@@ -134,17 +134,17 @@ public static partial class VmInventory
     public static ulong? DescriptorCapacity(string descriptor)
     {
         ulong total = 0;
-        foreach (Match e in DescriptorExtentRegex().Matches(descriptor))
-            total += ulong.Parse(e.Groups[1].Value, CultureInfo.InvariantCulture);
+        foreach (Match extent in DescriptorExtentRegex().Matches(descriptor))
+            total += ulong.Parse(extent.Groups[1].Value, CultureInfo.InvariantCulture);
         // Example: extents of 2097152 and 1048576 sectors give 3145728 sectors, so 1610612736
         // bytes. No matching extent yields null rather than zero.
         return total <= 0 ? null : total * 512; // extents declare capacity in 512-byte sectors
     }
 
-    static string? ReadValue(string sa, string? kg)
+    static string? ReadValue(string text, string? key)
     {
         // The key is escaped so any regex characters in it match literally.
-        var m = Regex.Match(sa, StringTable.GetString126() + Regex.Escape(kg!) + StringTable.GetString127(), RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.NonBacktracking);
+        var m = Regex.Match(text, StringTable.GetString126() + Regex.Escape(key!) + StringTable.GetString127(), RegexOptions.IgnoreCase | RegexOptions.Multiline | RegexOptions.NonBacktracking);
         return m.Success ? m.Groups[1].Value : null;
     }
 }
