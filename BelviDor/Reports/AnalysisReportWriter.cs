@@ -99,54 +99,54 @@ public static class AnalysisReportWriter
             </style>
             """);
         // The title and branding text are HTML-encoded before going into the head.
-        sb.Append($"\n<title>{AnalysisReportWriter.HtmlText(Strings.ReportHeading)} — {AnalysisReportWriter.HtmlText(Strings.Branding_ProductName)}</title>\n</head>\n<body>\n");
-        sb.Append($"<div class=\"page\">\n<div class=\"title\"><span class=\"page-title\">{AnalysisReportWriter.HtmlText(Strings.ReportType_Analysis)}</span>{AnalysisReportWriter.HtmlText(AnalysisReportWriter.FormatDate(r.AnalyzedAt))}<strong>{AnalysisReportWriter.HtmlText(Branding.Version)}</strong></div>\n");
+        sb.Append($"\n<title>{HtmlText(Strings.ReportHeading)} — {HtmlText(Strings.Branding_ProductName)}</title>\n</head>\n<body>\n");
+        sb.Append($"<div class=\"page\">\n<div class=\"title\"><span class=\"page-title\">{HtmlText(Strings.ReportType_Analysis)}</span>{HtmlText(FormatDate(r.AnalyzedAt))}<strong>{HtmlText(Branding.Version)}</strong></div>\n");
 
         // The case block is rendered only when at least one field holds non-whitespace text,
         // matching the JSON output.
         if (caseInfo is { IsEmpty: false })
         {
             sb.Append($"<div class=\"systeminfo\">\n<table>\n");
-            AnalysisReportWriter.AppendRow(sb, Strings.CaseSectionCustomer, caseInfo.CustomerName);
-            AnalysisReportWriter.AppendRow(sb, Strings.CaseSectionCompany, caseInfo.Company);
-            AnalysisReportWriter.AppendRow(sb, Strings.CaseSectionCase, caseInfo.CaseNumber);
-            AnalysisReportWriter.AppendRow(sb, Strings.CaseSectionContact, caseInfo.Email);
-            AnalysisReportWriter.AppendRow(sb, Strings.CaseSectionPhone, caseInfo.Phone);
-            AnalysisReportWriter.AppendRow(sb, Strings.CaseSectionTechnician, caseInfo.Technician);
-            AnalysisReportWriter.AppendRow(sb, Strings.CaseSectionNotes, caseInfo.Notes);
+            AppendRow(sb, Strings.CaseSectionCustomer, caseInfo.CustomerName);
+            AppendRow(sb, Strings.CaseSectionCompany, caseInfo.Company);
+            AppendRow(sb, Strings.CaseSectionCase, caseInfo.CaseNumber);
+            AppendRow(sb, Strings.CaseSectionContact, caseInfo.Email);
+            AppendRow(sb, Strings.CaseSectionPhone, caseInfo.Phone);
+            AppendRow(sb, Strings.CaseSectionTechnician, caseInfo.Technician);
+            AppendRow(sb, Strings.CaseSectionNotes, caseInfo.Notes);
             sb.Append("</table>\n</div>\n");
         }
 
         sb.Append("<div class=\"sysinfo\">\n")
-            .Append($"<strong>{AnalysisReportWriter.HtmlText(Label(r.Outcome))}</strong><span>{AnalysisReportWriter.HtmlText(r.OutcomeText)}</span>")
-            .Append($"<span>{AnalysisReportWriter.HtmlText(r.Recoverability)}</span>\n");
+            .Append($"<strong>{HtmlText(Label(r.Outcome))}</strong><span>{HtmlText(r.OutcomeText)}</span>")
+            .Append($"<span>{HtmlText(r.Recoverability)}</span>\n");
         sb.Append("<table>\n");
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFileName, r.FileName);
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFilePath, r.FilePath);
+        AppendRow(sb, Strings.AnalysisFileName, r.FileName);
+        AppendRow(sb, Strings.AnalysisFilePath, r.FilePath);
         // The size is shown both in readable units and as the exact byte count with thousands
         // separators.
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFileSize, $"{ByteSize.Format(r.FileSize)} ({r.FileSize:N0})");
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFileCreated, AnalysisReportWriter.FormatDate(r.Created));
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFileModified, AnalysisReportWriter.FormatDate(r.Modified));
+        AppendRow(sb, Strings.AnalysisFileSize, $"{ByteSize.Format(r.FileSize)} ({r.FileSize:N0})");
+        AppendRow(sb, Strings.AnalysisFileCreated, FormatDate(r.Created));
+        AppendRow(sb, Strings.AnalysisFileModified, FormatDate(r.Modified));
         // The state row pairs the analysis mode with the time the analysis ran.
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFileState, $"{r.Mode} ({AnalysisReportWriter.FormatDate(r.AnalyzedAt)})");
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisFileAnalyzed, $"{Strings.Branding_ProductName} {Branding.Version}, {ReportContext.LicenseEdition}");
+        AppendRow(sb, Strings.AnalysisFileState, $"{r.Mode} ({FormatDate(r.AnalyzedAt)})");
+        AppendRow(sb, Strings.AnalysisFileAnalyzed, $"{Strings.Branding_ProductName} {Branding.Version}, {ReportContext.LicenseEdition}");
         sb.Append("</table>\n</div>\n");
 
         sb.Append("<div class=\"data-label\">" +
                 $"<span class=\"label\">{Strings.AnalysisSectionJob}</span>" +
                 "</div>\n<div class=\"data-analysis page-section required\">\n<table>\n");
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisBackupType, r.BackupType);
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisJobName, r.JobName);
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisSourceVm, r.VmName);
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisBackupStarted, AnalysisReportWriter.FormatDate(r.BackupDate));
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisJobRecorded, r.JobRecordedAsFailed switch
+        AppendRow(sb, Strings.AnalysisBackupType, r.BackupType);
+        AppendRow(sb, Strings.AnalysisJobName, r.JobName);
+        AppendRow(sb, Strings.AnalysisSourceVm, r.VmName);
+        AppendRow(sb, Strings.AnalysisBackupStarted, FormatDate(r.BackupDate));
+        AppendRow(sb, Strings.AnalysisJobRecorded, r.JobRecordedAsFailed switch
         {
             true => Strings.AnalysisEncrypted_Yes,
             false => Strings.AnalysisEncrypted_No,
             _ => Strings.Analysis_None,
         });
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisEncrypted, r.BackupEncrypted switch
+        AppendRow(sb, Strings.AnalysisEncrypted, r.BackupEncrypted switch
         {
             true => Strings.AnalysisEncrypted_Yes,
             false => Strings.AnalysisEncrypted_No,
@@ -155,16 +155,16 @@ public static class AnalysisReportWriter
         // When FormatVersion is null and no assumption was made, this yields an empty string,
         // which AppendRow turns into a dash; the assumed note is appended after the version when
         // HeaderAssumed is set.
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisHeader, $"{r.FormatVersion?.ToString(CultureInfo.InvariantCulture)}{(r.HeaderAssumed ? Strings.AnalysisHeaderAssumed : string.Empty)}");
+        AppendRow(sb, Strings.AnalysisHeader, $"{r.FormatVersion?.ToString(CultureInfo.InvariantCulture)}{(r.HeaderAssumed ? Strings.AnalysisHeaderAssumed : string.Empty)}");
         // A missing block size becomes null and therefore a dash, instead of being formatted as
         // zero bytes.
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisBlockSize, r.BlockSize is { } bs ? ByteSize.Format(bs) : null);
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisMetadataBanks, r.MetadataBanks.ToString(CultureInfo.InvariantCulture));
-        AnalysisReportWriter.AppendRow(sb, Strings.AnalysisStoredBlocks, r.StoredBlocks.ToString("N0", CultureInfo.InvariantCulture));
+        AppendRow(sb, Strings.AnalysisBlockSize, r.BlockSize is { } bs ? ByteSize.Format(bs) : null);
+        AppendRow(sb, Strings.AnalysisMetadataBanks, r.MetadataBanks.ToString(CultureInfo.InvariantCulture));
+        AppendRow(sb, Strings.AnalysisStoredBlocks, r.StoredBlocks.ToString("N0", CultureInfo.InvariantCulture));
         // The recorded size row appears only when a size was recorded and it differs from the size
         // on disk, for example 1,048,576 recorded against 524,288 actual.
         if (r.RecordedFileSize is { } rfs && rfs != r.FileSize)
-            AnalysisReportWriter.AppendRow(sb, Strings.AnalysisRecordedSize, $"{rfs:N0}{Strings.AnalysisRecordedSizeNote}");
+            AppendRow(sb, Strings.AnalysisRecordedSize, $"{rfs:N0}{Strings.AnalysisRecordedSizeNote}");
         sb.Append("</table>\n</div>\n");
 
         // The slots section, including its label, is left out completely when there are no slots.
@@ -188,7 +188,7 @@ public static class AnalysisReportWriter
             {
                 // A VM without a name is headed by its folder name, and the folder name is always
                 // shown in brackets after it.
-                sb.Append($"<div class=\"vmfiles page-section\">\n<strong>{AnalysisReportWriter.HtmlText(vm.VmName ?? vm.FolderName)}</strong><em>({AnalysisReportWriter.HtmlText(vm.FolderName)})</em><br>\n")
+                sb.Append($"<div class=\"vmfiles page-section\">\n<strong>{HtmlText(vm.VmName ?? vm.FolderName)}</strong><em>({HtmlText(vm.FolderName)})</em><br>\n")
                     .Append("<table class=\"rtable\">\n");
                 foreach (var f in vm.Files)
                 {
@@ -202,8 +202,8 @@ public static class AnalysisReportWriter
                             ? string.Format(CultureInfo.CurrentCulture, Strings.AnalysisFileShortNote,
                                 ByteSize.Format((long)disk), ByteSize.Format((long)f.Size))
                             : null);
-                    sb.Append($"<tr><td>{AnalysisReportWriter.HtmlText(f.Name)}</td><td>{AnalysisReportWriter.HtmlText(f.Role)}</td><td>{ByteSize.Format((long)f.Size)}</td>")
-                        .Append($"<td>{f.StoredEntries:N0}</td><td>{f.SparseEntries:N0}</td><td>{AnalysisReportWriter.HtmlText(detail)}</td></tr>\n");
+                    sb.Append($"<tr><td>{HtmlText(f.Name)}</td><td>{HtmlText(f.Role)}</td><td>{ByteSize.Format((long)f.Size)}</td>")
+                        .Append($"<td>{f.StoredEntries:N0}</td><td>{f.SparseEntries:N0}</td><td>{HtmlText(detail)}</td></tr>\n");
                 }
                 sb.Append("</table>\n</div>\n");
             }
@@ -224,7 +224,7 @@ public static class AnalysisReportWriter
         {
             sb.Append("<div class=\"data-analysis indicators\">\n<table>\n");
             foreach (var ind in r.Indicators)
-                sb.Append($"<tr class=\"{ind.Severity}\"><td>{ind.Severity}</td><td>{AnalysisReportWriter.HtmlText(ind.Text)}</td></tr>\n");
+                sb.Append($"<tr class=\"{ind.Severity}\"><td>{ind.Severity}</td><td>{HtmlText(ind.Text)}</td></tr>\n");
             sb.Append("</table>\n</div>\n");
         }
 
@@ -239,11 +239,11 @@ public static class AnalysisReportWriter
 
             """);
         foreach (var o in r.Objects)
-            sb.Append($"<tr><td>{AnalysisReportWriter.HtmlText(o.Name)}</td><td>{AnalysisReportWriter.HtmlText(o.Type)}</td><td>{StatusLabel(o.Status)}</td><td>{o.Confidence}</td><td>{AnalysisReportWriter.HtmlText(o.Error)}</td></tr>\n");
+            sb.Append($"<tr><td>{HtmlText(o.Name)}</td><td>{HtmlText(o.Type)}</td><td>{StatusLabel(o.Status)}</td><td>{o.Confidence}</td><td>{HtmlText(o.Error)}</td></tr>\n");
         sb.Append("</table>\n</div>\n");
 
-        sb.Append($"<div class=\"title\">{AnalysisReportWriter.HtmlText(Strings.ReportDisclaimer)}" +
-                $"<span class=\"page-title\">{AnalysisReportWriter.HtmlText(Strings.ReportDisclaimer_short)}</span><strong>{AnalysisReportWriter.HtmlText(Strings.Branding_My_Website)}</strong></div>\n" +
+        sb.Append($"<div class=\"title\">{HtmlText(Strings.ReportDisclaimer)}" +
+                $"<span class=\"page-title\">{HtmlText(Strings.ReportDisclaimer_short)}</span><strong>{HtmlText(Strings.Branding_My_Website)}</strong></div>\n" +
                 "</div>\n</body>\n</html>\n");
         return sb.ToString();
     }

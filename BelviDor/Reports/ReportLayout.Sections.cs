@@ -243,7 +243,7 @@ public static partial class ReportLayout
             {
                 o.Object.Name,
                 o.Object.Type,
-                ReportLayout.Status(o.Object.Status),
+                Status(o.Object.Status),
                 o.Object.Confidence.ToString(),
                 o.Object.Length is { } len ? ByteSize.Format(len) : StringTable.StringAt125(),
                 o.Source,
