@@ -243,18 +243,18 @@ public sealed class ExFatVolumeReader
         return Enumerable.Range(0, (int)Math.Max(0, Math.Min(needed, available))).Select(c => firstCluster + (uint)c).ToList();
     }
 
-    private byte[] ReadClusters(List<uint> list, out IReadOnlyList<long> clusters)
+    private byte[] ReadClusters(List<uint> clusters, out IReadOnlyList<long> clusterOffsets)
     {
-        var byteList = new List<long>();
-        byte[] result = new byte[list.Count * bytesPerCluster];
-        for (int k = 0; k < list.Count; k++)
+        var offsets = new List<long>();
+        byte[] result = new byte[clusters.Count * bytesPerCluster];
+        for (int k = 0; k < clusters.Count; k++)
         {
-            long off = ClusterToOffset(list[k]);
-            byteList.Add(off);
+            long off = ClusterToOffset(clusters[k]);
+            offsets.Add(off);
             byte[] cluster = SectorSlicer.ReadSectorRange(device, off, bytesPerCluster);
             Buffer.BlockCopy(cluster, 0, result, k * bytesPerCluster, bytesPerCluster);
         }
-        clusters = byteList;
+        clusterOffsets = offsets;
         return result;
     }
 

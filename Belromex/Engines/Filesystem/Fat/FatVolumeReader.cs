@@ -141,7 +141,7 @@ public sealed class FatVolumeReader
     /// <summary>Parses the consecutive 32-byte entries of a directory buffer.</summary>
     private IEnumerable<FatEntry> ParseDirectory(
         byte[] buffer,
-        Func<int, long> clusterOf,
+        Func<int, long> offsetOf,
         string dirPath,
         int depth,
         HashSet<uint> visited)
@@ -205,7 +205,7 @@ public sealed class FatVolumeReader
                 isDir ? 0 : BitConverter.ToUInt32(buffer, i + 28),
                 firstCluster,
                 modified,
-                clusterOf(i),
+                offsetOf(i),
                 firstCharacterLost);
 
             // Recursion needs an in-range first cluster, not seen before, and depth under 40,
@@ -224,19 +224,19 @@ public sealed class FatVolumeReader
     }
 
     /// <summary>Reads a directory's clusters, following the FAT chain when asked; returns the device offset of each cluster.</summary>
-    private byte[] ReadChain(uint firstCluster, bool followChain, out IReadOnlyList<long> clusters)
+    private byte[] ReadChain(uint firstCluster, bool followChain, out IReadOnlyList<long> clusterOffsets)
     {
-        List<uint> list = followChain ? ChainFrom(firstCluster) : new List<uint> { firstCluster };
-        var byteList = new List<long>();
-        byte[] result = new byte[list.Count * BytesPerCluster];
-        for (int k = 0; k < list.Count; k++)
+        List<uint> chain = followChain ? ChainFrom(firstCluster) : new List<uint> { firstCluster };
+        var offsets = new List<long>();
+        byte[] result = new byte[chain.Count * BytesPerCluster];
+        for (int k = 0; k < chain.Count; k++)
         {
-            long off = ClusterToOffset(list[k]);
-            byteList.Add(off);
+            long off = ClusterToOffset(chain[k]);
+            offsets.Add(off);
             byte[] cluster = SectorSlicer.ReadSectorRange(device, off, BytesPerCluster);
             Buffer.BlockCopy(cluster, 0, result, k * BytesPerCluster, BytesPerCluster);
         }
-        clusters = byteList;
+        clusterOffsets = offsets;
         return result;
     }
 
