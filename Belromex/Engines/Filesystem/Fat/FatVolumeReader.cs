@@ -198,7 +198,7 @@ public sealed class FatVolumeReader
             // zero.
             uint firstCluster = (uint)((BitConverter.ToUInt16(buffer, i + 20) << 16) | BitConverter.ToUInt16(buffer, i + 26));
             long modifiedFat = BitConverter.ToUInt32(buffer, i + 22);
-            var modified = DateFromSetWord(BitConverter.ToUInt16(buffer, i + 24), (ushort)(modifiedFat & 0xFFFF));
+            var modified = DateFromDosDateTime(BitConverter.ToUInt16(buffer, i + 24), (ushort)(modifiedFat & 0xFFFF));
 
             yield return new FatEntry(
                 childPath, isDir, inUse,
@@ -365,22 +365,22 @@ public sealed class FatVolumeReader
         {
             raw[0] = 0xE5; // 0x05 escape used for 0xE5-initial names
         }
-        string b = Encoding.Latin1.GetString(raw).TrimEnd(' ');
-        string e = Encoding.Latin1.GetString(buf, offset + 8, 3).TrimEnd(' ');
+        string baseName = Encoding.Latin1.GetString(raw).TrimEnd(' ');
+        string extension = Encoding.Latin1.GetString(buf, offset + 8, 3).TrimEnd(' ');
         // Flag bits at offset 12 ask for a lowercase base (0x08) or extension (0x10).
         if ((buf[offset + 12] & 0x08) != 0)
         {
-            b = b.ToLowerInvariant();
+            baseName = baseName.ToLowerInvariant();
         }
         if ((buf[offset + 12] & 0x10) != 0)
         {
-            e = e.ToLowerInvariant();
+            extension = extension.ToLowerInvariant();
         }
-        if (e.Length > 0)
+        if (extension.Length > 0)
         {
-            return b + "." + e;
+            return baseName + "." + extension;
         }
-        return b;
+        return baseName;
     }
 
     private static byte ShortNameChecksum(byte[] buf, int offset)
@@ -432,7 +432,7 @@ public sealed class FatVolumeReader
         return name.Length > 0 && !name.Any(char.IsControl) ? name : null;
     }
 
-    private static DateTime? DateFromSetWord(ushort date, ushort time)
+    private static DateTime? DateFromDosDateTime(ushort date, ushort time)
     {
         int day = date & 0x1F;
         int month = (date >> 5) & 0x0F;
