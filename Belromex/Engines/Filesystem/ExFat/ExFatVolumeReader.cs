@@ -274,21 +274,21 @@ public sealed class ExFatVolumeReader
         return chain;
     }
 
-    private long cachedFatSector = -1;
-    private byte[] fatBuf = [];
+    private long cachedWindowStart = -1;
+    private byte[] fatWindow = [];
 
     private uint FatValue(uint cluster)
     {
         long byteOffset = cluster * 4L;
         // The FAT is read in 4096-byte windows, and only the latest window is cached.
-        long fatSector = byteOffset / 4096 * 4096;
-        if (fatSector != cachedFatSector)
+        long windowStart = byteOffset / 4096 * 4096;
+        if (windowStart != cachedWindowStart)
         {
             long limit = (clusterCount + 2L) * 4;
-            fatBuf = SectorSlicer.ReadSectorRange(device, fatTableOffset + fatSector, (int)Math.Min(4096, Math.Max(limit - fatSector, 4)));
-            cachedFatSector = fatSector;
+            fatWindow = SectorSlicer.ReadSectorRange(device, fatTableOffset + windowStart, (int)Math.Min(4096, Math.Max(limit - windowStart, 4)));
+            cachedWindowStart = windowStart;
         }
-        uint next = BitConverter.ToUInt32(fatBuf, (int)(byteOffset - fatSector));
+        uint next = BitConverter.ToUInt32(fatWindow, (int)(byteOffset - windowStart));
         // A bad-cluster mark or end-of-chain ends the walk (as does a free 0 through the loop bound).
         return next >= ExFatEoc ? 0 : next;
     }

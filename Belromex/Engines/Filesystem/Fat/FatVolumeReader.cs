@@ -328,25 +328,25 @@ public sealed class FatVolumeReader
         return chain;
     }
 
-    private long cachedFatSector = -1;
-    private byte[] fatBuf = [];
+    private long cachedWindowStart = -1;
+    private byte[] fatWindow = [];
 
     private uint FatValue(uint cluster)
     {
         long byteOffset = cluster * (long)(IsFat32 ? 4 : 2);
         // The FAT is read in 4096-byte windows, and only the latest window is cached; reads at a
         // distance reload it.
-        long fatSector = byteOffset / 4096 * 4096;
-        if (fatSector != cachedFatSector)
+        long windowStart = byteOffset / 4096 * 4096;
+        if (windowStart != cachedWindowStart)
         {
             long limit = (ClusterCount + 2L) * (IsFat32 ? 4 : 2);
             // The read stops at the FAT's last used entry but never falls below one entry.
-            fatBuf = SectorSlicer.ReadSectorRange(device, fatTableOffset + fatSector, (int)Math.Min(4096, Math.Max(limit - fatSector, IsFat32 ? 4 : 2)));
-            cachedFatSector = fatSector;
+            fatWindow = SectorSlicer.ReadSectorRange(device, fatTableOffset + windowStart, (int)Math.Min(4096, Math.Max(limit - windowStart, IsFat32 ? 4 : 2)));
+            cachedWindowStart = windowStart;
         }
-        int offset = (int)(byteOffset - fatSector);
+        int offset = (int)(byteOffset - windowStart);
         // FAT32 entries use only the low 28 bits; the top four are masked off.
-        return IsFat32 ? BitConverter.ToUInt32(fatBuf, offset) & 0x0FFFFFFF : BitConverter.ToUInt16(fatBuf, offset);
+        return IsFat32 ? BitConverter.ToUInt32(fatWindow, offset) & 0x0FFFFFFF : BitConverter.ToUInt16(fatWindow, offset);
     }
 
     private static string DecodeShortName(byte[] buf, int offset, bool inUse, out bool firstCharacterLost)
