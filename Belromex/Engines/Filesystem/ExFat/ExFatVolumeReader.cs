@@ -33,8 +33,8 @@ public sealed class ExFatVolumeReader
         // volume sectors.
         int bytesPerSector = 1 << boot[108];
         bytesPerCluster = bytesPerSector << boot[109];
-        fatTableOffset = volumeByteOffset + BitConverter.ToUInt32(boot, 80) * (long)bytesPerSector;
-        clusterHeapOffset = volumeByteOffset + BitConverter.ToUInt32(boot, 88) * (long)bytesPerSector;
+        fatTableOffset = volumeByteOffset + BitConverter.ToUInt32(boot, 80) * bytesPerSector;
+        clusterHeapOffset = volumeByteOffset + BitConverter.ToUInt32(boot, 88) * bytesPerSector;
         clusterCount = BitConverter.ToUInt32(boot, 92);
         rootCluster = BitConverter.ToUInt32(boot, 96);
     }

@@ -333,7 +333,7 @@ public sealed class FatVolumeReader
 
     private uint FatValue(uint cluster)
     {
-        long byteOffset = cluster * (long)(IsFat32 ? 4 : 2);
+        long byteOffset = cluster * (IsFat32 ? 4 : 2);
         // The FAT is read in 4096-byte windows, and only the latest window is cached; reads at a
         // distance reload it.
         long windowStart = byteOffset / 4096 * 4096;
