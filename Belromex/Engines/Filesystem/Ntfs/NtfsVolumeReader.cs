@@ -169,9 +169,9 @@ public sealed class NtfsVolumeReader
         {
             IReadOnlyList<NtfsRun> mftRunsLocal = ResolveMftRuns(out _);
             // The cluster bitmap is MFT record 6.
-            long bitmapBytes = 6L * MftRecordSize;
+            long bitmapRecordOffset = 6L * MftRecordSize;
             byte[] recordBytes = RunDataReader.ReadRunRange(device, partitionByteOffset, BytesPerCluster,
-                mftRunsLocal, bitmapBytes, MftRecordSize);
+                mftRunsLocal, bitmapRecordOffset, MftRecordSize);
             var record = NtfsFileRecordParser.Parse(recordBytes, 6, BytesPerSector);
             // The 512 MiB cap bounds the buffer allocated from an on-disk size.
             if (record == null || record.DataResident || record.DataRuns == null || record.RealSize <= 0 || record.RealSize > 512L * 1024 * 1024)
