@@ -139,7 +139,7 @@ public static partial class BackupChainAnalyzer
             {
                 ChainFileStatus.Damaged => report.OutcomeText,
                 ChainFileStatus.NeverWritten => report.OutcomeText,
-                _ => report.JobRecordedAsFailed is true ? Strings.OutcomeNeverCompletedFailedRecorded : Strings.OutcomeDiskMarkerStands
+                _ => report.JobRecordedAsFailed is true ? Strings.OutcomeReadableRecordedFailed : Strings.OutcomeReadable
             };
 
             bool isFull = pointType == Strings.PointTypeFull;

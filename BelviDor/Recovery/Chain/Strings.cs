@@ -8,9 +8,9 @@ internal static class Strings
     public static string DetailTimeFromFileName => "time from the file name";
     public static string DetailTimeFromVbm => "time from the .vbm";
     public static string DetailTimeUnknown => "time unknown";
-    public static string OutcomeDiskMarkerStands => "Readable";
+    public static string OutcomeReadable => "Readable";
     public static string OutcomeMissing => "Missing: listed in the .vbm but not on disk";
-    public static string OutcomeNeverCompletedFailedRecorded => "Readable, but the job recorded it as failed";
+    public static string OutcomeReadableRecordedFailed => "Readable, but the job recorded it as failed";
     public static string PointTypeFull => "Full";
     public static string PointTypeIncrement => "Incremental";
     public static string PointTypeOther => "Other";
