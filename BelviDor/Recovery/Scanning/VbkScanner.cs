@@ -290,17 +290,17 @@ public static class VbkScanner
         if (options.Kind == ScanKind.Advanced && referenced is not null)
         {
             log("Scanning for unreferenced valid blocks...");
-            string? csvPath2 = options.OutputFolder is null ? null : Path.Combine(options.OutputFolder, "unreferenced-blocks.csv");
-            using StreamWriter? csv2 = csvPath2 is null ? null : new StreamWriter(csvPath2);
-            csv2?.WriteLine(BlockCarver.CsvHeader);
+            string? unreferencedCsvPath = options.OutputFolder is null ? null : Path.Combine(options.OutputFolder, "unreferenced-blocks.csv");
+            using StreamWriter? unreferencedCsv = unreferencedCsvPath is null ? null : new StreamWriter(unreferencedCsvPath);
+            unreferencedCsv?.WriteLine(BlockCarver.CsvHeader);
 
             var carveProgress = new Progress<(long, long)>(t => progress?.Report(new ScanProgress("Unreferenced block scan", t.Item1, t.Item2, saved, failedBytes)));
             // Offsets already referenced by any disk are excluded, so only blocks no table points
             // to are reported.
-            var carved = BlockCarver.Scan(store.View, cb => csv2?.WriteLine(BlockCarver.CsvLine(cb)), carveProgress, pause, ct, offset => referenced.Contains(offset));
+            var carved = BlockCarver.Scan(store.View, cb => unreferencedCsv?.WriteLine(BlockCarver.CsvLine(cb)), carveProgress, pause, ct, offset => referenced.Contains(offset));
             result.UnreferencedBlocks = carved.Valid;
-            if (csvPath2 is not null)
-                result.Artifacts.Add(csvPath2);
+            if (unreferencedCsvPath is not null)
+                result.Artifacts.Add(unreferencedCsvPath);
             log($"  {carved.Valid} unreferenced valid block(s) ({ByteSize.Format(carved.ValidBytes)})");
         }
     }
@@ -348,14 +348,14 @@ public static class VbkScanner
         using StreamWriter? csv = csvPath is null ? null : new StreamWriter(csvPath);
         csv?.WriteLine(BlockCarver.CsvHeader);
 
-        long all = 0;
-        // all is read with Interlocked to match the Interlocked.Add in the carve callback.
-        var p = new Progress<(long, long)>(t => progress?.Report(new ScanProgress("Raw carving", t.Item1, t.Item2, Interlocked.Read(ref all), 0)));
+        long carvedBytes = 0;
+        // carvedBytes is read with Interlocked to match the Interlocked.Add in the carve callback.
+        var carveProgress = new Progress<(long, long)>(t => progress?.Report(new ScanProgress("Raw carving", t.Item1, t.Item2, Interlocked.Read(ref carvedBytes), 0)));
         var sum = BlockCarver.Scan(src, cb =>
         {
             csv?.WriteLine(BlockCarver.CsvLine(cb));
-            Interlocked.Add(ref all, cb.SourceSize);
-        }, p, pause, ct);
+            Interlocked.Add(ref carvedBytes, cb.SourceSize);
+        }, carveProgress, pause, ct);
 
         result.SalvagedBlocks = sum.Valid;
         result.SalvagedBytes = sum.ValidBytes;
