@@ -97,7 +97,7 @@ public static class BlockCarver
             var verified = new CarveResult[headers.Count];
             // Captured as locals so the parallel lambda does not observe the swapped variables.
             var bufRef = next;
-            var spanLenCapture = nextLen;
+            var bufLen = nextLen;
             Parallel.For(0, headers.Count, opts, i =>
             {
                 var h = headers[i];
@@ -105,7 +105,7 @@ public static class BlockCarver
                 var rented = System.Buffers.ArrayPool<byte>.Shared.Rent(h.PayloadLen);
                 try
                 {
-                    if (TryCarveAndVerify(bufRef.AsSpan(0, spanLenCapture), h.HeaderOffset, h.PayloadLen, h.Crc,
+                    if (TryCarveAndVerify(bufRef.AsSpan(0, bufLen), h.HeaderOffset, h.PayloadLen, h.Crc,
                         rented.AsSpan(0, h.PayloadLen), out var end))
                         verified[i] = new CarveResult
                         {
