@@ -3,6 +3,7 @@ using BelviDor.Core.Jobs;
 using BelviDor.Core.Logging;
 using BelviDor.Recovery.Scanning;
 using BelviDor.Utilities;
+using BelviDor.Vbk;
 
 namespace BelviDor.Recovery.Jobs;
 
@@ -52,7 +53,7 @@ public sealed class JobManager : IDisposable
 		}
 	}
 
-	public RecoveryJob EnqueueScan(string source, ScanKind kind, int threads, int readSize = 33554432) =>
+	public RecoveryJob EnqueueScan(string source, ScanKind kind, int threads, int readSize = SequentialBlockReader.DefaultRun) =>
 		Enqueue(source, ScanKindInfo.Title(kind), ctx =>
 		{
 			ctx.SetStatus(JobStatus.Waiting);
