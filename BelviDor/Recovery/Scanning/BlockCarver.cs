@@ -26,7 +26,7 @@ public static class BlockCarver
     /// Rejects header lengths above this, which also caps the ArrayPool rental made for each
     /// candidate.
     /// </summary>
-    private const int MaxPayload = 0x400_0000; // 64 MiB sanity ceiling for the decompressed length
+    private const int MaxPayload = Vbk.VbkConst.MaxBlockSource; // 64 MiB sanity ceiling for the decompressed length
 
     /// <summary>Counters for one carve pass — "found N headered blocks, M pass CRC+decompress".</summary>
     public sealed record CarveSummary(long Found, long Valid, long ValidBytes);

@@ -123,7 +123,7 @@ public static class VbkScanner
                     {
                         var p = pending[i];
                         // Allocate a temp byte array of declared source size for content check.
-                        byte[] tmp = ArrayPool<byte>.Shared.Rent((int)Math.Clamp(p.Block.SourceSize, 1u, 64u * 1024 * 1024));
+                        byte[] tmp = ArrayPool<byte>.Shared.Rent((int)Math.Clamp(p.Block.SourceSize, 1u, VbkConst.MaxBlockSource));
                         try
                         {
                             string? chkFail = store.VerifyRaw(p.Block, p.Digest, mem.Span, tmp, out int decSize);
