@@ -95,8 +95,8 @@ public static class VolumeAnalyzer
     private static VolumeReport AnalyzeNtfs(SectorReader io, byte[] primary, (NtfsBootSector Boot, long Lba)? recovered = null)
     {
         var findings = new List<VolumeFinding>();
-        long deviceBytes = io.GetSectorCount() * io.GetSectorSize();
-        var primBoot = NtfsBootSector.Parse(primary, deviceBytes);
+        long volumeBytes = io.GetSectorCount() * io.GetSectorSize();
+        var primBoot = NtfsBootSector.Parse(primary, volumeBytes);
         bool primaryAuthoritative = recovered == null && primBoot.IsValid();
         var boot = primaryAuthoritative ? primBoot : recovered?.Boot;
 
@@ -117,7 +117,7 @@ public static class VolumeAnalyzer
             {
                 var sector = io.ReadSector(lba);
                 if (sector == null) continue;
-                var bb = NtfsBootSector.Parse(sector, deviceBytes);
+                var bb = NtfsBootSector.Parse(sector, volumeBytes);
                 if (bb.IsValid())
                 {
                     backupLba = lba;
@@ -587,7 +587,7 @@ public static class VolumeAnalyzer
     {
         var findings = new List<VolumeFinding>();
 
-        void AddF(FindingSeverity sev, string cat, string msg) => findings.Add(new VolumeFinding(sev, cat, msg));
+        void AddFinding(FindingSeverity severity, string code, string message) => findings.Add(new VolumeFinding(severity, code, message));
 
         var parsed = ExFatBootSector.Parse(primary, io.GetSectorCount());
         // Volume sector size comes from the parsed primary when it is positive, otherwise from the
@@ -628,19 +628,19 @@ public static class VolumeAnalyzer
                 if (i is 106 or 107 or 112) continue; // VolumeFlags and PercentInUse legitimately differ
                 if (primaryRegion![i] != backupRegion![i]) { bootEqual = false; break; }
             }
-            if (bootEqual == false) AddF(FindingSeverity.Warning, "boot-mismatch", "Backup VBR differs from main VBR outside mutable fields.");
+            if (bootEqual == false) AddFinding(FindingSeverity.Warning, "boot-mismatch", "Backup VBR differs from main VBR outside mutable fields.");
         }
 
-        if (!primaryOk) AddF(FindingSeverity.Critical, "boot-sector",
+        if (!primaryOk) AddFinding(FindingSeverity.Critical, "boot-sector",
             $"Primary exFAT boot sector invalid: {primaryWhy}{StringTable.GetString109()}");
-        if (!backupOk && primaryOk) AddF(FindingSeverity.Warning, "backup-boot",
+        if (!backupOk && primaryOk) AddFinding(FindingSeverity.Warning, "backup-boot",
             $"Backup VBR at LBA 12 {backupWhy}.");
-        if (!primaryOk && backupOk) AddF(FindingSeverity.Warning, "boot-restore",
+        if (!primaryOk && backupOk) AddFinding(FindingSeverity.Warning, "boot-restore",
             "Primary boot sector corrupt but restorable from LBA 12 backup.");
 
         // Geometry details come from the backup when the primary failed, so a restorable volume
         // still reports its layout.
-        var primaryBootUsable = primaryOk ? primaryBoot : backupOk ? backupBoot : null;
+        var usableBoot = primaryOk ? primaryBoot : backupOk ? backupBoot : null;
 
         VolumeState state;
         if (!primaryOk)
@@ -659,22 +659,22 @@ public static class VolumeAnalyzer
         };
 
         var details = new Dictionary<string, string>();
-        if (primaryBootUsable != null)
+        if (usableBoot != null)
         {
-            details["BytesPerSector"] = primaryBootUsable.BytesPerSector.ToString();
-            details["SectorsPerCluster"] = primaryBootUsable.SectorsPerCluster.ToString();
-            details[StringTable.GetString204()] = primaryBootUsable.VolumeLength.ToString(StringTable.GetString11());
-            details["ClusterCount"] = primaryBootUsable.ClusterCount.ToString(StringTable.GetString11());
-            details["RootDirCluster"] = primaryBootUsable.FirstClusterOfRoot.ToString();
+            details["BytesPerSector"] = usableBoot.BytesPerSector.ToString();
+            details["SectorsPerCluster"] = usableBoot.SectorsPerCluster.ToString();
+            details[StringTable.GetString204()] = usableBoot.VolumeLength.ToString(StringTable.GetString11());
+            details["ClusterCount"] = usableBoot.ClusterCount.ToString(StringTable.GetString11());
+            details["RootDirCluster"] = usableBoot.FirstClusterOfRoot.ToString();
         }
 
         return new VolumeReport
         {
             Filesystem = VolumeFs.ExFat, State = state, Summary = summary,
             StartLba = io.GetStartSector(), SectorCount = io.GetSectorCount(),
-            BytesPerSector = primaryBootUsable?.BytesPerSector,
-            SectorsPerCluster = primaryBootUsable?.SectorsPerCluster,
-            VolumeSectors = primaryBootUsable?.VolumeLength,
+            BytesPerSector = usableBoot?.BytesPerSector,
+            SectorsPerCluster = usableBoot?.SectorsPerCluster,
+            VolumeSectors = usableBoot?.VolumeLength,
             PrimaryBootValid = primaryOk,
             BackupBootLba = io.GetStartSector() + 12L * sectorSize / io.GetSectorSize(),
             BackupBootValid = backupOk,
@@ -693,26 +693,26 @@ public static class VolumeAnalyzer
     /// sector, then a FAT32 sector at 6, then an exFAT sector at 12. The first one that validates
     /// wins. The findings added here are prepended to those of the delegated analysis.
     /// </summary>
-    private static VolumeReport AnalyzeNoFilesystem(SectorReader io, byte[]? s0)
+    private static VolumeReport AnalyzeNoFilesystem(SectorReader io, byte[]? firstSector)
     {
         var findings = new List<VolumeFinding>();
 
-        void AddU(FindingSeverity sev, string cat, string msg) => findings.Add(new VolumeFinding(sev, cat, msg));
+        void AddFinding(FindingSeverity severity, string code, string message) => findings.Add(new VolumeFinding(severity, code, message));
 
-        if (s0 == null) AddU(FindingSeverity.Critical, "unreadable", "First sector of partition not readable.");
-        else AddU(FindingSeverity.Warning, "partition-unrecognized", "No recognized filesystem at scanned offset.");
+        if (firstSector == null) AddFinding(FindingSeverity.Critical, "unreadable", "First sector of partition not readable.");
+        else AddFinding(FindingSeverity.Warning, "partition-unrecognized", "No recognized filesystem at scanned offset.");
 
-        long deviceBytes = io.GetSectorCount() * io.GetSectorSize();
+        long volumeBytes = io.GetSectorCount() * io.GetSectorSize();
         long lastLba = io.GetSectorCount() - 1;
         var lastSector = lastLba > 0 ? io.ReadSector(lastLba) : null;
         if (lastSector != null)
         {
-            var bs = NtfsBootSector.Parse(lastSector, deviceBytes);
+            var bs = NtfsBootSector.Parse(lastSector, volumeBytes);
             if (bs.IsValid())
             {
                 // An unreadable first sector is replaced with zeros so the NTFS parse fails and
                 // the recovered copy drives the analysis.
-                var r = AnalyzeNtfs(io, s0 ?? new byte[io.GetSectorSize()],
+                var r = AnalyzeNtfs(io, firstSector ?? new byte[io.GetSectorSize()],
                     recovered: (bs, lastLba));
                 return new VolumeReport
                 {
@@ -728,15 +728,15 @@ public static class VolumeAnalyzer
             }
         }
 
-        var fat32Sig = io.ReadSector(6);
-        if (fat32Sig != null)
+        var fat32Backup = io.ReadSector(6);
+        if (fat32Backup != null)
         {
-            var bs = Fat32BootSector.Parse(fat32Sig, io.GetSectorCount());
+            var bs = Fat32BootSector.Parse(fat32Backup, io.GetSectorCount());
             // The FAT32 type test is required in addition to a valid parse, so that a generic BPB
             // at sector 6 is not taken for FAT32.
-            if (bs.IsValid() && DetectFilesystem(fat32Sig) == VolumeFs.Fat32)
+            if (bs.IsValid() && DetectFilesystem(fat32Backup) == VolumeFs.Fat32)
             {
-                var r = AnalyzeFat32(io, s0 ?? new byte[io.GetSectorSize()], recovered: (bs, 6L));
+                var r = AnalyzeFat32(io, firstSector ?? new byte[io.GetSectorSize()], recovered: (bs, 6L));
                 return new VolumeReport
                 {
                     Filesystem = r.Filesystem, State = r.State, Summary = "Volume detected at sector 6 (installer image layout). " + r.Summary,
@@ -749,10 +749,10 @@ public static class VolumeAnalyzer
             }
         }
 
-        var endExfat = io.ReadSector(12);
-        if (endExfat != null && ByteFieldReader.MatchesAscii(endExfat, 3, "EXFAT   "))
+        var exFatBackup = io.ReadSector(12);
+        if (exFatBackup != null && ByteFieldReader.MatchesAscii(exFatBackup, 3, "EXFAT   "))
         {
-            var bs = ExFatBootSector.Parse(endExfat, io.GetSectorCount());
+            var bs = ExFatBootSector.Parse(exFatBackup, io.GetSectorCount());
             if (bs.IsValid())
             {
                 // Unlike TryRead, only the first checksum slot of sector 11 is compared here.
@@ -762,8 +762,8 @@ public static class VolumeAnalyzer
                     uint chk = ExFatBootSector.ComputeChecksum(region, bs.BytesPerSector);
                     if (BitConverter.ToUInt32(region, 11 * bs.BytesPerSector) == chk)
                     {
-                        AddU(FindingSeverity.Critical, "boot-sector", "Primary boot sector lost; backup at LBA12 BPB parses and checksum matches.");
-                        AddU(FindingSeverity.Warning, "boot-restore", "Backup VBR valid.");
+                        AddFinding(FindingSeverity.Critical, "boot-sector", "Primary boot sector lost; backup at LBA12 BPB parses and checksum matches.");
+                        AddFinding(FindingSeverity.Warning, "boot-restore", "Backup VBR valid.");
                         return new VolumeReport
                         {
                             Filesystem = VolumeFs.ExFat, State = VolumeState.BootSectorDamaged,
@@ -780,16 +780,16 @@ public static class VolumeAnalyzer
 
         // The zero scan is limited to 1 MiB, or to the partition size when the partition is
         // smaller.
-        var first1m = io.ReadBytes(0, (int)Math.Min(1048576, deviceBytes));
+        var first1m = io.ReadBytes(0, (int)Math.Min(1048576, volumeBytes));
         if (first1m != null && first1m.All(b => b == 0))
-            AddU(FindingSeverity.Critical, "partition-empty", "First 1 MB of partition are all zero; partition data destroyed or encrypted at block level.");
-        AddU(FindingSeverity.Critical, "partition-unknown", "No filesystem signature at NTFS, FAT or exFAT offsets.");
+            AddFinding(FindingSeverity.Critical, "partition-empty", "First 1 MB of partition are all zero; partition data destroyed or encrypted at block level.");
+        AddFinding(FindingSeverity.Critical, "partition-unknown", "No filesystem signature at NTFS, FAT or exFAT offsets.");
 
         return new VolumeReport
         {
             Filesystem = VolumeFs.Unknown,
-            State = s0 == null ? VolumeState.Unreadable : VolumeState.Raw,
-            Summary = s0 == null ? "Partition data is not readable." : "No recognized filesystem signature; volume needs dedicated recovery or creation.",
+            State = firstSector == null ? VolumeState.Unreadable : VolumeState.Raw,
+            Summary = firstSector == null ? "Partition data is not readable." : "No recognized filesystem signature; volume needs dedicated recovery or creation.",
             StartLba = io.GetStartSector(),
             SectorCount = io.GetSectorCount(),
             PrimaryBootValid = false,
