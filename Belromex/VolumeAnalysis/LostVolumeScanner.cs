@@ -173,20 +173,20 @@ public static class LostVolumeScanner
 
         int logical = device.LogicalSectorSize;
         // Bytes from this sector to the end of the device, used as the size bound for the parsers.
-        long byteOffset = (imageSectors - lba) * logical;
+        long bytesToEnd = (imageSectors - lba) * logical;
         LostVolumeCandidate? candidate = null;
 
         switch (fs)
         {
             case VolumeFs.Ntfs:
             {
-                NtfsBootSector boot = NtfsBootSector.Parse(bootSector, byteOffset);
+                NtfsBootSector boot = NtfsBootSector.Parse(bootSector, bytesToEnd);
                 if (!boot.IsValid()) break;
                 // NTFS keeps its backup boot sector in the last sector of the volume, so the
                 // volume spans backup + 1 sectors.
                 long backup = (long)boot.TotalSectors * boot.BytesPerSector / logical;
                 byte[]? backupSector = TryRead(device, lba + backup, 1);
-                bool mirrored = backupSector != null && NtfsBootSector.Parse(backupSector, byteOffset).IsValid()
+                bool mirrored = backupSector != null && NtfsBootSector.Parse(backupSector, bytesToEnd).IsValid()
                     && bootSector.AsSpan(3, 25).SequenceEqual(backupSector.AsSpan(3, 25));
                 candidate = new LostVolumeCandidate(lba, VolumeFs.Ntfs, backup + 1, mirrored ? CandidateConfidence.Verified : CandidateConfidence.Likely, mirrored ? StringTable.GetString68() : StringTable.GetString67());
                 break;
@@ -223,11 +223,11 @@ public static class LostVolumeScanner
             }
             case VolumeFs.BitLocker:
             {
-                long hiddenSectors = (long)ByteFieldReader.ReadUInt64(bootSector, 40);
-                // The hidden-sector field here must be positive and fit within the bytes left on
+                long volumeSectors = (long)ByteFieldReader.ReadUInt64(bootSector, 40);
+                // The sector-count field here must be positive and fit within the bytes left on
                 // the device.
-                if (hiddenSectors <= 0 || hiddenSectors * ByteFieldReader.ReadUInt16(bootSector, 11) > byteOffset) break;
-                candidate = new LostVolumeCandidate(lba, VolumeFs.BitLocker, hiddenSectors * ByteFieldReader.ReadUInt16(bootSector, 11) / logical, CandidateConfidence.Likely, StringTable.GetString73());
+                if (volumeSectors <= 0 || volumeSectors * ByteFieldReader.ReadUInt16(bootSector, 11) > bytesToEnd) break;
+                candidate = new LostVolumeCandidate(lba, VolumeFs.BitLocker, volumeSectors * ByteFieldReader.ReadUInt16(bootSector, 11) / logical, CandidateConfidence.Likely, StringTable.GetString73());
                 break;
             }
         }
