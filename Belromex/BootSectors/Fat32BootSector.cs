@@ -9,7 +9,7 @@ namespace BootSectors;
 internal sealed record Fat32BootSector(int BytesPerSector, int SectorsPerCluster, int ReservedSectors, int FatCount, long TotalSectors, long FatSizeSectors, uint RootDirCluster, int FsInfoSector, int BackupBootSector, List<string> Issues)
 {
     /// <summary>First sector after the reserved area and all FAT copies.</summary>
-    public long FirstDataSector => ReservedSectors + (long)FatCount * FatSizeSectors;
+    public long FirstDataSector => ReservedSectors + FatCount * FatSizeSectors;
 
     public bool IsValid() => Issues.Count == 0;
 
@@ -76,7 +76,7 @@ internal sealed record Fat32BootSector(int BytesPerSector, int SectorsPerCluster
             issues.Add($"Root directory cluster {rootDirCluster} is below 2.");
         }
 
-        long firstDataSector = reservedSectors + (long)fatCount * fatSizeSectors;
+        long firstDataSector = reservedSectors + fatCount * fatSizeSectors;
         if (totalSectors <= firstDataSector)
         {
             issues.Add("Total sectors do not reach past the FAT area.");

@@ -184,7 +184,7 @@ public static class LostVolumeScanner
                 if (!boot.IsValid()) break;
                 // NTFS keeps its backup boot sector in the last sector of the volume, so the
                 // volume spans backup + 1 sectors.
-                long backup = (long)boot.TotalSectors * boot.BytesPerSector / logical;
+                long backup = boot.TotalSectors * boot.BytesPerSector / logical;
                 byte[]? backupSector = TryRead(device, lba + backup, 1);
                 bool mirrored = backupSector != null && NtfsBootSector.Parse(backupSector, bytesToEnd).IsValid()
                     && bootSector.AsSpan(3, 25).SequenceEqual(backupSector.AsSpan(3, 25));
@@ -195,7 +195,7 @@ public static class LostVolumeScanner
             {
                 Fat32BootSector boot = Fat32BootSector.Parse(bootSector, imageSectors - lba);
                 if (!boot.IsValid()) break;
-                long totalBytes = (long)boot.TotalSectors * boot.BytesPerSector;
+                long totalBytes = boot.TotalSectors * boot.BytesPerSector;
                 // Uses the recorded backup sector if plausible, otherwise the usual sector 6.
                 int backup = boot.BackupBootSector > 0 && boot.BackupBootSector < 65535 && boot.BackupBootSector < boot.ReservedSectors ? boot.BackupBootSector : 6;
                 byte[]? backupSector = TryRead(device, lba + backup, 1);
