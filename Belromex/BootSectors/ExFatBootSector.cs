@@ -40,19 +40,8 @@ internal sealed record ExFatBootSector(int BytesPerSector, int SectorsPerCluster
         }
 
 
-        int bytesPerSectorShift;
-        int sectorsPerClusterShift;
-        int fatCount;
-        long volumeLength;
-        long fatOffset;
-        long fatLength;
-        long clusterHeapOffset;
-        long clusterCount;
-        long firstClusterOfRoot;
-        int sectorsPerCluster;
-        int index;
         // Bytes 11 through 63 must all be zero; only the first nonzero byte is reported.
-        for (index = 11; index < 64; index++)
+        for (int index = 11; index < 64; index++)
         {
             if (bootSector[index] != 0)
             {
@@ -61,9 +50,9 @@ internal sealed record ExFatBootSector(int BytesPerSector, int SectorsPerCluster
             }
         }
 
-        bytesPerSectorShift = bootSector[108];
-        sectorsPerClusterShift = bootSector[109];
-        fatCount = bootSector[110];
+        int bytesPerSectorShift = bootSector[108];
+        int sectorsPerClusterShift = bootSector[109];
+        int fatCount = bootSector[110];
         // A shift of 9 to 12 gives sector sizes of 512 to 4096 bytes.
         if (bytesPerSectorShift is < 9 or > 12)
         {
@@ -82,12 +71,12 @@ internal sealed record ExFatBootSector(int BytesPerSector, int SectorsPerCluster
             issues.Add($"{StringTable.GetString31()}{fatCount}{StringTable.GetString5()}");
         }
 
-        volumeLength = (long)ByteFieldReader.ReadUInt64(bootSector, 72);
-        fatOffset = ByteFieldReader.ReadUInt32(bootSector, 80);
-        fatLength = ByteFieldReader.ReadUInt32(bootSector, 84);
-        clusterHeapOffset = ByteFieldReader.ReadUInt32(bootSector, 88);
-        clusterCount = ByteFieldReader.ReadUInt32(bootSector, 92);
-        firstClusterOfRoot = ByteFieldReader.ReadUInt32(bootSector, 96);
+        long volumeLength = (long)ByteFieldReader.ReadUInt64(bootSector, 72);
+        long fatOffset = ByteFieldReader.ReadUInt32(bootSector, 80);
+        long fatLength = ByteFieldReader.ReadUInt32(bootSector, 84);
+        long clusterHeapOffset = ByteFieldReader.ReadUInt32(bootSector, 88);
+        long clusterCount = ByteFieldReader.ReadUInt32(bootSector, 92);
+        long firstClusterOfRoot = ByteFieldReader.ReadUInt32(bootSector, 96);
         // A volume must be at least 24 sectors, covering the main and backup boot regions of 12
         // sectors each.
         if (volumeLength < 24)
@@ -118,7 +107,7 @@ internal sealed record ExFatBootSector(int BytesPerSector, int SectorsPerCluster
         // Out-of-range shifts produce 0 rather than an invalid shift, so the record never holds a
         // bogus size.
         int bytesPerSector = ((bytesPerSectorShift is >= 9 and <= 12) ? (1 << bytesPerSectorShift) : 0);
-        sectorsPerCluster = ((bytesPerSectorShift + sectorsPerClusterShift <= 25 && sectorsPerClusterShift >= 0) ? (1 << sectorsPerClusterShift) : 0);
+        int sectorsPerCluster = ((bytesPerSectorShift + sectorsPerClusterShift <= 25 && sectorsPerClusterShift >= 0) ? (1 << sectorsPerClusterShift) : 0);
 
         return new ExFatBootSector(bytesPerSector, sectorsPerCluster, volumeLength, fatOffset, fatLength, clusterHeapOffset, clusterCount, firstClusterOfRoot, fatCount, issues);
     }
