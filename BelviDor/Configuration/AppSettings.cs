@@ -95,7 +95,7 @@ public sealed record LicenseSettings
 
 public sealed class AppPaths
 {
-    private readonly string _rootOverride;
+    private readonly string _root;
 
     public AppPaths(string? rootOverride = null)
     {
@@ -103,7 +103,7 @@ public sealed class AppPaths
         var documents = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
         IsOverride = rootOverride is not null;
         // Without an override, every per-user file lives under LocalApplicationData.
-        _rootOverride = rootOverride ?? Path.Combine(local, "BelviDor", "smoke");
+        _root = rootOverride ?? Path.Combine(local, "BelviDor", "smoke");
         // Output goes to Documents only in the default layout. With an override, everything
         // including output stays under the given root.
         DefaultOutput = rootOverride is null
@@ -111,7 +111,7 @@ public sealed class AppPaths
             : Path.Combine(Root, "output");
     }
 
-    public string Root => _rootOverride;
+    public string Root => _root;
     public bool IsOverride { get; }
     public string SettingsFile => Path.Combine(Root, "settings.json");
     public string Logs => Path.Combine(Root, "logs");
@@ -128,9 +128,9 @@ public static class SettingsValidator
     public static IReadOnlyList<string> Validate(AppSettings s)
     {
         var errors = new List<string>();
-        Path(errors, "출력 폴더", s.General.OutputDirectory);
-        Path(errors, "작업 폴더", s.Recovery.WorkspaceDirectory);
-        Path(errors, "임시 폴더", s.Recovery.TemporaryDirectory);
+        ValidatePath(errors, "출력 폴더", s.General.OutputDirectory);
+        ValidatePath(errors, "작업 폴더", s.Recovery.WorkspaceDirectory);
+        ValidatePath(errors, "임시 폴더", s.Recovery.TemporaryDirectory);
         if (s.Performance.MaxWorkerThreads is < 1 or > MaxThreadsLimit)
         {
             errors.Add($"작업 스레드는 1~{MaxThreadsLimit} 범위여야 합니다.");
@@ -182,7 +182,7 @@ public static class SettingsValidator
         return errors;
     }
 
-    private static void Path(List<string> errors, string label, string path)
+    private static void ValidatePath(List<string> errors, string label, string path)
     {
         if (string.IsNullOrWhiteSpace(path))
         {
@@ -191,12 +191,12 @@ public static class SettingsValidator
         }
         // IsPathFullyQualified rejects relative and drive-relative forms such as "C:dir".
         // Returning early means a relative path reports one error, not two.
-        if (!System.IO.Path.IsPathFullyQualified(path))
+        if (!Path.IsPathFullyQualified(path))
         {
             errors.Add(label + " 경로는 UNC 포함 절대 경로여야 합니다.");
             return;
         }
-        if (path.IndexOfAny(System.IO.Path.GetInvalidPathChars()) >= 0)
+        if (path.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
         {
             errors.Add(label + " 경로에 제어 문자가 포함되어 있습니다.");
         }
