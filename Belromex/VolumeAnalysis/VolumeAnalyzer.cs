@@ -305,8 +305,8 @@ public static class VolumeAnalyzer
     private static bool MftRecordValid(SectorReader io, NtfsBootSector bs)
     {
         if (bs.MftRecordSizeBytes <= 0) return false;
-        var d = io.ReadBytes(bs.MftFirstCluster * bs.BytesPerCluster, bs.MftRecordSizeBytes);
-        return d != null && TryValidateFileRecord(d, StringTable.GetString117(), out _);
+        var record = io.ReadBytes(bs.MftFirstCluster * bs.BytesPerCluster, bs.MftRecordSizeBytes);
+        return record != null && TryValidateFileRecord(record, StringTable.GetString117(), out _);
     }
 
     /// <summary>
