@@ -423,7 +423,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
         OnPropertyChanged(nameof(IsCarving));
         CancelCarveCommand.Refresh();
         var ct = _carveCts.Token;
-        StatusText = $"{Strings.Ui_Carve_Binder} {Path.GetFileName(path)}...";
+        StatusText = $"{Strings.Ui_Carve_Running} {Path.GetFileName(path)}...";
         try
         {
             // The token cancels only a Task.Run that has not started yet; opening cannot be
@@ -433,7 +433,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
             // it.
             _carved = carved;
             var progress = new Progress<ScanProgress>(p =>
-                StatusText = $"{Strings.Ui_Carve_Binder} {Path.GetFileName(path)} — {p.Percent:0}%, {Strings.Ui_FilesScan_Items} {p.ItemsFound}");
+                StatusText = $"{Strings.Ui_Carve_Running} {Path.GetFileName(path)} — {p.Percent:0}%, {Strings.Ui_FilesScan_Items} {p.ItemsFound}");
             var files = await Task.Run(() => carved.Carve(progress, ct), ct);
 
             // Carving yields files only. Directories come from the paths, so the tree is built
@@ -514,7 +514,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
             return;
 
         SetBusy(true);
-        StatusText = $"{Strings.Ui_FilesScan_Workspace} {volume.Label}...";
+        StatusText = $"{Strings.Ui_FilesScan_Listing} {volume.Label}...";
         try
         {
             var listing = await Task.Run(() => fileSystem.Scan(volume));
@@ -615,7 +615,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
         foreach (var row in candidates.Take(PageSize))
             Rows.Add(row);
         if (candidates.Count > PageSize)
-            StatusText = $"{Strings.Files_ViewTruncated} {PageSize} {Strings.Ui_Unit_Items_WithYes}";
+            StatusText = $"{Strings.Files_ViewTruncated} {PageSize} {Strings.Files_ViewTruncatedSuffix}";
         SelectViewCommand.Refresh();
     }
 
@@ -751,7 +751,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
 
         SetBusy(true);
         var job = _app.Jobs.Manager.Enqueue(sourcePath,
-            $"{Strings.Ui_RecoverFile_Recover} — {recoveryItems.Count} {Strings.Ui_Unit_Objects_WithYes}",
+            $"{Strings.Ui_RecoverFile_Recover} — {recoveryItems.Count} {Strings.Ui_RecoverFile_Objects}",
             context =>
             {
                 context.SetStatus(JobStatus.Running);
@@ -759,7 +759,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
                 try
                 {
                     var progress = new DirectProgress(p => context.Report(new BelviDor.Recovery.Scanning.ScanProgress(
-                        Strings.Ui_Recovering_Workspace + p.CurrentPath, p.FileIndex, p.FileCount, p.BytesWritten, 0)));
+                        Strings.Ui_RecoverFile_Recovering + p.CurrentPath, p.FileIndex, p.FileCount, p.BytesWritten, 0)));
                     var summary = export(recoveryItems, artifactPath, keepStructure, progress, context.Token);
                     return ToScanResult(summary, sourcePath, artifactPath, started);
                 }
@@ -773,7 +773,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
         // A job cancelled while still queued never runs its work, so its finally never clears the busy state.
         job.Changed += j => { if (j.Status == JobStatus.Cancelled) _app.Dispatch(() => SetBusy(false)); };
         _app.Jobs.Row(job);
-        StatusText = $"{job.Id} {Strings.Ui_RecoverFile_Recover} — {recoveryItems.Count} {Strings.Ui_Unit_Objects_WithYes}, {artifactPath}";
+        StatusText = $"{job.Id} {Strings.Ui_RecoverFile_Recover} — {recoveryItems.Count} {Strings.Ui_RecoverFile_Objects}, {artifactPath}";
     }
 
     /// <summary>Переводит итог экспорта в результат задания: сводка по диску и статус каждого файла.</summary>

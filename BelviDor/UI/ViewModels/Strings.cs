@@ -92,14 +92,14 @@ public static class Strings
     public static string Files_PreviewUnreadable => "The file could not be read:";
     public static string ObjectKind_Volume => "Volume";
     public static string Ui_Unit_Objects => "objects";
-    public static string Ui_Unit_Objects_WithYes => "objects";
-    public static string Ui_Unit_Items_WithYes => "rows are shown; narrow the search or the filter.";
-    public static string Ui_FilesScan_Workspace => "Listing the files of";
+    public static string Ui_RecoverFile_Objects => "objects";
+    public static string Files_ViewTruncatedSuffix => "rows are shown; narrow the search or the filter.";
+    public static string Ui_FilesScan_Listing => "Listing the files of";
     public static string Ui_FilesScan_Items => "items";
-    public static string Ui_Carve_Binder => "Carving";
+    public static string Ui_Carve_Running => "Carving";
     public static string Ui_Carve_Done => "Carving complete.";
     public static string Ui_Carve_Cancel => "Carving cancelled.";
     public static string Ui_OutputDirectory_Title => "Choose the output folder";
     public static string Ui_RecoverFile_Recover => "Recover files";
-    public static string Ui_Recovering_Workspace => "Recovering ";
+    public static string Ui_RecoverFile_Recovering => "Recovering ";
 }
