@@ -150,7 +150,7 @@ public sealed class SettingsViewModel : ObservableObject
         }
         catch (Exception x) when (x is IOException or UnauthorizedAccessException)
         {
-            _app.Report(new UserFacingError(Strings.SettingsSave, Strings.SettingsSaveReadOnly, Strings.UseFallbackPath, x.ToString()));
+            _app.Report(new UserFacingError(Strings.SettingsNotSaved, Strings.SettingsSaveReadOnly, Strings.CheckSettingsFolder, x.ToString()));
             return false;
         }
         // Hands the app a separate clone, so further edits to the working copy stay unsaved until

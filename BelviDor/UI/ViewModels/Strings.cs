@@ -53,9 +53,9 @@ public static class Strings
     public static string ProcessorDetected => "This computer has ";
     public static string LogicalProcessorsSuffix => " logical processors.";
     public static string SettingsHaveErrors => "The settings have errors and were not saved.";
-    public static string SettingsSave => "Settings not saved";
+    public static string SettingsNotSaved => "Settings not saved";
     public static string SettingsSaveReadOnly => "The settings file could not be written.";
-    public static string UseFallbackPath => "Check that the settings folder exists and that you may write to it.";
+    public static string CheckSettingsFolder => "Check that the settings folder exists and that you may write to it.";
     public static string SettingsSaved => "Settings saved.";
     public static string ConfirmResetSettings => "Reset settings";
     public static string SettingsReset => "Restore the default settings? They are kept only when you save.";
