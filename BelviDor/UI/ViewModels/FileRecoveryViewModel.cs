@@ -231,7 +231,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
         var length = (int)Math.Min(file.Size, image ? MaxPreviewImageBytes : MaxPreviewTextBytes);
         try
         {
-            var (bytes, economy) = await Task.Run(() =>
+            var (bytes, backedUp) = await Task.Run(() =>
             {
                 var content = session.ReadContent(file, 0, length, out var backedUp);
                 return (content, backedUp);
@@ -241,7 +241,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
             if (token != _previewToken)
                 return; // выбранная строка уже сменилась
 
-            var backedInfo = economy > 0 ? $"  ·  {Strings.Files_PreviewBacked} {ByteSize.Format(economy)}" : string.Empty;
+            var backedInfo = backedUp > 0 ? $"  ·  {Strings.Files_PreviewBacked} {ByteSize.Format(backedUp)}" : string.Empty;
             if (image)
             {
                 PreviewImage = bytes;
@@ -438,7 +438,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
 
             // Carving yields files only. Directories come from the paths, so the tree is built
             // from file directories.
-            _all = files.Select(f => new FileRowVm(f, NodeCheckChanged)).ToList();
+            _all = files.Select(f => new FileRowVm(f, RowCheckChanged)).ToList();
             ResetSelection();
             // The root is labelled as a volume because a carved archive has no selected volume.
             BuildTree(files, Strings.ObjectKind_Volume);
@@ -519,7 +519,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
         {
             var listing = await Task.Run(() => fileSystem.Scan(volume));
             // Only non-directory entries become rows. Directories feed the tree alone.
-            _all = listing.Files.Where(f => !f.IsDirectory).Select(f => new FileRowVm(f, NodeCheckChanged)).ToList();
+            _all = listing.Files.Where(f => !f.IsDirectory).Select(f => new FileRowVm(f, RowCheckChanged)).ToList();
             ResetSelection();
             // BuildTree receives the full listing, so empty folders also appear in the tree.
             BuildTree(listing.Files);
@@ -643,7 +643,7 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
         RefreshSelection();
     }
 
-    private void NodeCheckChanged(FileRowVm row, bool selected)
+    private void RowCheckChanged(FileRowVm row, bool selected)
     {
         // Called when a row's checkbox is changed in the grid. It updates the totals
         // incrementally, like MarkRows.
