@@ -153,21 +153,21 @@ public sealed class VmRecoveryViewModel : ObservableObject
             StatusText = Vms.Count + Resources.Strings.W70A2EB134BC5C56B_ + Vms.Sum(static vm => vm.Disks.Count)
                          + Resources.Strings.W70A2EB134BC5C56A_;
         }
-        catch (RestorePointException faults)
+        catch (RestorePointException ex)
         {
-            StatusText = faults.Message;
+            StatusText = ex.Message;
             ChainText = Resources.Strings.W70A2EB134BC5C577_;
         }
-        catch (Exception faults) when (faults is IOException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             StatusText = Resources.Strings.W70A2EB134BC5C577_;
-            services.Report(ErrorCatalog.FileNotAccessible(path, faults));
+            services.Report(ErrorCatalog.FileNotAccessible(path, ex));
         }
-        catch (Exception faults)
+        catch (Exception ex)
         {
             StatusText = Resources.Strings.W70A2EB134BC5C577_;
-            services.Log.Error(LogChannel.Recovery, Resources.Strings.W70A2EB134BC5C569_, faults);
-            services.Report(ErrorCatalog.AnalysisFailed(faults));
+            services.Log.Error(LogChannel.Recovery, Resources.Strings.W70A2EB134BC5C569_, ex);
+            services.Report(ErrorCatalog.AnalysisFailed(ex));
         }
         finally
         {
