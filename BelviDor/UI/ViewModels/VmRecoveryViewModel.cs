@@ -12,9 +12,9 @@ using System.Runtime.CompilerServices;
 
 namespace BelviDor.UI.ViewModels;
 
-/// <summary>The VM exports tab (whitepaper §16.9): read the embedded VM table (30 §13, 34 §
-/// VM), list the VMs with their disks, export each disk as a background job with pause,
-/// cancel and logs (35 section 2).</summary>
+/// <summary>The VM exports tab: read the embedded VM table,
+/// list the VMs with their disks, export each disk as a background job with pause,
+/// cancel and logs.</summary>
 public sealed class VmRecoveryViewModel : ObservableObject
 {
     private readonly AppServices services;
@@ -54,9 +54,9 @@ public sealed class VmRecoveryViewModel : ObservableObject
     public string Title => Resources.Strings.W70A2EB134BC5C570_;
     public Action<string>? Navigate { get; set; }
 
-    /// <summary>The VMs of the chain (30 section 13.2).</summary>
+    /// <summary>The VMs of the chain.</summary>
     public ObservableCollection<VmRow> Vms { get; } = new ObservableCollection<VmRow>();
-    /// <summary>The formats offered for the selected disk (30 §13.3).</summary>
+    /// <summary>The formats offered for the selected disk.</summary>
     public ObservableCollection<FormatOption> Formats { get; } = new ObservableCollection<FormatOption>();
     public string BackupPath { get => backupPath; set { if (Set(ref backupPath, value)) { Vms.Clear(); SelectedVm = null; LoadCommand.Refresh(); } } }
     public string OutputFolder { get => outputFolder; set => Set(ref outputFolder, value); }
@@ -178,7 +178,7 @@ public sealed class VmRecoveryViewModel : ObservableObject
     }
 
     /// <summary>True when the output folder can hold the export — it must not be the
-    /// restore point folder (30 CRITICAL rule 3).</summary>
+    /// restore point folder.</summary>
     private bool OutputFolderOk(string folder)
     {
         // The backup path is passed so the check can refuse the folder that holds the restore
@@ -189,8 +189,7 @@ public sealed class VmRecoveryViewModel : ObservableObject
         return false;
     }
 
-    /// <summary>Starts a disk export into a new folder under the output folder
-    /// (30 §13.3, §13.4).</summary>
+    /// <summary>Starts a disk export into a new folder under the output folder.</summary>
     public RecoveryJobHandle? ExportDisk()
     {
         VmRow? vm = SelectedVm;
@@ -226,7 +225,7 @@ public sealed class VmRecoveryViewModel : ObservableObject
     }
 
     /// <summary>Copies every configuration file of the selected VM into an output
-    /// folder (30 section 13.6).</summary>
+    /// folder.</summary>
     private void ExportConfig()
     {
         VmRow? vm = SelectedVm;
@@ -277,7 +276,7 @@ public sealed class VmRecoveryViewModel : ObservableObject
         StatusText = job.Id + Resources.Strings.W70A2EB134BC5C561_ + files.Count + Resources.Strings.W70A2EB134BC5C560_;
     }
 
-    /// <summary>Sends the selected disk to the Files tab (30 §13.5).</summary>
+    /// <summary>Sends the selected disk to the Files tab.</summary>
     private void BrowseFiles()
     {
         VmRow? vm = SelectedVm;
