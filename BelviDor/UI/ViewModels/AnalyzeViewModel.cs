@@ -124,7 +124,7 @@ public sealed class AnalyzeViewModel : ObservableObject
             // A null block size is formatted as zero bytes, never thrown on. The assumed marker
             // appears only when the header version was inferred.
             return $"v{version}{(Report.HeaderAssumed ? Strings.FormatAssumed : string.Empty)} · " +
-                   $"{ByteSize.Format((long)(Report.BlockSize ?? 0))} · " +
+                   $"{ByteSize.Format(Report.BlockSize ?? 0)} · " +
                    $"{Report.MetadataBanks}-{Strings.MetadataBanksLabel}";
         }
     }
