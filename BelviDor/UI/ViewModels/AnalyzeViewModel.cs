@@ -219,8 +219,6 @@ public sealed class AnalyzeViewModel : ObservableObject
         {
             // The original size, the actual one and the remark — each variant has its own way of being estimated.
             var vmName = vm.VmName ?? vm.FolderName;
-            var name = f.Name;
-            var role = f.Role;
             var currentSize = ByteSize.Format((long)f.Size);
             var storedBlocks = f.StoredEntries.ToString("N0");
             var emptyBlocks = f.SparseEntries.ToString("N0");
@@ -230,7 +228,7 @@ public sealed class AnalyzeViewModel : ObservableObject
                             : f.FullDiskSize is { } full && full > f.Size
                                 ? $"{Strings.CurrentSize} {ByteSize.Format((long)f.Size)} · {Strings.FullSize} {ByteSize.Format((long)full)}{Strings.PartialWarning}"
                                 : Strings.Dash);
-            Files.Add(new FileRow(vmName, name, role, currentSize, storedBlocks, emptyBlocks, notes));
+            Files.Add(new FileRow(vmName, f.Name, f.Role, currentSize, storedBlocks, emptyBlocks, notes));
         }
 
         Slots.Clear();
