@@ -97,7 +97,7 @@ public sealed class ReportsViewModel : ObservableObject
     /// <summary>Rebuilds the job picker from the jobs that actually finished.</summary>
     public void Refresh()
     {
-        var analysis = app.Session.Analysis?.FilePath;
+        var analysedPath = app.Session.Analysis?.FilePath;
         // Inclusion choices are keyed by job id so a refresh keeps what the user ticked; jobs new
         // since the last refresh fall back to the default below.
         var keep = Jobs.ToDictionary(j => j.Id, j => j.IsIncluded);
@@ -108,7 +108,7 @@ public sealed class ReportsViewModel : ObservableObject
             // Without an analysis every finished job starts included; with one, only jobs whose
             // source resolves to the analysed file do. Paths are compared after full resolution,
             // ignoring case.
-            var selected = analysis is null || string.Equals(Full(row.Source), Full(analysis), StringComparison.OrdinalIgnoreCase);
+            var selected = analysedPath is null || string.Equals(Full(row.Source), Full(analysedPath), StringComparison.OrdinalIgnoreCase);
             Jobs.Add(new ReportJobOption(row, keep.TryGetValue(row.Id, out var included) ? included : selected));
         }
 
