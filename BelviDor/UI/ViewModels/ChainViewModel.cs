@@ -102,8 +102,8 @@ public sealed class ChainViewModel : ObservableObject
                         {
                             RestorePointState.Available => UiResourceStore.Strings.ChainRestorePointAvailable,
                             RestorePointState.DependsOnDamagedFile => $"{UiResourceStore.Strings.ChainRestorePointBlockedPrefix}{entry.DependsOn}",
-                            RestorePointState.NotARestorePoint => UiResourceStore.Strings.ChainRestorePointUnknown,
-                            _ => UiResourceStore.Strings.ChainRestorePointNoMetadata,
+                            RestorePointState.NotARestorePoint => UiResourceStore.Strings.ChainRestorePointNone,
+                            _ => UiResourceStore.Strings.ChainRestorePointUnavailable,
                         },
                         Detail: entry.Detail));
                 }
@@ -112,7 +112,7 @@ public sealed class ChainViewModel : ObservableObject
             // by the missing and damaged totals summed across groups.
             StatusText = result.Count == 0
                 ? UiResourceStore.Strings.ChainNotFoundStatus
-                : $"{result.Count}{UiResourceStore.Strings.ChainFoundMiddle}{result.Sum(g => g.AvailableRestorePoints)}{UiResourceStore.Strings.ChainFoundMiddle2}{result.Sum(g => g.Missing)}{UiResourceStore.Strings.ChainFoundMiddle3}{result.Sum(g => g.Damaged)}{UiResourceStore.Strings.ChainFoundSuffix}";
+                : $"{result.Count}{UiResourceStore.Strings.ChainFoundChainsMiddle}{result.Sum(g => g.AvailableRestorePoints)}{UiResourceStore.Strings.ChainFoundPointsMiddle}{result.Sum(g => g.Missing)}{UiResourceStore.Strings.ChainFoundMissingMiddle}{result.Sum(g => g.Damaged)}{UiResourceStore.Strings.ChainFoundSuffix}";
             app.Log.Info(LogChannel.Files, $"{UiResourceStore.Strings.ChainAnalyzedPrefix}{path}{UiResourceStore.Strings.QuoteCloseDot}{StatusText}");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -20,12 +20,12 @@ public sealed class ChainStrings
     public string ChainFileStatusAbsent => "Missing";
     public string ChainRestorePointAvailable => "Available";
     public string ChainRestorePointBlockedPrefix => "Blocked by damaged ";
-    public string ChainRestorePointUnknown => "Not a restore point";
-    public string ChainRestorePointNoMetadata => "Not available";
+    public string ChainRestorePointNone => "Not a restore point";
+    public string ChainRestorePointUnavailable => "Not available";
     public string ChainNotFoundStatus => "No backup chain was found in this folder.";
-    public string ChainFoundMiddle => " chain(s), ";
-    public string ChainFoundMiddle2 => " restore point(s) available, ";
-    public string ChainFoundMiddle3 => " file(s) missing, ";
+    public string ChainFoundChainsMiddle => " chain(s), ";
+    public string ChainFoundPointsMiddle => " restore point(s) available, ";
+    public string ChainFoundMissingMiddle => " file(s) missing, ";
     public string ChainFoundSuffix => " damaged.";
     public string ChainAnalyzedPrefix => "Chain analysis of \"";
     public string QuoteCloseDot => "\". ";
