@@ -174,7 +174,7 @@ public sealed class AnalyzeViewModel : ObservableObject
             ShowReport(report);
             _app.Log.Info(LogChannel.Analysis,
                 $"{Strings.LogAnalysisFinished} {report.FileName} · {report.Outcome} · " +
-                $"{Strings.LogVms}: {report.VmCount} · {Strings.LogDisks}: {report.VirtualDiskCount} · {Strings.LogSignals}: {report.Indicators.Count}");
+                $"{Strings.LogVms}: {report.VmCount} · {Strings.LogDisks}: {report.VirtualDiskCount} · {Strings.LogIndicators}: {report.Indicators.Count}");
             foreach (var r in report.Repairs)
                 _app.Log.Warn(LogChannel.Analysis, "  " + r);
             ProgressText = Strings.AnalysisDone;
@@ -226,7 +226,7 @@ public sealed class AnalyzeViewModel : ObservableObject
                         ?? (f.IsChangeSet
                             ? Strings.FullSizeUnknown
                             : f.FullDiskSize is { } full && full > f.Size
-                                ? $"{Strings.CurrentSize} {ByteSize.Format((long)f.Size)} · {Strings.FullSize} {ByteSize.Format((long)full)}{Strings.PartialWarning}"
+                                ? $"{Strings.StoredSize} {ByteSize.Format((long)f.Size)} · {Strings.FullSize} {ByteSize.Format((long)full)}{Strings.PartialWarning}"
                                 : Strings.Dash);
             Files.Add(new FileRow(vmName, f.Name, f.Role, currentSize, storedBlocks, emptyBlocks, notes));
         }

@@ -22,13 +22,13 @@ public static class Strings
     public static string LogAnalysisFinished => "Analysis finished:";
     public static string LogVms => "VMs";
     public static string LogDisks => "disks";
-    public static string LogSignals => "indicators";
+    public static string LogIndicators => "indicators";
     public static string AnalysisDone => "Analysis complete.";
     public static string AnalysisCancelled => "Analysis cancelled.";
     public static string LogAnalysisCancelled => "Analysis cancelled by the user.";
     public static string LogAnalysisFailed => "Analysis failed.";
     public static string FullSizeUnknown => "change set; full disk size unknown";
-    public static string CurrentSize => "stored";
+    public static string StoredSize => "stored";
     public static string FullSize => "full disk";
     public static string PartialWarning => " — only part of the disk is stored";
     public static string SaveReportTitle => "Save the analysis report";
