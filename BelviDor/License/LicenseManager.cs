@@ -17,7 +17,7 @@ namespace BelviDor.License;
 /// </remarks>
 public sealed class LicenseManager
 {
-    /// <summary>Edition name without a valid key (also the 007 ReportContext default).</summary>
+    /// <summary>Edition name without a valid key (also the ReportContext default).</summary>
     private const string DemoEdition = "Demo";
 
     /// <summary>

@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace BelviDor.Tests.Vbk;
 
 /// <summary>
-/// Increment files (gaps-009-010.md §6.8): an increment entry (kind 5) lists only the changed blocks
+/// Increment files: an increment entry (kind 5) lists only the changed blocks
 /// of a disk as 53-byte records, each with the block's index in the disk at +29. A builder holding
 /// such entries writes a .vib; whole files added beside them replace the earlier file.
 /// </summary>

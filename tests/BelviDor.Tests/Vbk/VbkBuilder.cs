@@ -6,7 +6,7 @@ using BelviDor.Vbk;
 namespace BelviDor.Tests.Vbk;
 
 /// <summary>
-/// Writes a VBK file the way the 009 reader reads it (gaps-009-010.md §6): a header page, two snapshot
+/// Writes a VBK file the way VbkStorage reads it: a header page, two snapshot
 /// slot copies at 4096 (version 2) and 8192 (version 1), LZ4-framed blocks from 0x10000, then one
 /// metadata bank. Formats below 12 use chained vectors, 12 and above the two-level ones. Store ids are
 /// given to the non-sparse blocks in the order the files and their blocks were added; nothing is
@@ -54,7 +54,7 @@ public sealed partial class VbkBuilder
         return this;
     }
 
-    /// <summary>The §6.11 sample: VM "TestVM" with disk.vhdx (data, sparse, half data; 2.5 MiB) and a
+    /// <summary>The minimal sample: VM "TestVM" with disk.vhdx (data, sparse, half data; 2.5 MiB) and a
     /// .vbkMeta document (store ids 0 and 1 for the disk, 2 for the document).</summary>
     public static VbkBuilder Minimal(uint format)
     {
