@@ -15,9 +15,9 @@ public sealed partial class VbkStorage
     /// <remarks>
     /// A compression-7 block is a 12-byte header followed by one LZ4 block: +0 u32 0xF800000F,
     /// +4 u32 CRC32C of the decoded data, +8 u32 decoded length. Its four failures (header, length,
-    /// LZ4 data, CRC) are the four texts <see cref="_decode"/> retries on.
+    /// LZ4 data, CRC) are the four texts <see cref="DecodeWithRetry"/> retries on.
     /// </remarks>
-    private string? _verify(ReadOnlySpan<byte> raw, StoreBlock b, Span<byte> dest, out int len)
+    private string? DecodeInto(ReadOnlySpan<byte> raw, StoreBlock b, Span<byte> dest, out int len)
     {
         len = 0;
         if (dest.Length < b.SourceSize) return StringTable.Text131();
@@ -65,7 +65,7 @@ public sealed partial class VbkStorage
     /// the first one that decodes to this block. Its digest must match, so a neighbouring block
     /// is never taken in its place; a block without a digest is not retried.
     /// </summary>
-    private bool _retryAsPointer(StoreBlock b, Span<byte> dest, out int len, int window)
+    private bool RetryNearOffset(StoreBlock b, Span<byte> dest, out int len, int window)
     {
         len = 0;
         if (b.Digest.AsSpan().IndexOfAnyExcept((byte)0) < 0 || b.CompressedSize < 12 || dest.Length < b.SourceSize) return false;
@@ -104,7 +104,7 @@ public sealed partial class VbkStorage
     /// (marker plus a decoded length of 1 byte to 64 MiB), i.e. backup data is present past the
     /// scanned start; Zeros is the share of zero bytes over all samples.
     /// </summary>
-    private static (bool First, double Zeros) scanForStart(SourceView view, int samples, int sampleSize)
+    private static (bool First, double Zeros) SampleForBlocks(SourceView view, int samples, int sampleSize)
     {
         long size = view.PhysicalSize;
         var buffer = new byte[sampleSize];

@@ -176,9 +176,9 @@ public sealed partial class VbkStorage : IDisposable
         {
             _salvage = salvage,
         };
-        // Backfill linking reads blocks through _At, so the storage object must exist with
-        // _salvage set before this call.
-        try { SalvageReader.LinkBackfillCopies(salvage, vbk._At); }
+        // Backfill linking reads blocks through ReadSalvagedBlock, so the storage object must exist
+        // with _salvage set before this call.
+        try { SalvageReader.LinkBackfillCopies(salvage, vbk.ReadSalvagedBlock); }
         catch (Exception ex) when (ex is IOException or ArgumentException or IndexOutOfRangeException or OverflowException) { salvage.GetNames().Add(StringTable.Text107() + ex.Message); }
         repairs.AddRange(salvage.GetNames());
         if (salvage.GetTotalSize() > 0)
@@ -201,8 +201,8 @@ public sealed partial class VbkStorage : IDisposable
 
     private static DirEntry Entry(uint type, string name, ulong size, ulong written)
     {
-        // Entries are laid out as 192-byte records matching the ones _dir decodes, so salvaged
-        // entries read the same way as parsed ones.
+        // Entries are laid out as 192-byte records matching the ones ReadDirEntries decodes, so
+        // salvaged entries read the same way as parsed ones.
         var raw = new byte[192];
         var n = System.Text.Encoding.UTF8.GetBytes(name);
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(raw, type);
@@ -214,13 +214,13 @@ public sealed partial class VbkStorage : IDisposable
         return new DirEntry(type, name, -1, raw);
     }
 
-    private byte[] _At(long fileOffset)
+    private byte[] ReadSalvagedBlock(long index)
     {
-        // _At serves the block at the given index of the first recovered group, returning null for
-        // out-of-range, sparse or zero-id entries.
+        // ReadSalvagedBlock serves the block at the given index of the first recovered group,
+        // returning null for out-of-range, sparse or zero-id entries.
         var root = _salvage!.GetGroups()[0].Blocks;
-        if (fileOffset < 0 || fileOffset >= root.Length || root[fileOffset].Sparse || root[fileOffset].BlockId == 0) return null!;
-        return ReadBlock(root[fileOffset].BlockId, root[fileOffset].Digest).Data!;
+        if (index < 0 || index >= root.Length || root[index].Sparse || root[index].BlockId == 0) return null!;
+        return ReadBlock(root[index].BlockId, root[index].Digest).Data!;
     }
 
     /// <summary>Every copy of the slot found at the known slot sizes.</summary>
@@ -305,7 +305,7 @@ public sealed partial class VbkStorage : IDisposable
         if (foundLength)
             return new VbkFormatException(VbkOpenFailure.MetadataDestroyed, StringTable.Text111());
 
-        var (first, zeros) = scanForStart(view, 64, 256 << 10);
+        var (first, zeros) = SampleForBlocks(view, 64, 256 << 10);
         if (first) return new VbkFormatException(VbkOpenFailure.MetadataDestroyed, StringTable.Text112());
         if (zeros >= 0.2)
             return new VbkFormatException(VbkOpenFailure.DataTruncated,
@@ -381,13 +381,13 @@ public sealed partial class VbkStorage : IDisposable
     public IReadOnlyList<DirEntry> ReadDirectory()
     {
         if (_dirListing != null) return _dirListing;
-        return _dir(Slot.DirRoot, Slot.DirCount, 0);
+        return ReadDirEntries(Slot.DirRoot, Slot.DirCount, 0);
     }
 
     /// <summary>Number of store blocks.</summary>
-    public long StoreCount => _salvage != null ? _salvage.GetBlocks().Count : _table().Length();
+    public long StoreCount => _salvage != null ? _salvage.GetBlocks().Count : StoreTable().Length();
 
-    private BlockMap _table()
+    private BlockMap StoreTable()
     {
         if (_storeBlocks == null)
         {
@@ -406,7 +406,7 @@ public sealed partial class VbkStorage : IDisposable
             if (id >= (ulong)_salvage.GetBlocks().Count) throw new VbkMetadataException(StringTable.Text127());
             return _salvage.GetBlocks()[(int)id];
         }
-        var table = _table();
+        var table = StoreTable();
         if (id >= (ulong)table.Length()) throw new VbkMetadataException(StringTable.Text127());
         var raw = table.ReadAt((long)id);
         return new StoreBlock(
@@ -493,7 +493,7 @@ public sealed partial class VbkStorage : IDisposable
     public BlockReadResult VerifyStoredBlock(StoreBlock sb, ReadOnlySpan<byte> tableDigest)
     {
         // The destination is sized from the block's source size, capped at 64 MiB, matching the
-        // limit _check enforces.
+        // limit CheckRecord enforces.
         var dest = new byte[(int)Math.Min(sb.SourceSize, 64u << 20)];
         string? err = VerifyStoredBlockInto(sb, tableDigest, dest, out int len);
         return err != null
@@ -505,11 +505,11 @@ public sealed partial class VbkStorage : IDisposable
     public string? VerifyStoredBlockInto(StoreBlock sb, ReadOnlySpan<byte> tableDigest, Span<byte> destination, out int length)
     {
         length = 0;
-        var e = _stage(sb, destination, ref length);
-        // An empty-string result from _stage means the salvaged bytes were already copied and
-        // count as success.
+        var e = ServeSalvaged(sb, destination, ref length);
+        // An empty-string result from ServeSalvaged means the salvaged bytes were already copied
+        // and count as success.
         if (e != null) return e.Length == 0 ? null : e;
-        if ((e = _check(sb, tableDigest)) != null) return e;
+        if ((e = CheckRecord(sb, tableDigest)) != null) return e;
         // The stored range must lie inside the view before it is read.
         if (sb.Offset < 0 || sb.Offset + sb.CompressedSize > View.Size)
             return StringTable.Text129();
@@ -517,7 +517,7 @@ public sealed partial class VbkStorage : IDisposable
         try
         {
             int got = View.Read(sb.Offset, raw.AsSpan(0, (int)sb.CompressedSize));
-            return _decode(sb, raw.AsSpan(0, got), destination, out length);
+            return DecodeWithRetry(sb, raw.AsSpan(0, got), destination, out length);
         }
         finally { System.Buffers.ArrayPool<byte>.Shared.Return(raw); }
     }
@@ -526,12 +526,12 @@ public sealed partial class VbkStorage : IDisposable
     public string? VerifyRaw(StoreBlock sb, ReadOnlySpan<byte> tableDigest, ReadOnlySpan<byte> raw, Span<byte> destination, out int length)
     {
         length = 0;
-        var e = _stage(sb, destination, ref length);
+        var e = ServeSalvaged(sb, destination, ref length);
         if (e != null) return e.Length == 0 ? null : e;
-        if ((e = _check(sb, tableDigest)) != null) return e;
+        if ((e = CheckRecord(sb, tableDigest)) != null) return e;
         if (sb.Offset < 0 || sb.Offset + sb.CompressedSize > View.Size)
             return StringTable.Text129();
-        return _decode(sb, raw, destination, out length);
+        return DecodeWithRetry(sb, raw, destination, out length);
     }
 
     /// <summary>Header-only check of the quick tier: the record checks, then the 12-byte header at the
@@ -540,7 +540,7 @@ public sealed partial class VbkStorage : IDisposable
     {
         if (_salvage != null && sb.Offset < 0)
             return _salvage.GetDigestMap().ContainsKey(sb.Offset) ? null : StringTable.Text130();
-        string? e = _check(sb, default);
+        string? e = CheckRecord(sb, default);
         if (e != null) return e;
         if (sb.Offset < 0 || sb.Offset + sb.CompressedSize > View.Size)
             return StringTable.Text129();
@@ -554,7 +554,7 @@ public sealed partial class VbkStorage : IDisposable
 
     /// <summary>Serves blocks recovered by the salvage. A null return means the bytes must
     /// still be verified and decoded.</summary>
-    private string? _stage(StoreBlock b, Span<byte> d, ref int len)
+    private string? ServeSalvaged(StoreBlock b, Span<byte> d, ref int len)
     {
         // Only salvaged blocks with negative offsets are served here; those offsets are keys into
         // the digest map, not file positions.
@@ -567,7 +567,7 @@ public sealed partial class VbkStorage : IDisposable
     }
 
     /// <summary>The digest, key and size checks applied before a block is decoded.</summary>
-    private static string? _check(StoreBlock b, ReadOnlySpan<byte> digest)
+    private static string? CheckRecord(StoreBlock b, ReadOnlySpan<byte> digest)
     {
         // Digests are compared only when both sides are 16-byte values and not all zero; an
         // all-zero digest on either side skips the check.
@@ -582,14 +582,14 @@ public sealed partial class VbkStorage : IDisposable
 
     /// <summary>Decode a block; a compression-7 block that fails with one of four errors is
     /// retried another way.</summary>
-    private string? _decode(StoreBlock b, ReadOnlySpan<byte> raw, Span<byte> dest, out int len)
+    private string? DecodeWithRetry(StoreBlock b, ReadOnlySpan<byte> raw, Span<byte> dest, out int len)
     {
-        string? err = _verify(raw, b, dest, out len);
+        string? err = DecodeInto(raw, b, dest, out len);
         if (err == null) return null;
         // The retry is limited to compression 7 and these four decode errors; other failures are
         // returned unchanged.
         bool mis = b.Compression == 7 && (err == StringTable.Text134() || err == StringTable.Text135() || err == StringTable.Text136() || err == StringTable.Text137());
-        if (mis && _retryAsPointer(b, dest, out len, 65536)) return null;
+        if (mis && RetryNearOffset(b, dest, out len, 65536)) return null;
         return err;
     }
 
@@ -630,7 +630,7 @@ public sealed partial class VbkStorage : IDisposable
 
     /// <summary>Read a directory-entry vector and decode every entry; sub-folders are
     /// followed up to a depth of 8.</summary>
-    private List<DirEntry> _dir(long root, ulong count, int depth)
+    private List<DirEntry> ReadDirEntries(long root, ulong count, int depth)
     {
         var list = new List<DirEntry>();
         if (count == 0) return list;
@@ -648,7 +648,7 @@ public sealed partial class VbkStorage : IDisposable
             if (e.IsFolder && depth < 8)
             {
                 var (dRoot, dCount) = e.DataLocation;
-                e.Children.AddRange(_dir(dRoot, dCount, depth + 1));
+                e.Children.AddRange(ReadDirEntries(dRoot, dCount, depth + 1));
             }
             list.Add(e);
         }
