@@ -16,9 +16,9 @@ public sealed class DirEntry
     internal byte[] GetRawData() => _raw;
     public List<DirEntry> Children => _children;
 
-    public bool IsFolder => Kind == 1;
-    public bool IsFile => Kind == 3;
-    public bool IsIncrement => Kind == 5;
+    public bool IsFolder => Kind == VbkConst.DirSubFolder;
+    public bool IsFile => Kind == VbkConst.DirIntFib;
+    public bool IsIncrement => Kind == VbkConst.DirIncrement;
 
     // File/folder body layout: data location root at +148 and count at +156;
     // blocks root at +152; block count at +160; logical size at +168.

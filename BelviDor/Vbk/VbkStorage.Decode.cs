@@ -26,12 +26,12 @@ public sealed partial class VbkStorage
         var output = dest[..(int)b.SourceSize];
         switch (b.Compression)
         {
-            case -1:
+            case VbkConst.CompPlain:
                 if (raw.Length < output.Length) return "stored block is shorter than its size";
                 raw[..output.Length].CopyTo(output);
                 break;
-            case 7:
-                if (raw.Length < 12 || BinaryPrimitives.ReadUInt32LittleEndian(raw) != 0xF800000F)
+            case VbkConst.CompLz4:
+                if (raw.Length < 12 || BinaryPrimitives.ReadUInt32LittleEndian(raw) != VbkConst.Lz4Magic)
                     return StringTable.Text134();
                 if (BinaryPrimitives.ReadUInt32LittleEndian(raw[8..]) != b.SourceSize)
                     return StringTable.Text135();
@@ -40,7 +40,7 @@ public sealed partial class VbkStorage
                 if (Checksums.Crc32C(output) != BinaryPrimitives.ReadUInt32LittleEndian(raw[4..]))
                     return StringTable.Text137();
                 break;
-            case 3 or 4:
+            case VbkConst.CompZlh or VbkConst.CompZll:
                 // The two zlib levels share one stream format; the stream must fill the block
                 // exactly, with nothing left over.
                 try
@@ -77,7 +77,7 @@ public sealed partial class VbkStorage
         var hits = new List<int>();
         for (int at = area.AsSpan().IndexOf((byte)0x0F); at >= 0 && at + b.CompressedSize <= area.Length;)
         {
-            if (BinaryPrimitives.ReadUInt32LittleEndian(area.AsSpan(at)) == 0xF800000F
+            if (BinaryPrimitives.ReadUInt32LittleEndian(area.AsSpan(at)) == VbkConst.Lz4Magic
                 && BinaryPrimitives.ReadUInt32LittleEndian(area.AsSpan(at + 8)) == b.SourceSize
                 && from + at != b.Offset)
                 hits.Add(at);
@@ -121,7 +121,7 @@ public sealed partial class VbkStorage
             for (int m = span.IndexOf((byte)0x0F); m >= 0 && m + 12 <= got && !first;)
             {
                 uint length = BinaryPrimitives.ReadUInt32LittleEndian(span[(m + 8)..]);
-                first = BinaryPrimitives.ReadUInt32LittleEndian(span[m..]) == 0xF800000F && length is > 0 and <= 64u << 20;
+                first = BinaryPrimitives.ReadUInt32LittleEndian(span[m..]) == VbkConst.Lz4Magic && length is > 0 and <= VbkConst.MaxBlockSource;
                 int next = span[(m + 1)..].IndexOf((byte)0x0F);
                 m = next < 0 ? -1 : m + 1 + next;
             }

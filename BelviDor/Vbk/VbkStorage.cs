@@ -187,10 +187,10 @@ public sealed partial class VbkStorage : IDisposable
         // Reference equality keys the map on the exact synthesized entry objects, since distinct
         // entries could compare equal by value.
         var byFile = new Dictionary<DirEntry, BlockGroup>(ReferenceEqualityComparer.Instance);
-        var rootDir = Entry(1, StringTable.Text109(), 0, 0);
+        var rootDir = Entry(VbkConst.DirSubFolder, StringTable.Text109(), 0, 0);
         foreach (BlockGroup f in salvage.GetGroups())
         {
-            var e = Entry(3, f.Name, (ulong)f.Blocks.Length, f.GetSize());
+            var e = Entry(VbkConst.DirIntFib, f.Name, (ulong)f.Blocks.Length, f.GetSize());
             rootDir.Children.Add(e);
             byFile[e] = f;
         }
@@ -203,7 +203,7 @@ public sealed partial class VbkStorage : IDisposable
     {
         // Entries are laid out as 192-byte records matching the ones ReadDirEntries decodes, so
         // salvaged entries read the same way as parsed ones.
-        var raw = new byte[192];
+        var raw = new byte[VbkConst.DirRecordSize];
         var n = System.Text.Encoding.UTF8.GetBytes(name);
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(raw, type);
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(raw.AsSpan(4), (uint)n.Length);
@@ -227,7 +227,7 @@ public sealed partial class VbkStorage : IDisposable
     private static List<SnapshotSlot> FindSlots(SourceView v)
     {
         var marks = new List<SnapshotSlot>();
-        var ready = SnapshotSlot.TryParse(v, 4096);
+        var ready = SnapshotSlot.TryParse(v, VbkConst.Slot1Offset);
         // Slot copies are probed right after the first one at each known slot size, plus the size
         // implied by the first copy's bank count; the sorted set drops duplicate sizes.
         var slotSizes = new SortedSet<int> { SnapshotSlot.SizeFor(2976u), SnapshotSlot.SizeFor(248u), SnapshotSlot.SizeFor(32512u) };
@@ -238,7 +238,7 @@ public sealed partial class VbkStorage : IDisposable
         }
         foreach (int size in slotSizes)
         {
-            var s = SnapshotSlot.TryParse(v, 4096L + size);
+            var s = SnapshotSlot.TryParse(v, VbkConst.Slot1Offset + size);
             if (s != null) marks.Add(s);
         }
         return marks;
@@ -289,7 +289,7 @@ public sealed partial class VbkStorage : IDisposable
             // little-endian marker value.
             while (at >= 0 && at + 4 <= got)
             {
-                if (System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(span[at..]) == 0xF800000F)
+                if (System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(span[at..]) == VbkConst.Lz4Magic)
                 {
                     foundLength = true;
                     break;
@@ -494,7 +494,7 @@ public sealed partial class VbkStorage : IDisposable
     {
         // The destination is sized from the block's source size, capped at 64 MiB, matching the
         // limit CheckRecord enforces.
-        var dest = new byte[(int)Math.Min(sb.SourceSize, 64u << 20)];
+        var dest = new byte[(int)Math.Min(sb.SourceSize, VbkConst.MaxBlockSource)];
         string? err = VerifyStoredBlockInto(sb, tableDigest, dest, out int len);
         return err != null
             ? new BlockReadResult(null, err)
@@ -575,7 +575,7 @@ public sealed partial class VbkStorage : IDisposable
             && !digest.SequenceEqual(b.Digest))
             return StringTable.Text132();
         if (b.KeySetPresent) return StringTable.Text133();
-        if (b.SourceSize > 64u << 20 || b.CompressedSize > 64u << 20)
+        if (b.SourceSize > VbkConst.MaxBlockSource || b.CompressedSize > VbkConst.MaxBlockSource)
             return StringTable.Text131();
         return null;
     }
@@ -588,7 +588,7 @@ public sealed partial class VbkStorage : IDisposable
         if (err == null) return null;
         // The retry is limited to compression 7 and these four decode errors; other failures are
         // returned unchanged.
-        bool mis = b.Compression == 7 && (err == StringTable.Text134() || err == StringTable.Text135() || err == StringTable.Text136() || err == StringTable.Text137());
+        bool mis = b.Compression == VbkConst.CompLz4 && (err == StringTable.Text134() || err == StringTable.Text135() || err == StringTable.Text136() || err == StringTable.Text137());
         if (mis && RetryNearOffset(b, dest, out len, 65536)) return null;
         return err;
     }
@@ -634,7 +634,7 @@ public sealed partial class VbkStorage : IDisposable
     {
         var list = new List<DirEntry>();
         if (count == 0) return list;
-        var vec = OpenBlockTable(root, count, 192);
+        var vec = OpenBlockTable(root, count, VbkConst.DirRecordSize);
         for (long i = 0; i < vec.Length(); i++)
         {
             var raw = vec.ReadAt(i);
