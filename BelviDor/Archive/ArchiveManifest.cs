@@ -8,49 +8,50 @@ namespace Archive;
 /// </summary>
 internal sealed class ArchiveManifest
 {
-    private uint _version;
-    private int _count;
-    private long _offset;
-    private long _totalSize;
-    private int _flags;
-    private int _headerSize;
-    private int _pageSize;
+    private uint _blockSize;
+    private int _runCount;
+    private long _referencedCount;
+    private long _missingCount;
+    private int _firstSlot;
+    private int _orphanCount;
+    private int _preChainSlotCount;
 
     private readonly List<StoreBlock> _blocks = [];
     private readonly List<BlockGroup> _groups = [];
     /// <summary>
-    /// Digests are keyed by a 64-bit number, separately from the digest carried in each StoreBlock.
+    /// Synthesized block bytes, keyed by the negative offset that their StoreBlock carries in place
+    /// of a file position.
     /// </summary>
-    private readonly Dictionary<long, byte[]> _digestMap = [];
-    private readonly List<string> _names = [];
+    private readonly Dictionary<long, byte[]> _carvedBlocks = [];
+    private readonly List<string> _messages = [];
 
-    public uint GetVersion() => _version;
+    public uint GetBlockSize() => _blockSize;
 
-    public void SetVersion(uint version) => _version = version;
+    public void SetBlockSize(uint blockSize) => _blockSize = blockSize;
 
     public List<StoreBlock> GetBlocks() => _blocks;
 
     public List<BlockGroup> GetGroups() => _groups;
 
-    public Dictionary<long, byte[]> GetDigestMap() => _digestMap;
+    public Dictionary<long, byte[]> GetCarvedBlocks() => _carvedBlocks;
 
-    public List<string> GetNames() => _names;
+    public List<string> GetMessages() => _messages;
 
-    public int GetCount() => _count;
+    public int GetRunCount() => _runCount;
 
-    public void SetCount(int count) => _count = count;
+    public void SetRunCount(int runCount) => _runCount = runCount;
 
-    public long GetOffset() => _offset;
+    public long GetReferencedCount() => _referencedCount;
 
-    public void SetOffset(long offset) => _offset = offset;
+    public void SetReferencedCount(long referencedCount) => _referencedCount = referencedCount;
 
-    public long GetTotalSize() => _totalSize;
+    public long GetMissingCount() => _missingCount;
 
-    public void SetTotalSize(long totalSize) => _totalSize = totalSize;
+    public void SetMissingCount(long missingCount) => _missingCount = missingCount;
 
-    internal int GetFlags() => _flags;
+    internal int GetFirstSlot() => _firstSlot;
 
-    internal void SetFlags(int flags) => _flags = flags;
+    internal void SetFirstSlot(int firstSlot) => _firstSlot = firstSlot;
 
     /// <summary>
     /// Builds a BlockGroup from an int and an int array; it must be assigned before use, because no
@@ -58,11 +59,11 @@ internal sealed class ArchiveManifest
     /// </summary>
     internal Func<int, int[], BlockGroup> Factory { get; set; }
 
-    internal int GetHeaderSize() => _headerSize;
+    internal int GetOrphanCount() => _orphanCount;
 
-    internal void SetHeaderSize(int headerSize) => _headerSize = headerSize;
+    internal void SetOrphanCount(int orphanCount) => _orphanCount = orphanCount;
 
-    internal int GetPageSize() => _pageSize;
+    internal int GetPreChainSlotCount() => _preChainSlotCount;
 
-    internal void SetPageSize(int pageSize) => _pageSize = pageSize;
+    internal void SetPreChainSlotCount(int preChainSlotCount) => _preChainSlotCount = preChainSlotCount;
 }

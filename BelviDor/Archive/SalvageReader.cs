@@ -195,8 +195,8 @@ namespace Archive
             // already limited it to 256 KiB, 512 KiB, 1 MiB, 4 MiB or 8 MiB.
             container.RecordSize = BinaryPrimitives.ReadUInt32LittleEndian(container.ReadBlock(container.RunGroups.RunSlots.Values.First()[0]));
             ArchiveManifest manifest = new();
-            manifest.SetVersion(container.RecordSize);
-            manifest.SetCount(container.RunGroups.RunStarts.Count);
+            manifest.SetBlockSize(container.RecordSize);
+            manifest.SetRunCount(container.RunGroups.RunStarts.Count);
             container.Output = manifest;
             // This placeholder makes entry 0, so real catalog indices start at 1 and ApplyRecord
             // can use 0 for digests absent from the catalog.
@@ -327,12 +327,12 @@ namespace Archive
             container.ReserveSlots = [.. container.EnumerateSlots().Where(container.IsValidSlot)];
             // When reserve blocks exist, layer slot 0 is kept for them and the orphans start at 1.
             int first = container.ReserveSlots.Count > 0 ? 1 : 0;
-            container.Output.SetFlags(first);
+            container.Output.SetFirstSlot(first);
             container.Output.GetGroups().Add(container.BuildMftTable(first, null));
             // Kept so RebuildMftLayout can rebuild the table with a shifted start or an explicit
             // placement.
             container.Output.Factory = container.BuildMftTable;
-            container.Output.GetNames().Add(string.Concat(
+            container.Output.GetMessages().Add(string.Concat(
                 StringTable.Text37(),
                 container.RunGroups.RunStarts.Count.ToString(),
                 StringTable.Text38(),
@@ -344,12 +344,12 @@ namespace Archive
                 StringTable.Text43()));
             if (container.OrphanSlots.Count > 0 || first > 0)
             {
-                container.Output.GetNames().Add(string.Concat(container.OrphanSlots.Count.ToString(StringTable.Text40()), StringTable.Text44(), StringTable.Text45()));
+                container.Output.GetMessages().Add(string.Concat(container.OrphanSlots.Count.ToString(StringTable.Text40()), StringTable.Text44(), StringTable.Text45()));
             }
 
             if (container.SingleSlots.Count > 0)
             {
-                container.Output.GetNames().Add(string.Concat(container.SingleSlots.Count.ToString(), StringTable.Text46()));
+                container.Output.GetMessages().Add(string.Concat(container.SingleSlots.Count.ToString(), StringTable.Text46()));
             }
 
             return container.Output;
@@ -488,13 +488,13 @@ namespace Archive
         public static void RebuildMftLayout(ArchiveManifest archive, Func<long, byte[]> read)
         {
             BlockGroup source = archive.GetGroups()[0];
-            uint blockSize = archive.GetVersion();
+            uint blockSize = archive.GetBlockSize();
             for (int attempt = 0; attempt < 4; attempt++)
             {
                 MftInfo info = InspectNtfs(source, blockSize, read);
                 if (info == null)
                 {
-                    archive.GetNames().Add(StringTable.Text47());
+                    archive.GetMessages().Add(StringTable.Text47());
                     return;
                 }
 
@@ -508,8 +508,8 @@ namespace Archive
                     // -100 MiB needs one step.
                     long region = 1088L * blockSize;
                     int move = (int)((-from + region - 1) / region);
-                    archive.SetFlags(archive.GetFlags() + move);
-                    source = archive.Factory(archive.GetFlags(), null);
+                    archive.SetFirstSlot(archive.GetFirstSlot() + move);
+                    source = archive.Factory(archive.GetFirstSlot(), null);
                     archive.GetGroups()[0] = source;
                 }
                 else
@@ -519,7 +519,7 @@ namespace Archive
                         int[] map = AlignGroups(archive, source, blockSize, info, from, read);
                         if (map != null)
                         {
-                            source = archive.Factory(archive.GetFlags(), map);
+                            source = archive.Factory(archive.GetFirstSlot(), map);
                             archive.GetGroups()[0] = source;
                         }
                     }
@@ -545,9 +545,9 @@ namespace Archive
             state.BaseOffset = from;
             state.Volume = source;
             state.Reader = read;
-            state.FirstSlot = archive.GetFlags();
-            int count = archive.GetHeaderSize();
-            int pageSize = archive.GetPageSize();
+            state.FirstSlot = archive.GetFirstSlot();
+            int count = archive.GetOrphanCount();
+            int slotLimit = archive.GetPreChainSlotCount();
             if (count == 0)
             {
                 return null;
@@ -579,7 +579,7 @@ namespace Archive
                 // Leaves room for the groups still to come while keeping their order. With 170
                 // pre-chain slots and 10 groups, group 0 can go no higher than 160 and group 9 no
                 // higher than 169.
-                int maxFirst = pageSize - (count - invocation);
+                int maxFirst = slotLimit - (count - invocation);
                 for (int slot = next; slot <= maxFirst; slot++)
                 {
                     (int score, int sample) = SampleSignatures(invocation, slot, ref state);
@@ -634,7 +634,7 @@ namespace Archive
                 }
             }
 
-            archive.GetNames().Add(string.Concat(
+            archive.GetMessages().Add(string.Concat(
                 StringTable.Text48(),
                 count.ToString(StringTable.Text40()),
                 StringTable.Text49(),
@@ -910,7 +910,7 @@ namespace Archive
             context.Output = archive;
             if (from < 0)
             {
-                context.Output.GetNames().Add(StringTable.Text55());
+                context.Output.GetMessages().Add(StringTable.Text55());
                 return;
             }
 
@@ -1091,7 +1091,7 @@ namespace Archive
                 tableText = string.Concat(StringTable.Text67(), partitionText);
             }
 
-            context.Output.GetNames().Add(string.Concat(summary, bootText, tableText, StringTable.Text73()));
+            context.Output.GetMessages().Add(string.Concat(summary, bootText, tableText, StringTable.Text73()));
         }
 
         /// <summary>
@@ -1502,8 +1502,8 @@ namespace Archive
 
                 // AlignGroups reads these back as the orphan count and as the bound for their
                 // placement.
-                Output.SetHeaderSize(OrphanSlots.Count);
-                Output.SetPageSize(firstSlot);
+                Output.SetOrphanCount(OrphanSlots.Count);
+                Output.SetPreChainSlotCount(firstSlot);
                 foreach (List<(long, long)> batch in ChainedRuns.Values)
                 {
                     slots.AddRange(batch);
@@ -1559,8 +1559,8 @@ namespace Archive
                     }
                 }
 
-                Output.SetOffset(map.ReferencedCount);
-                Output.SetTotalSize(map.NewCount);
+                Output.SetReferencedCount(map.ReferencedCount);
+                Output.SetMissingCount(map.NewCount);
                 BlockGroup result = new() { Name = StringTable.Text258(), Blocks = map.Blocks };
                 result.SetSize((ulong)map.Blocks.Length * RecordSize);
                 return result;

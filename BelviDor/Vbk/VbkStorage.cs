@@ -170,7 +170,7 @@ public sealed partial class VbkStorage : IDisposable
         catch (Exception ex) when (ex is IOException or ArgumentException or IndexOutOfRangeException or OverflowException or KeyNotFoundException) { return null; }
         if (salvage == null) return null;
 
-        var header = new StorageHeader(13, 1, StringTable.Text106(), 13, salvage.GetVersion(), false);
+        var header = new StorageHeader(13, 1, StringTable.Text106(), 13, salvage.GetBlockSize(), false);
         var slot = new SnapshotSlot(0, false, 0, (ulong)asRead.PhysicalSize, -1, 0, -1, 0, 0, Array.Empty<BankRef>());
         var vbk = new VbkStorage(asRead, asRead, header, slot, Array.Empty<SnapshotSlot>(), repairs, notes, true)
         {
@@ -179,10 +179,10 @@ public sealed partial class VbkStorage : IDisposable
         // Backfill linking reads blocks through ReadSalvagedBlock, so the storage object must exist
         // with _salvage set before this call.
         try { SalvageReader.LinkBackfillCopies(salvage, vbk.ReadSalvagedBlock); }
-        catch (Exception ex) when (ex is IOException or ArgumentException or IndexOutOfRangeException or OverflowException) { salvage.GetNames().Add(StringTable.Text107() + ex.Message); }
-        repairs.AddRange(salvage.GetNames());
-        if (salvage.GetTotalSize() > 0)
-            notes.Add(salvage.GetTotalSize().ToString(StringTable.Text40()) + StringTable.Text108());
+        catch (Exception ex) when (ex is IOException or ArgumentException or IndexOutOfRangeException or OverflowException) { salvage.GetMessages().Add(StringTable.Text107() + ex.Message); }
+        repairs.AddRange(salvage.GetMessages());
+        if (salvage.GetMissingCount() > 0)
+            notes.Add(salvage.GetMissingCount().ToString(StringTable.Text40()) + StringTable.Text108());
 
         // Reference equality keys the map on the exact synthesized entry objects, since distinct
         // entries could compare equal by value.
@@ -539,7 +539,7 @@ public sealed partial class VbkStorage : IDisposable
     public string? CheckStoredBlockHeader(StoreBlock sb)
     {
         if (_salvage != null && sb.Offset < 0)
-            return _salvage.GetDigestMap().ContainsKey(sb.Offset) ? null : StringTable.Text130();
+            return _salvage.GetCarvedBlocks().ContainsKey(sb.Offset) ? null : StringTable.Text130();
         string? e = CheckRecord(sb, default);
         if (e != null) return e;
         if (sb.Offset < 0 || sb.Offset + sb.CompressedSize > View.Size)
@@ -557,9 +557,9 @@ public sealed partial class VbkStorage : IDisposable
     private string? ServeSalvaged(StoreBlock b, Span<byte> d, ref int len)
     {
         // Only salvaged blocks with negative offsets are served here; those offsets are keys into
-        // the digest map, not file positions.
+        // the carved-block map, not file positions.
         if (_salvage == null || b.Offset >= 0) return null;
-        if (!_salvage.GetDigestMap().TryGetValue(b.Offset, out var carved)) return StringTable.Text130();
+        if (!_salvage.GetCarvedBlocks().TryGetValue(b.Offset, out var carved)) return StringTable.Text130();
         if (d.Length < carved.Length) return StringTable.Text131();
         carved.CopyTo(d);
         len = carved.Length;
