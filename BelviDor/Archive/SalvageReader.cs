@@ -17,12 +17,12 @@ namespace Archive
         /// A row's index block holds 89 mapping entries of 46 bytes, 4094 of its 4096 bytes.
         /// </summary>
         private const int mappingEntrySize = 46;
-        private const int mappingEntryShift = 89;
+        private const int mappingEntriesPerBlock = 89;
         /// <summary>
         /// Catalog slots hold 68 entries of 60 bytes, 4080 bytes in all.
         /// </summary>
         private const int catalogEntrySize = 60;
-        private const int catalogEntryShift = 68;
+        private const int catalogEntriesPerSlot = 68;
         private const int slotsPerGroup = 1088;
         /// <summary>
         /// A chain slot holds 170 triples of 24 bytes, 4080 bytes in all.
@@ -40,7 +40,7 @@ namespace Archive
         /// </summary>
         public static ArchiveManifest Rebuild(BelviDor.Vbk.SourceView view)
         {
-            RebuildState container = new();
+            RebuildState state = new();
             long physicalSize = view.PhysicalSize;
             if (physicalSize < 268435456)
             {
@@ -48,30 +48,30 @@ namespace Archive
             }
 
             (long Start, long End) scanWindow = FindScanWindow(view, physicalSize);
-            container.WindowStart = scanWindow.Start;
-            container.WindowEnd = scanWindow.End;
+            state.WindowStart = scanWindow.Start;
+            state.WindowEnd = scanWindow.End;
             // The whole window goes into one array, so an empty window, or one over 1.5 GiB, is
             // refused rather than read.
-            if (container.WindowEnd <= container.WindowStart || container.WindowEnd - container.WindowStart > maximumSourceSize)
+            if (state.WindowEnd <= state.WindowStart || state.WindowEnd - state.WindowStart > maximumSourceSize)
             {
                 return null;
             }
 
-            container.WindowBytes = new byte[container.WindowEnd - container.WindowStart];
-            if (view.Read(container.WindowStart, container.WindowBytes) != container.WindowBytes.Length)
+            state.WindowBytes = new byte[state.WindowEnd - state.WindowStart];
+            if (view.Read(state.WindowStart, state.WindowBytes) != state.WindowBytes.Length)
             {
                 return null;
             }
 
             SortedDictionary<long, int> extents = [];
-            for (long offset = container.WindowStart; offset + slotSize <= container.WindowEnd; offset += slotSize)
+            for (long offset = state.WindowStart; offset + slotSize <= state.WindowEnd; offset += slotSize)
             {
-                if (ReadRunLength(container.ReadBlock(offset)) is int length)
+                if (ReadRunLength(state.ReadBlock(offset)) is int length)
                 {
                     // A run is a header plus length data slots, and its last slot may lie past the
                     // window end, where ReadBlock returns empty. With length 16, a header at
                     // WindowEnd - 16 x 4096 is accepted.
-                    if (offset + slotSize * (long)(length + 1) <= container.WindowEnd + slotSize)
+                    if (offset + slotSize * (long)(length + 1) <= state.WindowEnd + slotSize)
                     {
                         extents[offset] = length;
                     }
@@ -83,66 +83,66 @@ namespace Archive
                 return null;
             }
 
-            Dictionary<(long, long), int> back = [];
-            for (long offset = container.WindowStart; offset + slotSize <= container.WindowEnd; offset += slotSize)
+            Dictionary<(long, long), int> backRefs = [];
+            for (long offset = state.WindowStart; offset + slotSize <= state.WindowEnd; offset += slotSize)
             {
-                ReadOnlySpan<byte> extent = container.ReadBlock(offset);
+                ReadOnlySpan<byte> extent = state.ReadBlock(offset);
                 // Bytes 8 to 15 of a data slot hold the run's start id in the high half and its
                 // index in the low half. Index d points back to the header d + 1 slots earlier.
                 // Only headers recorded above, and indices within that run's length, count.
-                long back64 = BinaryPrimitives.ReadInt64LittleEndian(extent[8..]);
-                long start = back64 >> 32, delta = back64 & 0xFFFFFFFF;
-                if (back64 > 0 && start < slotSize && delta < 1048576)
+                long backRef = BinaryPrimitives.ReadInt64LittleEndian(extent[8..]);
+                long start = backRef >> 32, delta = backRef & 0xFFFFFFFF;
+                if (backRef > 0 && start < slotSize && delta < 1048576)
                 {
                     long candidateOffset = offset - slotSize * (delta + 1);
                     if (extents.TryGetValue(candidateOffset, out int expectedLimit) && delta < expectedLimit)
                     {
-                        back[(start, candidateOffset)] = back.GetValueOrDefault((start, candidateOffset)) + 1;
+                        backRefs[(start, candidateOffset)] = backRefs.GetValueOrDefault((start, candidateOffset)) + 1;
                     }
                 }
             }
 
-            List<ClusterGroup> classes = [];
+            List<RunSet> runSets = [];
             // Headers sharing a start id are ordered by offset, and the n-th goes to class n.
             // Repeated copies of the run set therefore fall into separate classes that compete
             // below.
-            foreach (var byStart in back.Keys.GroupBy(k => k.Item1))
+            foreach (var byStart in backRefs.Keys.GroupBy(k => k.Item1))
             {
                 int index = 0;
                 foreach ((long _, long block) in byStart.OrderBy(k => k.Item2))
                 {
-                    while (classes.Count <= index)
+                    while (runSets.Count <= index)
                     {
-                        classes.Add(new ClusterGroup());
+                        runSets.Add(new RunSet());
                     }
 
-                    classes[index].RunStarts[byStart.Key] = block;
-                    classes[index].RunLengths[byStart.Key] = extents[block];
+                    runSets[index].RunStarts[byStart.Key] = block;
+                    runSets[index].RunLengths[byStart.Key] = extents[block];
                     index++;
                 }
             }
 
-            if (classes.Count == 0)
+            if (runSets.Count == 0)
             {
                 return null;
             }
 
-            container.RecordSize = 0;
-            GroupCursor cursor = default;
-            foreach (ClusterGroup node in classes)
+            state.RecordSize = 0;
+            RunSetCursor cursor = default;
+            foreach (RunSet runSet in runSets)
             {
                 // Tokens are resolved only against the class being scored.
-                cursor.Group = node;
-                foreach (KeyValuePair<long, long> entry in node.RunStarts)
+                cursor.RunSet = runSet;
+                foreach (KeyValuePair<long, long> entry in runSet.RunStarts)
                 {
                     entry.Deconstruct(out long start, out long offset);
-                    for (int invocation = 0; invocation < node.RunLengths[start]; invocation++)
+                    for (int rowIndex = 0; rowIndex < runSet.RunLengths[start]; rowIndex++)
                     {
-                        long rowOffset = offset + slotSize * (long)(invocation + 1);
-                        ReadOnlySpan<byte> row = container.ReadBlock(rowOffset);
+                        long rowOffset = offset + slotSize * (long)(rowIndex + 1);
+                        ReadOnlySpan<byte> row = state.ReadBlock(rowOffset);
                         // A row must carry its own token at bytes 8 to 15. A slot past the window
                         // reads as empty and is skipped as well.
-                        if (row.IsEmpty || BinaryPrimitives.ReadInt64LittleEndian(row[8..]) != (start << 32 | (uint)invocation))
+                        if (row.IsEmpty || BinaryPrimitives.ReadInt64LittleEndian(row[8..]) != (start << 32 | (uint)rowIndex))
                         {
                             continue;
                         }
@@ -161,7 +161,7 @@ namespace Archive
                             }
 
                             long next = ResolveToken(raw, ref cursor);
-                            if (next < 0 || !IsIndexBlock(container.ReadBlock(next)))
+                            if (next < 0 || !IsIndexBlock(state.ReadBlock(next)))
                             {
                                 ok = false;
                             }
@@ -176,8 +176,8 @@ namespace Archive
                         if (ok && pairs.Count != 0 && pairs.Count <= 13)
                         {
                             // Rows are keyed in the same token form that ResolveToken takes.
-                            node.RunSlots[start << 32 | (uint)invocation] = [.. pairs];
-                            node.Score += pairs.Count;
+                            runSet.Rows[start << 32 | (uint)rowIndex] = [.. pairs];
+                            runSet.Score += pairs.Count;
                         }
                     }
                 }
@@ -185,26 +185,26 @@ namespace Archive
 
             // The class with the most resolved index blocks wins. On a tie the earlier class stays
             // first, because the ordering is stable.
-            container.RunGroups = classes.OrderByDescending(c => c.Score).First();
-            if (container.RunGroups.RunSlots.Count == 0)
+            state.Selected = runSets.OrderByDescending(c => c.Score).First();
+            if (state.Selected.Rows.Count == 0)
             {
                 return null;
             }
 
             // The record size comes from the first index block of the first row. IsIndexBlock has
             // already limited it to 256 KiB, 512 KiB, 1 MiB, 4 MiB or 8 MiB.
-            container.RecordSize = BinaryPrimitives.ReadUInt32LittleEndian(container.ReadBlock(container.RunGroups.RunSlots.Values.First()[0]));
+            state.RecordSize = BinaryPrimitives.ReadUInt32LittleEndian(state.ReadBlock(state.Selected.Rows.Values.First()[0]));
             ArchiveManifest manifest = new();
-            manifest.SetBlockSize(container.RecordSize);
-            manifest.SetRunCount(container.RunGroups.RunStarts.Count);
-            container.Output = manifest;
+            manifest.SetBlockSize(state.RecordSize);
+            manifest.SetRunCount(state.Selected.RunStarts.Count);
+            state.Output = manifest;
             // This placeholder makes entry 0, so real catalog indices start at 1 and ApplyRecord
             // can use 0 for digests absent from the catalog.
-            container.Output.GetBlocks().Add(new StoreBlock(-1, 0, new byte[16], -1, container.RecordSize, container.RecordSize, false));
-            container.DigestIndex = [];
-            foreach (long offset in container.EnumerateSlots())
+            state.Output.GetBlocks().Add(new StoreBlock(-1, 0, new byte[16], -1, state.RecordSize, state.RecordSize, false));
+            state.DigestIndex = [];
+            foreach (long offset in state.EnumerateSlots())
             {
-                ReadOnlySpan<byte> bytes = container.ReadBlock(offset);
+                ReadOnlySpan<byte> bytes = state.ReadBlock(offset);
                 if (bytes.IsEmpty || IsIndexBlock(bytes))
                 {
                     continue;
@@ -223,33 +223,33 @@ namespace Archive
 
                 if (populated >= 3)
                 {
-                    for (int index = 0; index < catalogEntryShift; index++)
+                    for (int index = 0; index < catalogEntriesPerSlot; index++)
                     {
                         if (TryParseBlock(bytes.Slice(index * catalogEntrySize, catalogEntrySize), physicalSize, out StoreBlock entry))
                         {
                             UInt128 digest = BinaryPrimitives.ReadUInt128LittleEndian(entry.Digest);
                             // The first entry seen for a digest keeps its index; later duplicates
                             // are dropped.
-                            if (!container.DigestIndex.ContainsKey(digest))
+                            if (!state.DigestIndex.ContainsKey(digest))
                             {
-                                container.DigestIndex[digest] = container.Output.GetBlocks().Count;
-                                container.Output.GetBlocks().Add(entry);
+                                state.DigestIndex[digest] = state.Output.GetBlocks().Count;
+                                state.Output.GetBlocks().Add(entry);
                             }
                         }
                     }
                 }
             }
 
-            if (container.DigestIndex.Count == 0)
+            if (state.DigestIndex.Count == 0)
             {
                 return null;
             }
 
-            container.ChainedRuns = [];
-            container.SingleSlots = [];
-            foreach (long offset in container.EnumerateSlots())
+            state.Chains = [];
+            state.SingleRows = [];
+            foreach (long offset in state.EnumerateSlots())
             {
-                ReadOnlySpan<byte> bytes = container.ReadBlock(offset);
+                ReadOnlySpan<byte> bytes = state.ReadBlock(offset);
                 if (bytes.IsEmpty || IsIndexBlock(bytes))
                 {
                     continue;
@@ -279,11 +279,11 @@ namespace Archive
                     // (-1, record size, 0) marks an empty layer slot. Any other triple must name a
                     // known row with a count of 1 to 1088. A slot holding only placeholders, or
                     // only zeros, is ignored.
-                    if (raw == -1 && delta == 0 && slot == container.RecordSize)
+                    if (raw == -1 && delta == 0 && slot == state.RecordSize)
                     {
                         entries.Add((-1, 0));
                     }
-                    else if (container.RunGroups.RunSlots.ContainsKey(raw) && delta > 0 && delta <= slotsPerGroup)
+                    else if (state.Selected.Rows.ContainsKey(raw) && delta > 0 && delta <= slotsPerGroup)
                     {
                         entries.Add((raw, delta));
                         exact = true;
@@ -302,57 +302,57 @@ namespace Archive
                         // orphans.
                         if (entries.Count == 1)
                         {
-                            container.SingleSlots.Add(entries[0].Item1);
+                            state.SingleRows.Add(entries[0].Item1);
                         }
                         else
                         {
                             // This is keyed by the chain slot's own token, so the sorted map fixes
                             // the order in which the batches are laid out.
-                            container.ChainedRuns[container.FindSlotIndex(offset)] = entries;
+                            state.Chains[state.FindSlotToken(offset)] = entries;
                         }
                     }
                 }
             }
 
-            container.ChainedSlots = [.. container.ChainedRuns.Values.SelectMany(v => v).Where(o => o.Item1 != -1).Select(o => o.Item1)];
-            // Smallest chain-slot token; IsCandidate compares row tokens against it.
-            container.FirstChainOffset = container.ChainedRuns.Count > 0 ? container.ChainedRuns.Keys.First() : long.MaxValue;
+            state.ChainedRows = [.. state.Chains.Values.SelectMany(v => v).Where(o => o.Item1 != -1).Select(o => o.Item1)];
+            // Smallest chain-slot token; IsOrphanRow compares row tokens against it.
+            state.FirstChainToken = state.Chains.Count > 0 ? state.Chains.Keys.First() : long.MaxValue;
             // Orphans are rows that no chain or single slot names and whose tokens sort below the
             // first chain slot. They are sorted by token, so their default order is fixed.
-            container.OrphanSlots = [.. container.RunGroups.RunSlots.Keys.Where(container.IsCandidate).OrderBy(k => k)];
-            container.AllRunSlots = [.. container.RunGroups.RunSlots.Values.SelectMany(o => o)];
-            container.MinGroupKey = container.RunGroups.RunSlots.Keys.Min();
+            state.OrphanRows = [.. state.Selected.Rows.Keys.Where(state.IsOrphanRow).OrderBy(k => k)];
+            state.IndexBlocks = [.. state.Selected.Rows.Values.SelectMany(o => o)];
+            state.MinRowToken = state.Selected.Rows.Keys.Min();
             // Reserve slots are index blocks that no row references, in slots whose token sorts
             // below every row.
-            container.ReserveSlots = [.. container.EnumerateSlots().Where(container.IsValidSlot)];
+            state.ReserveSlots = [.. state.EnumerateSlots().Where(state.IsReserveSlot)];
             // When reserve blocks exist, layer slot 0 is kept for them and the orphans start at 1.
-            int first = container.ReserveSlots.Count > 0 ? 1 : 0;
-            container.Output.SetFirstSlot(first);
-            container.Output.GetGroups().Add(container.BuildMftTable(first, null));
+            int first = state.ReserveSlots.Count > 0 ? 1 : 0;
+            state.Output.SetFirstSlot(first);
+            state.Output.GetGroups().Add(state.BuildLayerTable(first, null));
             // Kept so RebuildMftLayout can rebuild the table with a shifted start or an explicit
             // placement.
-            container.Output.Factory = container.BuildMftTable;
-            container.Output.GetMessages().Add(string.Concat(
+            state.Output.Factory = state.BuildLayerTable;
+            state.Output.GetMessages().Add(string.Concat(
                 StringTable.Text37(),
-                container.RunGroups.RunStarts.Count.ToString(),
+                state.Selected.RunStarts.Count.ToString(),
                 StringTable.Text38(),
                 StringTable.Text39(),
-                container.RunGroups.RunSlots.Count.ToString(StringTable.Text40()),
+                state.Selected.Rows.Count.ToString(StringTable.Text40()),
                 StringTable.Text41(),
-                container.DigestIndex.Count.ToString(StringTable.Text40()),
+                state.DigestIndex.Count.ToString(StringTable.Text40()),
                 StringTable.Text42(),
                 StringTable.Text43()));
-            if (container.OrphanSlots.Count > 0 || first > 0)
+            if (state.OrphanRows.Count > 0 || first > 0)
             {
-                container.Output.GetMessages().Add(string.Concat(container.OrphanSlots.Count.ToString(StringTable.Text40()), StringTable.Text44(), StringTable.Text45()));
+                state.Output.GetMessages().Add(string.Concat(state.OrphanRows.Count.ToString(StringTable.Text40()), StringTable.Text44(), StringTable.Text45()));
             }
 
-            if (container.SingleSlots.Count > 0)
+            if (state.SingleRows.Count > 0)
             {
-                container.Output.GetMessages().Add(string.Concat(container.SingleSlots.Count.ToString(), StringTable.Text46()));
+                state.Output.GetMessages().Add(string.Concat(state.SingleRows.Count.ToString(), StringTable.Text46()));
             }
 
-            return container.Output;
+            return state.Output;
         }
 
         /// <summary>
@@ -540,7 +540,7 @@ namespace Archive
         private static int[] AlignGroups(ArchiveManifest archive, BlockGroup source, uint blockSize, MftInfo info, long from, Func<long, byte[]> read)
         {
             MftLayoutState state = default;
-            state.SlotIndex = blockSize;
+            state.BlockSize = blockSize;
             state.Info = info;
             state.BaseOffset = from;
             state.Volume = source;
@@ -553,15 +553,15 @@ namespace Archive
                 return null;
             }
 
-            state.SlotSpan = 1088L * state.SlotIndex;
-            state.Candidates = CollectDataStarts(state.Info, state.BaseOffset, state.SlotIndex, state.Reader);
+            state.SlotSpan = 1088L * state.BlockSize;
+            state.Candidates = CollectDataStarts(state.Info, state.BaseOffset, state.BlockSize, state.Reader);
             if (state.Candidates.Count < 500)
             {
                 return null;
             }
 
             byte[] bitmapRecord = state.Info.BitmapRecord;
-            state.BitmapBytes = bitmapRecord != null ? ReadAttributeData(bitmapRecord, state.BaseOffset, state.Info.ClusterSize, state.SlotIndex, state.Reader, 268435456) : null;
+            state.BitmapBytes = bitmapRecord != null ? ReadAttributeData(bitmapRecord, state.BaseOffset, state.Info.ClusterSize, state.BlockSize, state.Reader, 268435456) : null;
             // A clear bit for the MFT's own first cluster rejects the bitmap.
             if (state.BitmapBytes != null && !IsBitSet(state.BitmapBytes, state.Info.FirstLcn))
             {
@@ -573,16 +573,16 @@ namespace Archive
             bool[] confirmed = new bool[count];
             int next = state.FirstSlot;
             bool changed = false;
-            for (int invocation = 0; invocation < count; invocation++)
+            for (int group = 0; group < count; group++)
             {
                 int chosenSlot = -1;
                 // Leaves room for the groups still to come while keeping their order. With 170
                 // pre-chain slots and 10 groups, group 0 can go no higher than 160 and group 9 no
                 // higher than 169.
-                int maxFirst = slotLimit - (count - invocation);
+                int maxFirst = slotLimit - (count - group);
                 for (int slot = next; slot <= maxFirst; slot++)
                 {
-                    (int score, int sample) = SampleSignatures(invocation, slot, ref state);
+                    (int score, int sample) = SampleSignatures(group, slot, ref state);
                     if (sample >= 6)
                     {
                         // Six or more samples with under a third matching rule the slot out
@@ -596,40 +596,40 @@ namespace Archive
                         break;
                     }
 
-                    if (state.BitmapBytes != null && ScoreAlignment(invocation, slot, ref state) >= 0.9)
+                    if (state.BitmapBytes != null && ScoreAlignment(group, slot, ref state) >= 0.9)
                     {
                         chosenSlot = slot;
                         break;
                     }
                 }
 
-                confirmed[invocation] = chosenSlot >= 0;
+                confirmed[group] = chosenSlot >= 0;
                 if (chosenSlot < 0)
                 {
                     // When nothing fits, the group follows the previous one and stays unconfirmed.
                     chosenSlot = next;
                 }
 
-                slots[invocation] = chosenSlot;
-                changed |= chosenSlot != state.FirstSlot + invocation;
+                slots[group] = chosenSlot;
+                changed |= chosenSlot != state.FirstSlot + group;
                 next = chosenSlot + 1;
             }
 
-            int confirmation = confirmed.Count(r => r);
-            int contradiction = 0;
+            int confirmedCount = confirmed.Count(r => r);
+            int contiguous = 0;
             // Counts unconfirmed groups whose slot is exactly contiguous with the nearest
             // confirmed group after them, and also with the nearest confirmed group before them,
             // or with the default start when none precedes.
-            for (int invocation = 0; invocation < count; invocation++)
+            for (int group = 0; group < count; group++)
             {
-                if (!confirmed[invocation])
+                if (!confirmed[group])
                 {
-                    int answer = invocation - 1, question = invocation + 1;
-                    for (; answer >= 0 && !confirmed[answer]; answer--) ;
-                    for (; question < count && !confirmed[question]; question++) ;
-                    if (question < count && slots[question] - slots[invocation] == question - invocation && (answer < 0 ? slots[invocation] - state.FirstSlot == invocation : slots[invocation] - slots[answer] == invocation - answer))
+                    int before = group - 1, after = group + 1;
+                    for (; before >= 0 && !confirmed[before]; before--) ;
+                    for (; after < count && !confirmed[after]; after++) ;
+                    if (after < count && slots[after] - slots[group] == after - group && (before < 0 ? slots[group] - state.FirstSlot == group : slots[group] - slots[before] == group - before))
                     {
-                        contradiction++;
+                        contiguous++;
                     }
                 }
             }
@@ -638,12 +638,12 @@ namespace Archive
                 StringTable.Text48(),
                 count.ToString(StringTable.Text40()),
                 StringTable.Text49(),
-                confirmation.ToString(StringTable.Text40()),
+                confirmedCount.ToString(StringTable.Text40()),
                 StringTable.Text50(),
                 StringTable.Text51(),
-                contradiction.ToString(StringTable.Text40()),
+                contiguous.ToString(StringTable.Text40()),
                 StringTable.Text52(),
-                (count - confirmation - contradiction).ToString(StringTable.Text40()),
+                (count - confirmedCount - contiguous).ToString(StringTable.Text40()),
                 StringTable.Text53()));
             // Null tells the caller to keep the current table.
             return changed ? slots : null;
@@ -804,28 +804,28 @@ namespace Archive
         private static MftInfo InspectNtfs(BlockGroup group, uint blockSize, Func<long, byte[]> read)
         {
             ScanContext context = default;
-            context.ClusterBytes = blockSize;
+            context.BlockSize = blockSize;
             context.Reader = read;
             long volume = group.Blocks.Length;
             // Scan order: blocks from 3 GiB up to 4508876800 bytes first, then from 0, then on up
             // to 24 GiB. Sparse blocks and blocks with id 0 are skipped.
-            long firstBand = Math.Min(volume, 3221225472L / context.ClusterBytes);
-            long secondBand = Math.Min(volume, 4508876800L / context.ClusterBytes);
+            long firstBand = Math.Min(volume, 3221225472L / context.BlockSize);
+            long secondBand = Math.Min(volume, 4508876800L / context.BlockSize);
             using IEnumerator<long> enumerator = EnumerateRange(firstBand, secondBand)
                 .Concat(EnumerateRange(0, firstBand))
-                .Concat(EnumerateRange(secondBand, Math.Min(volume, 25769803776L / context.ClusterBytes)))
+                .Concat(EnumerateRange(secondBand, Math.Min(volume, 25769803776L / context.BlockSize)))
                 .GetEnumerator();
             while (enumerator.MoveNext())
             {
                 ScanOffset cursor = default;
-                cursor.Offset = enumerator.Current;
-                if (group.Blocks[cursor.Offset].Sparse || group.Blocks[cursor.Offset].BlockId == 0)
+                cursor.Block = enumerator.Current;
+                if (group.Blocks[cursor.Block].Sparse || group.Blocks[cursor.Block].BlockId == 0)
                 {
                     continue;
                 }
 
                 RecordBuffer buffer = default;
-                buffer.Data = context.Reader(cursor.Offset);
+                buffer.Data = context.Reader(cursor.Block);
                 if (buffer.Data == null)
                 {
                     continue;
@@ -852,7 +852,7 @@ namespace Archive
                         continue;
                     }
 
-                    record.Start = cursor.Offset * context.ClusterBytes + position;
+                    record.Start = cursor.Block * context.BlockSize + position;
                     // Records 1 and 6 are read at 1024-byte steps after record 0, giving the
                     // mirror cluster and the bitmap.
                     byte[] mirrorRecord = ReadMftRecord(1, ref context, ref cursor, ref buffer, ref record);
@@ -880,8 +880,8 @@ namespace Archive
                         if (mirrorLcn > 0 && start + mirrorLcn * probe >= 0)
                         {
                             long candidate = start + mirrorLcn * probe;
-                            byte[] candidateBytes = candidate / context.ClusterBytes < volume ? context.Reader(candidate / context.ClusterBytes) : null;
-                            plausible = candidateBytes != null && (int)(candidate % context.ClusterBytes) + 1024 <= candidateBytes.Length && candidateBytes.AsSpan((int)(candidate % context.ClusterBytes), 4).SequenceEqual("FILE"u8) && BinaryPrimitives.ReadUInt32LittleEndian(candidateBytes.AsSpan((int)(candidate % context.ClusterBytes) + 44)) == 0;
+                            byte[] candidateBytes = candidate / context.BlockSize < volume ? context.Reader(candidate / context.BlockSize) : null;
+                            plausible = candidateBytes != null && (int)(candidate % context.BlockSize) + 1024 <= candidateBytes.Length && candidateBytes.AsSpan((int)(candidate % context.BlockSize), 4).SequenceEqual("FILE"u8) && BinaryPrimitives.ReadUInt32LittleEndian(candidateBytes.AsSpan((int)(candidate % context.BlockSize) + 44)) == 0;
                         }
 
                         // 4096 is also taken when it puts the start below zero, so
@@ -1237,11 +1237,11 @@ namespace Archive
             return (format is 262144 or 524288 or 1048576 or 4194304 or 8388608) && BinaryPrimitives.ReadUInt32LittleEndian(bytes[46..]) == format && bytes[4] <= 1 && !(bytes[50] > 1);
         }
 
-        private static long ResolveToken(long token, ref GroupCursor cursor)
+        private static long ResolveToken(long token, ref RunSetCursor cursor)
         {
             // Tokens hold the run's start id in the high 32 bits and the slot index in the low 32.
             // Zero, negative (including the -1 unused marker) and out-of-range indices give -1.
-            if (token <= 0 || !cursor.Group.RunStarts.TryGetValue(token >> 32, out long start) || (token & 0xFFFFFFFF) >= cursor.Group.RunLengths[token >> 32])
+            if (token <= 0 || !cursor.RunSet.RunStarts.TryGetValue(token >> 32, out long start) || (token & 0xFFFFFFFF) >= cursor.RunSet.RunLengths[token >> 32])
             {
                 return -1;
             }
@@ -1255,14 +1255,14 @@ namespace Archive
         /// Share of the group's blocks whose stored-or-sparse state matches the bitmap at the
         /// candidate slot; -1 when fewer than 64 blocks fall inside the volume.
         /// </summary>
-        private static double ScoreAlignment(int invocation, int slot, ref MftLayoutState state)
+        private static double ScoreAlignment(int group, int slot, ref MftLayoutState state)
         {
             int exact = 0;
             int populated = 0;
-            int clustersPerBlock = (int)(state.SlotIndex / state.Info.ClusterSize);
+            int clustersPerBlock = (int)(state.BlockSize / state.Info.ClusterSize);
             for (int index = 0; index < 1088; index++)
             {
-                long start = slot * state.SlotSpan + index * state.SlotIndex - state.BaseOffset;
+                long start = slot * state.SlotSpan + index * state.BlockSize - state.BaseOffset;
                 long cluster = start / state.Info.ClusterSize;
                 // TotalClusters equals the bitmap bytes times 8, so this bound keeps the bitmap
                 // reads in range.
@@ -1279,8 +1279,8 @@ namespace Archive
                     occupied = state.BitmapBytes[(cluster + candidate) >> 3] != 0;
                 }
 
-                // The group's blocks are read at its current position, first + invocation.
-                bool stored = !state.Volume.Blocks[(state.FirstSlot + invocation) * 1088L + index].Sparse;
+                // The group's blocks are read at its current position, first + group.
+                bool stored = !state.Volume.Blocks[(state.FirstSlot + group) * 1088L + index].Sparse;
                 populated++;
                 if (occupied == stored)
                 {
@@ -1311,7 +1311,7 @@ namespace Archive
         /// Checks the file data starts that fall in the candidate slot against the group's own
         /// blocks at the same offset within the slot.
         /// </summary>
-        private static (int Score, int Sample) SampleSignatures(int invocation, int slot, ref MftLayoutState state)
+        private static (int Score, int Sample) SampleSignatures(int group, int slot, ref MftLayoutState state)
         {
             long expected = slot * state.SlotSpan;
             int from = LowerBound(state.Candidates, expected);
@@ -1329,8 +1329,8 @@ namespace Archive
             for (int index = from; index < to && sample < 16; index += step)
             {
                 long physical = state.Candidates[index];
-                byte[] bytes = ReadCachedBlock((state.FirstSlot + invocation) * 1088L + (physical - expected) / state.SlotIndex, ref state);
-                int relative = (int)(physical % state.SlotIndex);
+                byte[] bytes = ReadCachedBlock((state.FirstSlot + group) * 1088L + (physical - expected) / state.BlockSize, ref state);
+                int relative = (int)(physical % state.BlockSize);
                 if (bytes == null || relative + 8 > bytes.Length)
                 {
                     continue;
@@ -1357,10 +1357,10 @@ namespace Archive
             // The record index counts 1024-byte steps from record 0, and the block already in the
             // buffer is reused.
             long position = record.Start + index * 1024L;
-            byte[] bytes = position / context.ClusterBytes == cursor.Offset ? buffer.Data : context.Reader(position / context.ClusterBytes);
-            if (bytes != null && (int)(position % context.ClusterBytes) + 1024 <= bytes.Length)
+            byte[] bytes = position / context.BlockSize == cursor.Block ? buffer.Data : context.Reader(position / context.BlockSize);
+            if (bytes != null && (int)(position % context.BlockSize) + 1024 <= bytes.Length)
             {
-                return ApplyFixups(bytes.AsSpan((int)(position % context.ClusterBytes), 1024));
+                return ApplyFixups(bytes.AsSpan((int)(position % context.BlockSize), 1024));
             }
 
             return null;
@@ -1387,12 +1387,12 @@ namespace Archive
         /// One copy of the run set: start id to header offset and length, and row tokens to index
         /// block offsets. Score counts those offsets.
         /// </summary>
-        private sealed class ClusterGroup
+        private sealed class RunSet
         {
             public long Score;
             public readonly Dictionary<long, long> RunStarts = [];
             public readonly Dictionary<long, int> RunLengths = [];
-            public readonly Dictionary<long, long[]> RunSlots = [];
+            public readonly Dictionary<long, long[]> Rows = [];
         }
 
         /// <summary>
@@ -1409,14 +1409,14 @@ namespace Archive
             public long WindowStart;
             public long WindowEnd;
             public byte[] WindowBytes;
-            public ClusterGroup RunGroups;
-            public HashSet<long> ChainedSlots;
-            public HashSet<long> SingleSlots;
-            public long FirstChainOffset;
-            public long MinGroupKey;
-            public HashSet<long> AllRunSlots;
-            public List<long> OrphanSlots;
-            public SortedDictionary<long, List<(long, long)>> ChainedRuns;
+            public RunSet Selected;
+            public HashSet<long> ChainedRows;
+            public HashSet<long> SingleRows;
+            public long FirstChainToken;
+            public long MinRowToken;
+            public HashSet<long> IndexBlocks;
+            public List<long> OrphanRows;
+            public SortedDictionary<long, List<(long, long)>> Chains;
             public ArchiveManifest Output;
             public uint RecordSize;
             public Dictionary<UInt128, int> DigestIndex;
@@ -1429,12 +1429,12 @@ namespace Archive
                 return offset < WindowStart || offset + 4096L > WindowEnd ? default : WindowBytes.AsSpan((int)(offset - WindowStart), 4096);
             }
 
-            internal long FindSlotIndex(long offset)
+            internal long FindSlotToken(long offset)
             {
-                foreach (KeyValuePair<long, long> item in RunGroups.RunStarts)
+                foreach (KeyValuePair<long, long> item in Selected.RunStarts)
                 {
                     item.Deconstruct(out long start, out long runOffset);
-                    if (offset > runOffset && offset <= runOffset + 4096L * RunGroups.RunLengths[start])
+                    if (offset > runOffset && offset <= runOffset + 4096L * Selected.RunLengths[start])
                     {
                         // Inverse of ResolveToken: the first data slot after a header gives index
                         // 0. The header itself, and offsets outside every run, give -1.
@@ -1449,62 +1449,62 @@ namespace Archive
             {
                 // Yields the data slots of every run, by start id and then index; headers are not
                 // yielded.
-                foreach (KeyValuePair<long, long> item in RunGroups.RunStarts.OrderBy(p => p.Key))
+                foreach (KeyValuePair<long, long> item in Selected.RunStarts.OrderBy(p => p.Key))
                 {
                     item.Deconstruct(out long start, out long runOffset);
-                    for (int slot = 0; slot < RunGroups.RunLengths[start]; slot++)
+                    for (int slot = 0; slot < Selected.RunLengths[start]; slot++)
                     {
                         yield return runOffset + 4096L * (slot + 1);
                     }
                 }
             }
 
-            internal bool IsCandidate(long key)
+            internal bool IsOrphanRow(long key)
             {
-                return !ChainedSlots.Contains(key) && !SingleSlots.Contains(key) && key < FirstChainOffset;
+                return !ChainedRows.Contains(key) && !SingleRows.Contains(key) && key < FirstChainToken;
             }
 
-            internal bool IsValidSlot(long offset)
+            internal bool IsReserveSlot(long offset)
             {
-                return FindSlotIndex(offset) < MinGroupKey && !AllRunSlots.Contains(offset) && IsIndexBlock(ReadBlock(offset));
+                return FindSlotToken(offset) < MinRowToken && !IndexBlocks.Contains(offset) && IsIndexBlock(ReadBlock(offset));
             }
 
             /// <summary>
             /// Lays out layer slots of 1088 blocks each: the reserve slot, the orphan rows, padding
             /// up to the chained batches, then the batches.
             /// </summary>
-            internal BlockGroup BuildMftTable(int first, int[] orphanSlots)
+            internal BlockGroup BuildLayerTable(int first, int[] placements)
             {
-                BlockMap map = default;
+                LayerTable map = default;
                 // Layer slots before the chained batches: enough for the orphans after first, or
                 // up to the highest mapped slot. With chains present this is rounded up to a
                 // multiple of 170, so first 1 with 10 orphans needs 11 and becomes 170. Without
                 // chains it stays 11.
-                int needed = Math.Max(first + OrphanSlots.Count, orphanSlots != null && orphanSlots.Length > 0 ? orphanSlots.Max() + 1 : 0);
-                int batches = ChainedRuns.Count > 0 ? (needed + 170 - 1) / 170 : 0;
-                int firstSlot = ChainedRuns.Count > 0 ? batches * 170 : needed;
-                List<(long, long)> slots = new(firstSlot + ChainedRuns.Count * 170);
-                for (int slot = 0; slot < firstSlot; slot++)
+                int needed = Math.Max(first + OrphanRows.Count, placements != null && placements.Length > 0 ? placements.Max() + 1 : 0);
+                int batches = Chains.Count > 0 ? (needed + 170 - 1) / 170 : 0;
+                int preChainSlots = Chains.Count > 0 ? batches * 170 : needed;
+                List<(long, long)> slots = new(preChainSlots + Chains.Count * 170);
+                for (int slot = 0; slot < preChainSlots; slot++)
                 {
                     slots.Add((-1, 0));
                 }
 
-                for (int slot = 0; slot < OrphanSlots.Count; slot++)
+                for (int slot = 0; slot < OrphanRows.Count; slot++)
                 {
                     // By default orphan i goes to first + i. A map from AlignGroups overrides
                     // this, and placements outside the pre-chain slots are skipped.
-                    int layerSlot = orphanSlots != null ? orphanSlots[slot] : first + slot;
-                    if (layerSlot >= 0 && layerSlot < firstSlot)
+                    int layerSlot = placements != null ? placements[slot] : first + slot;
+                    if (layerSlot >= 0 && layerSlot < preChainSlots)
                     {
-                        slots[layerSlot] = (OrphanSlots[slot], 1088L);
+                        slots[layerSlot] = (OrphanRows[slot], 1088L);
                     }
                 }
 
                 // AlignGroups reads these back as the orphan count and as the bound for their
                 // placement.
-                Output.SetOrphanCount(OrphanSlots.Count);
-                Output.SetPreChainSlotCount(firstSlot);
-                foreach (List<(long, long)> batch in ChainedRuns.Values)
+                Output.SetOrphanCount(OrphanRows.Count);
+                Output.SetPreChainSlotCount(preChainSlots);
+                foreach (List<(long, long)> batch in Chains.Values)
                 {
                     slots.AddRange(batch);
                 }
@@ -1513,12 +1513,12 @@ namespace Archive
                 // Every position starts sparse; only entries that ApplyRecord accepts become data.
                 Array.Fill(map.Blocks, new BlockRef(true, 0, []));
                 map.ReferencedCount = 0;
-                map.NewCount = 0;
+                map.MissingCount = 0;
                 for (int slot = 0; slot < slots.Count; slot++)
                 {
                     if (slots[slot].Item1 != -1)
                     {
-                        long[] runs = RunGroups.RunSlots[slots[slot].Item1];
+                        long[] runs = Selected.Rows[slots[slot].Item1];
                         // Entry p of a row comes from index block p / 89, at byte (p % 89) * 46. A
                         // full 1088-entry row uses 13 blocks, and the last one supplies only
                         // positions 1068 to 1087. The limit also stops at what the row's blocks
@@ -1543,7 +1543,7 @@ namespace Archive
                     for (long index = 0; index < padding * 89L; index++)
                     {
                         map.Blocks[virtualBlock + index] = new BlockRef(false, 0, new byte[16]);
-                        map.NewCount++;
+                        map.MissingCount++;
                     }
 
                     for (int entryIndex = 0; entryIndex < count; entryIndex++)
@@ -1560,13 +1560,13 @@ namespace Archive
                 }
 
                 Output.SetReferencedCount(map.ReferencedCount);
-                Output.SetMissingCount(map.NewCount);
+                Output.SetMissingCount(map.MissingCount);
                 BlockGroup result = new() { Name = StringTable.Text258(), Blocks = map.Blocks };
                 result.SetSize((ulong)map.Blocks.Length * RecordSize);
                 return result;
             }
 
-            internal void ApplyRecord(ReadOnlySpan<byte> entry, long position, ref BlockMap map)
+            internal void ApplyRecord(ReadOnlySpan<byte> entry, long position, ref LayerTable map)
             {
                 // An entry counts only when it names the table's record size and its flag byte is
                 // 0. Anything else leaves the position sparse.
@@ -1586,24 +1586,24 @@ namespace Archive
                 // A digest missing from the catalog keeps catalog index 0. That index belongs to
                 // the placeholder entry and to no real one.
                 map.Blocks[position] = new BlockRef(false, 0, digest);
-                map.NewCount++;
+                map.MissingCount++;
             }
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct BlockMap
+        private struct LayerTable
         {
             public BlockRef[] Blocks;
 
             public long ReferencedCount;
 
-            public long NewCount;
+            public long MissingCount;
         }
 
         [StructLayout(LayoutKind.Auto)]
         private struct ScanContext
         {
-            public uint ClusterBytes;
+            public uint BlockSize;
 
             public Func<long, byte[]> Reader;
         }
@@ -1627,15 +1627,15 @@ namespace Archive
         }
 
         [StructLayout(LayoutKind.Auto)]
-        private struct GroupCursor
+        private struct RunSetCursor
         {
-            public ClusterGroup Group;
+            public RunSet RunSet;
         }
 
         [StructLayout(LayoutKind.Auto)]
         private struct MftLayoutState
         {
-            public uint SlotIndex;
+            public uint BlockSize;
 
             public MftInfo Info;
 
@@ -1659,7 +1659,7 @@ namespace Archive
         [StructLayout(LayoutKind.Auto)]
         private struct ScanOffset
         {
-            public long Offset;
+            public long Block;
         }
 
         [StructLayout(LayoutKind.Auto)]
