@@ -29,7 +29,7 @@ namespace Archive
             byte[] digest = MD5.HashData(block);
             context.Output.GetCarvedBlocks()[key] = block;
             int index = context.Output.GetBlocks().Count;
-            context.Output.GetBlocks().Add(new StoreBlock(key, (uint)block.Length, digest, -1, (uint)block.Length, (uint)block.Length, false));
+            context.Output.GetBlocks().Add(new StoreBlock(key, (uint)block.Length, digest, VbkConst.CompPlain, (uint)block.Length, (uint)block.Length, false));
             context.Volume.Blocks[slot] = new BlockRef(false, (ulong)index, digest);
         }
     }

@@ -200,7 +200,7 @@ namespace Archive
             state.Output = manifest;
             // This placeholder makes entry 0, so real catalog indices start at 1 and ApplyRecord
             // can use 0 for digests absent from the catalog.
-            state.Output.GetBlocks().Add(new StoreBlock(-1, 0, new byte[16], -1, state.RecordSize, state.RecordSize, false));
+            state.Output.GetBlocks().Add(new StoreBlock(-1, 0, new byte[16], VbkConst.CompPlain, state.RecordSize, state.RecordSize, false));
             state.DigestIndex = [];
             foreach (long offset in state.EnumerateSlots())
             {
@@ -373,7 +373,7 @@ namespace Archive
                 int hits = 0;
                 for (int part = 0; part < 4; part++)
                 {
-                    for (int read = view.Read(offset + part * 16777216L + 8388608L, sample), position = 0; position + 4096 <= read; position += 4096)
+                    for (int read = view.Read(offset + part * 16777216L + 8388608L, sample), position = 0; position + slotSize <= read; position += slotSize)
                     {
                         uint format = BinaryPrimitives.ReadUInt32LittleEndian(sample.AsSpan(position));
                         if ((format is 262144 or 524288 or 1048576 or 4194304 or 8388608) && BinaryPrimitives.ReadUInt32LittleEndian(sample.AsSpan(position + 46)) == format && sample[position + 4] <= 1 && BinaryPrimitives.ReadUInt32LittleEndian(sample.AsSpan(position + 92)) == format)
@@ -405,7 +405,7 @@ namespace Archive
             {
                 int read = view.Read(offset, buffer);
                 int hits = 0;
-                for (int position = 0; position + 4096 <= read; position += 4096)
+                for (int position = 0; position + slotSize <= read; position += slotSize)
                 {
                     uint format = BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(position));
                     if ((format is 262144 or 524288 or 1048576 or 4194304 or 8388608) && BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(position + 46)) == format && buffer[position + 4] <= 1 && BinaryPrimitives.ReadUInt32LittleEndian(buffer.AsSpan(position + 92)) == format)
@@ -470,7 +470,7 @@ namespace Archive
             // The offset must fall inside the source, both lengths must lie within 1 byte to 64
             // MiB, the compressor must be one of the listed codes, and the digest must not be all
             // zero.
-            if (offset <= 0 || offset >= size || sourceLength == 0 || storedLength == 0 || sourceLength > 67108864u || storedLength > 67108864u || compressor is not (-1 or 2 or 3 or 4 or 7) || bytes[18..34].IndexOfAnyExcept((byte)0) < 0)
+            if (offset <= 0 || offset >= size || sourceLength == 0 || storedLength == 0 || sourceLength > VbkConst.MaxBlockSource || storedLength > VbkConst.MaxBlockSource || compressor is not (VbkConst.CompPlain or VbkConst.CompRl or VbkConst.CompZlh or VbkConst.CompZll or VbkConst.CompLz4) || bytes[18..34].IndexOfAnyExcept((byte)0) < 0)
             {
                 return false;
             }
@@ -1248,7 +1248,7 @@ namespace Archive
 
             // Slot i of a run lies i + 1 slots after its header, so start id 3 with index 0 maps
             // to that header's offset + 4096.
-            return start + 4096L * ((token & 0xFFFFFFFF) + 1);
+            return start + slotSize * ((token & 0xFFFFFFFF) + 1);
         }
 
         /// <summary>
@@ -1260,7 +1260,7 @@ namespace Archive
             int exact = 0;
             int populated = 0;
             int clustersPerBlock = (int)(state.BlockSize / state.Info.ClusterSize);
-            for (int index = 0; index < 1088; index++)
+            for (int index = 0; index < slotsPerGroup; index++)
             {
                 long start = slot * state.SlotSpan + index * state.BlockSize - state.BaseOffset;
                 long cluster = start / state.Info.ClusterSize;
@@ -1426,7 +1426,7 @@ namespace Archive
             {
                 // Slots not wholly inside the window read as empty, and callers treat that as
                 // absent.
-                return offset < WindowStart || offset + 4096L > WindowEnd ? default : WindowBytes.AsSpan((int)(offset - WindowStart), 4096);
+                return offset < WindowStart || offset + slotSize > WindowEnd ? default : WindowBytes.AsSpan((int)(offset - WindowStart), slotSize);
             }
 
             internal long FindSlotToken(long offset)
@@ -1438,7 +1438,7 @@ namespace Archive
                     {
                         // Inverse of ResolveToken: the first data slot after a header gives index
                         // 0. The header itself, and offsets outside every run, give -1.
-                        return start << 32 | (uint)((offset - runOffset) / 4096L - 1L);
+                        return start << 32 | (uint)((offset - runOffset) / slotSize - 1L);
                     }
                 }
 
@@ -1481,9 +1481,9 @@ namespace Archive
                 // multiple of 170, so first 1 with 10 orphans needs 11 and becomes 170. Without
                 // chains it stays 11.
                 int needed = Math.Max(first + OrphanRows.Count, placements != null && placements.Length > 0 ? placements.Max() + 1 : 0);
-                int batches = Chains.Count > 0 ? (needed + 170 - 1) / 170 : 0;
-                int preChainSlots = Chains.Count > 0 ? batches * 170 : needed;
-                List<(long, long)> slots = new(preChainSlots + Chains.Count * 170);
+                int batches = Chains.Count > 0 ? (needed + chainEntriesPerSlot - 1) / chainEntriesPerSlot : 0;
+                int preChainSlots = Chains.Count > 0 ? batches * chainEntriesPerSlot : needed;
+                List<(long, long)> slots = new(preChainSlots + Chains.Count * chainEntriesPerSlot);
                 for (int slot = 0; slot < preChainSlots; slot++)
                 {
                     slots.Add((-1, 0));
@@ -1525,7 +1525,7 @@ namespace Archive
                         // hold.
                         for (long limit = Math.Min(slots[slot].Item2, runs.Length * 89L), position = 0; position < limit; position++)
                         {
-                            ApplyRecord(ReadBlock(runs[position / 89]).Slice((int)(position % 89) * 46, 46), slot * 1088L + position, ref map);
+                            ApplyRecord(ReadBlock(runs[position / mappingEntriesPerBlock]).Slice((int)(position % mappingEntriesPerBlock) * mappingEntrySize, mappingEntrySize), slot * 1088L + position, ref map);
                         }
                     }
                 }
@@ -1548,12 +1548,12 @@ namespace Archive
 
                     for (int entryIndex = 0; entryIndex < count; entryIndex++)
                     {
-                        for (int slot = 0; slot < 89; slot++)
+                        for (int slot = 0; slot < mappingEntriesPerBlock; slot++)
                         {
                             long index = (padding + entryIndex) * 89L + slot;
-                            if (index < 1088)
+                            if (index < slotsPerGroup)
                             {
-                                ApplyRecord(ReadBlock(ReserveSlots[ReserveSlots.Count - count + entryIndex]).Slice(slot * 46, 46), virtualBlock + index, ref map);
+                                ApplyRecord(ReadBlock(ReserveSlots[ReserveSlots.Count - count + entryIndex]).Slice(slot * mappingEntrySize, mappingEntrySize), virtualBlock + index, ref map);
                             }
                         }
                     }
