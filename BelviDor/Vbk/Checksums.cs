@@ -22,13 +22,13 @@ public static class Checksums
         }
         return t;
     }
-    private static readonly uint[] Table = Build(0xEDB88320u);
-    private static readonly uint[] Table2 = Build(0x82F63B78u);
+    private static readonly uint[] Crc32Table = Build(0xEDB88320u);
+    private static readonly uint[] Crc32CTable = Build(0x82F63B78u);
 
     public static uint Crc32(ReadOnlySpan<byte> data)
     {
         uint crc = 0xFFFFFFFFu;
-        foreach (byte b in data) crc = Table[(crc ^ b) & 0xFF] ^ (crc >> 8);
+        foreach (byte b in data) crc = Crc32Table[(crc ^ b) & 0xFF] ^ (crc >> 8);
         return ~crc;
     }
 
@@ -38,7 +38,7 @@ public static class Checksums
         int i = 0;
         // Hardware CRC32 instructions compute CRC32C only, so they are used here and never in
         // Crc32.
-        if (System.Runtime.Intrinsics.X86.Sse42.X64.IsSupported)
+        if (Sse42.X64.IsSupported)
         {
             ulong c64 = crc;
             for (; i + 8 <= data.Length; i += 8)
@@ -46,14 +46,14 @@ public static class Checksums
             // The 64-bit instruction keeps the upper half zero, so truncating loses nothing.
             crc = (uint)c64;
         }
-        else if (System.Runtime.Intrinsics.X86.Sse42.IsSupported)
+        else if (Sse42.IsSupported)
         {
             for (; i + 4 <= data.Length; i += 4)
                 crc = Sse42.Crc32(crc, BinaryPrimitives.ReadUInt32LittleEndian(data[i..]));
         }
         // Finishes the 0 to 7 leftover bytes, or the whole span when SSE4.2 is absent; empty input
         // returns zero.
-        for (; i < data.Length; i++) crc = Table2[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
+        for (; i < data.Length; i++) crc = Crc32CTable[(crc ^ data[i]) & 0xFF] ^ (crc >> 8);
         return ~crc;
     }
 }

@@ -39,15 +39,15 @@ public sealed record SnapshotSlot(
         // Checksum covers everything after the CRC field through the full bank table capacity, not
         // just the used entries. Example: maxB 2 covers 152 bytes.
         byte[] covered = view.Read(offset + 4, 120 + (int)maxB * 16);
-        var r = covered.Length == 120 + (int)maxB * 16
+        var crcOk = covered.Length == 120 + (int)maxB * 16
             && (Checksums.Crc32(covered) == crc || Checksums.Crc32C(covered) == crc);
-        var views = new List<BankRef>((int)count);
+        var banks = new List<BankRef>((int)count);
         byte[] bankTable = view.Read(offset + 124, (int)count * 16);
         // A short read yields fewer banks than count rather than failing.
         for (int i = 0; i + 16 <= bankTable.Length; i += 16)
-            views.Add(new BankRef(BinaryPrimitives.ReadInt64LittleEndian(bankTable.AsSpan(i + 4)),
+            banks.Add(new BankRef(BinaryPrimitives.ReadInt64LittleEndian(bankTable.AsSpan(i + 4)),
                                   BinaryPrimitives.ReadUInt32LittleEndian(bankTable.AsSpan(i + 12))));
-        return new SnapshotSlot(offset, r,
+        return new SnapshotSlot(offset, crcOk,
             BinaryPrimitives.ReadUInt64LittleEndian(head.AsSpan(8)),
             BinaryPrimitives.ReadUInt64LittleEndian(head.AsSpan(16)),
             BinaryPrimitives.ReadInt64LittleEndian(head.AsSpan(28)),
@@ -55,6 +55,6 @@ public sealed record SnapshotSlot(
             BinaryPrimitives.ReadInt64LittleEndian(head.AsSpan(44)),
             BinaryPrimitives.ReadUInt64LittleEndian(head.AsSpan(52)),
             maxB,
-            views);
+            banks);
     }
 }

@@ -226,22 +226,22 @@ public sealed partial class VbkStorage : IDisposable
     /// <summary>Every copy of the slot found at the known slot sizes.</summary>
     private static List<SnapshotSlot> FindSlots(SourceView v)
     {
-        var marks = new List<SnapshotSlot>();
-        var ready = SnapshotSlot.TryParse(v, VbkConst.Slot1Offset);
+        var slots = new List<SnapshotSlot>();
+        var first = SnapshotSlot.TryParse(v, VbkConst.Slot1Offset);
         // Slot copies are probed right after the first one at each known slot size, plus the size
         // implied by the first copy's bank count; the sorted set drops duplicate sizes.
         var slotSizes = new SortedSet<int> { SnapshotSlot.SizeFor(2976u), SnapshotSlot.SizeFor(248u), SnapshotSlot.SizeFor(32512u) };
-        if (ready != null)
+        if (first != null)
         {
-            marks.Add(ready);
-            slotSizes.Add(SnapshotSlot.SizeFor(ready.MaxBanks));
+            slots.Add(first);
+            slotSizes.Add(SnapshotSlot.SizeFor(first.MaxBanks));
         }
         foreach (int size in slotSizes)
         {
             var s = SnapshotSlot.TryParse(v, VbkConst.Slot1Offset + size);
-            if (s != null) marks.Add(s);
+            if (s != null) slots.Add(s);
         }
-        return marks;
+        return slots;
     }
 
     /// <summary>Check that an assumed header yields a readable directory and block table.</summary>

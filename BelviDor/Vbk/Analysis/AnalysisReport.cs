@@ -154,7 +154,7 @@ public sealed class AnalysisReport
     /// than the metadata members. On a Veeam Agent backup this is the number that
     /// says how many of the job's machines were reconstructed.
     /// </summary>
-    public int VirtualDiskCount => Vms.Sum(f => f.Files.Count(f => f.Role == StringTable.Text197()));
+    public int VirtualDiskCount => Vms.Sum(vm => vm.Files.Count(f => f.Role == StringTable.Text197()));
 
     /// <summary>
     /// Kept separate from Notes: indicators are findings about the file's content, while notes are
