@@ -25,7 +25,7 @@ namespace Archive
         /// </summary>
         private static void WriteBlock(long slot, byte[] block, ref BootWriter context)
         {
-            long key = -2L - context.Slot++;
+            long key = -2L - context.WrittenCount++;
             byte[] digest = MD5.HashData(block);
             context.Output.GetCarvedBlocks()[key] = block;
             int index = context.Output.GetBlocks().Count;

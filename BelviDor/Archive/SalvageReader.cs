@@ -63,7 +63,7 @@ namespace Archive
                 return null;
             }
 
-            SortedDictionary<long, int> extents = [];
+            SortedDictionary<long, int> runHeaders = [];
             for (long offset = state.WindowStart; offset + slotSize <= state.WindowEnd; offset += slotSize)
             {
                 if (ReadRunLength(state.ReadBlock(offset)) is int length)
@@ -73,12 +73,12 @@ namespace Archive
                     // WindowEnd - 16 x 4096 is accepted.
                     if (offset + slotSize * (long)(length + 1) <= state.WindowEnd + slotSize)
                     {
-                        extents[offset] = length;
+                        runHeaders[offset] = length;
                     }
                 }
             }
 
-            if (extents.Count == 0)
+            if (runHeaders.Count == 0)
             {
                 return null;
             }
@@ -86,16 +86,16 @@ namespace Archive
             Dictionary<(long, long), int> backRefs = [];
             for (long offset = state.WindowStart; offset + slotSize <= state.WindowEnd; offset += slotSize)
             {
-                ReadOnlySpan<byte> extent = state.ReadBlock(offset);
+                ReadOnlySpan<byte> bytes = state.ReadBlock(offset);
                 // Bytes 8 to 15 of a data slot hold the run's start id in the high half and its
                 // index in the low half. Index d points back to the header d + 1 slots earlier.
                 // Only headers recorded above, and indices within that run's length, count.
-                long backRef = BinaryPrimitives.ReadInt64LittleEndian(extent[8..]);
+                long backRef = BinaryPrimitives.ReadInt64LittleEndian(bytes[8..]);
                 long start = backRef >> 32, delta = backRef & 0xFFFFFFFF;
                 if (backRef > 0 && start < slotSize && delta < 1048576)
                 {
                     long candidateOffset = offset - slotSize * (delta + 1);
-                    if (extents.TryGetValue(candidateOffset, out int expectedLimit) && delta < expectedLimit)
+                    if (runHeaders.TryGetValue(candidateOffset, out int expectedLimit) && delta < expectedLimit)
                     {
                         backRefs[(start, candidateOffset)] = backRefs.GetValueOrDefault((start, candidateOffset)) + 1;
                     }
@@ -117,7 +117,7 @@ namespace Archive
                     }
 
                     runSets[index].RunStarts[byStart.Key] = block;
-                    runSets[index].RunLengths[byStart.Key] = extents[block];
+                    runSets[index].RunLengths[byStart.Key] = runHeaders[block];
                     index++;
                 }
             }
@@ -147,7 +147,7 @@ namespace Archive
                             continue;
                         }
 
-                        List<long> pairs = [];
+                        List<long> indexBlocks = [];
                         bool ok = true;
                         // After the 16-byte header, each of the remaining 510 qwords is a token,
                         // or -1 when unused. A single token that does not reach an index block
@@ -167,17 +167,17 @@ namespace Archive
                             }
                             else
                             {
-                                pairs.Add(next);
+                                indexBlocks.Add(next);
                             }
                         }
 
                         // A row refers to at most 13 index blocks, the number a 1088-entry group
                         // needs (13 x 89 = 1157).
-                        if (ok && pairs.Count != 0 && pairs.Count <= 13)
+                        if (ok && indexBlocks.Count != 0 && indexBlocks.Count <= 13)
                         {
                             // Rows are keyed in the same token form that ResolveToken takes.
-                            runSet.Rows[start << 32 | (uint)rowIndex] = [.. pairs];
-                            runSet.Score += pairs.Count;
+                            runSet.Rows[start << 32 | (uint)rowIndex] = [.. indexBlocks];
+                            runSet.Score += indexBlocks.Count;
                         }
                     }
                 }
@@ -261,10 +261,10 @@ namespace Archive
                 // only trail; a non-zero triple after one rejects the slot.
                 for (int index = 0, gap = 0; index < chainEntriesPerSlot && possible; index++)
                 {
-                    long raw = BinaryPrimitives.ReadInt64LittleEndian(bytes[(index * 24)..]);
-                    long slot = BinaryPrimitives.ReadInt64LittleEndian(bytes[(index * 24 + 8)..]);
-                    long delta = BinaryPrimitives.ReadInt64LittleEndian(bytes[(index * 24 + 16)..]);
-                    if (raw == 0 && slot == 0 && delta == 0)
+                    long token = BinaryPrimitives.ReadInt64LittleEndian(bytes[(index * 24)..]);
+                    long size = BinaryPrimitives.ReadInt64LittleEndian(bytes[(index * 24 + 8)..]);
+                    long count = BinaryPrimitives.ReadInt64LittleEndian(bytes[(index * 24 + 16)..]);
+                    if (token == 0 && size == 0 && count == 0)
                     {
                         gap++;
                         continue;
@@ -279,13 +279,13 @@ namespace Archive
                     // (-1, record size, 0) marks an empty layer slot. Any other triple must name a
                     // known row with a count of 1 to 1088. A slot holding only placeholders, or
                     // only zeros, is ignored.
-                    if (raw == -1 && delta == 0 && slot == state.RecordSize)
+                    if (token == -1 && count == 0 && size == state.RecordSize)
                     {
                         entries.Add((-1, 0));
                     }
-                    else if (state.Selected.Rows.ContainsKey(raw) && delta > 0 && delta <= slotsPerGroup)
+                    else if (state.Selected.Rows.ContainsKey(token) && count > 0 && count <= slotsPerGroup)
                     {
-                        entries.Add((raw, delta));
+                        entries.Add((token, count));
                         exact = true;
                     }
                     else
@@ -936,7 +936,7 @@ namespace Archive
                 context.Volume.SetSize((ulong)blockCount * blockSize);
             }
 
-            context.Slot = 0;
+            context.WrittenCount = 0;
             byte[] boot = new byte[512];
             new byte[] { 235, 82, 144 }.CopyTo(boot, 0);
             "NTFS    "u8.CopyTo(boot.AsSpan(3));
@@ -964,7 +964,7 @@ namespace Archive
             bool restored = false;
             // Only a block that holds no data is written; block 0 is left to the partition table
             // step, unless the volume itself starts at offset 0 and the disk has no table.
-            if (IsReserved(bootSlot, ref context) && (bootSlot != 0 || from == 0))
+            if (IsFreeBlock(bootSlot, ref context) && (bootSlot != 0 || from == 0))
             {
                 byte[] block = new byte[blockSize];
                 boot.CopyTo(block, (int)(from % blockSize));
@@ -976,7 +976,7 @@ namespace Archive
             List<string> partitions = [];
             // The partition table needs a volume after sector 0, block 0 free and the start and
             // length to fit uint32 sector fields.
-            if (from > 0 && IsReserved(0, ref context) && from / 512 <= 4294967295L && sectors + 1 <= 4294967295L)
+            if (from > 0 && IsFreeBlock(0, ref context) && from / 512 <= 4294967295L && sectors + 1 <= 4294967295L)
             {
                 byte[] block = new byte[blockSize];
                 // The disk signature is the low 32 bits of the serial.
@@ -1060,7 +1060,7 @@ namespace Archive
             // The backup boot sector goes in the volume's last sector, only into a block free of
             // data and distinct from the boot and partition blocks.
             long backupSlot = (from + sectors * 512) / blockSize;
-            if (backupSlot >= 0 && backupSlot < context.Volume.Blocks.Length && IsReserved(backupSlot, ref context) && backupSlot != bootSlot && backupSlot != 0)
+            if (backupSlot >= 0 && backupSlot < context.Volume.Blocks.Length && IsFreeBlock(backupSlot, ref context) && backupSlot != bootSlot && backupSlot != 0)
             {
                 byte[] block = new byte[blockSize];
                 boot.CopyTo(block, (int)((from + sectors * 512) % blockSize));
@@ -1377,7 +1377,7 @@ namespace Archive
             }
         }
 
-        private static bool IsReserved(long slot, ref BootWriter context)
+        private static bool IsFreeBlock(long slot, ref BootWriter context)
         {
             // A block counts as free to write when it is sparse, has id 0, or cannot be read.
             return context.Volume.Blocks[slot].Sparse || context.Volume.Blocks[slot].BlockId == 0 || context.Reader(slot) == null;
@@ -1623,7 +1623,7 @@ namespace Archive
 
             public ArchiveManifest Output;
 
-            public int Slot;
+            public int WrittenCount;
         }
 
         [StructLayout(LayoutKind.Auto)]
