@@ -940,12 +940,12 @@ namespace Archive
             byte[] boot = new byte[512];
             new byte[] { 235, 82, 144 }.CopyTo(boot, 0);
             "NTFS    "u8.CopyTo(boot.AsSpan(3));
-            BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(11), (ushort)512);
+            BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(11), 512);
             // Sectors per cluster, or 0 when the value does not fit.
             boot[13] = (byte)(sectorsPerCluster <= 128 ? sectorsPerCluster : 0);
             boot[21] = 248;
-            BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(24), (ushort)63);
-            BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(26), (ushort)255);
+            BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(24), 63);
+            BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(26), 255);
             // Hidden sectors hold the volume start in sectors, capped at uint32.
             BinaryPrimitives.WriteUInt32LittleEndian(boot.AsSpan(28), (uint)Math.Min(from / 512, 4294967295L));
             BinaryPrimitives.WriteUInt32LittleEndian(boot.AsSpan(36), 8388736);
