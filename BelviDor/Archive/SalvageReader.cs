@@ -947,7 +947,7 @@ namespace Archive
             BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(24), 63);
             BinaryPrimitives.WriteUInt16LittleEndian(boot.AsSpan(26), 255);
             // Hidden sectors hold the volume start in sectors, capped at uint32.
-            BinaryPrimitives.WriteUInt32LittleEndian(boot.AsSpan(28), (uint)Math.Min(from / 512, 4294967295L));
+            BinaryPrimitives.WriteUInt32LittleEndian(boot.AsSpan(28), (uint)Math.Min(from / 512, uint.MaxValue));
             BinaryPrimitives.WriteUInt32LittleEndian(boot.AsSpan(36), 8388736);
             BinaryPrimitives.WriteInt64LittleEndian(boot.AsSpan(40), sectors);
             BinaryPrimitives.WriteInt64LittleEndian(boot.AsSpan(48), info.FirstLcn);
@@ -976,7 +976,7 @@ namespace Archive
             List<string> partitions = [];
             // The partition table needs a volume after sector 0, block 0 free and the start and
             // length to fit uint32 sector fields.
-            if (from > 0 && IsFreeBlock(0, ref context) && from / 512 <= 4294967295L && sectors + 1 <= 4294967295L)
+            if (from > 0 && IsFreeBlock(0, ref context) && from / 512 <= uint.MaxValue && sectors + 1 <= uint.MaxValue)
             {
                 byte[] block = new byte[blockSize];
                 // The disk signature is the low 32 bits of the serial.
@@ -1030,7 +1030,7 @@ namespace Archive
                         }
                     }
 
-                    if (candidateStart < 0 || candidateLength <= 0 || candidateStart / 512 > 4294967295L || candidateLength + 1 > 4294967295L)
+                    if (candidateStart < 0 || candidateLength <= 0 || candidateStart / 512 > uint.MaxValue || candidateLength + 1 > uint.MaxValue)
                     {
                         break;
                     }
