@@ -329,10 +329,10 @@ public sealed partial class VbkStorage : IDisposable
         var bank = Slot.Banks[(int)bankNo];
         // The first 4096 bytes of each bank are skipped, so block N occupies bank offset 4096 + N
         // * 4096; block 3 needs a bank of at least 20480 bytes.
-        if (4096 + (blockIndex + 1) * 4096 > (long)bank.Size)
+        if (VbkConst.Page + (blockIndex + 1) * VbkConst.Page > (long)bank.Size)
             throw new VbkMetadataException(StringTable.Text118() + offset.ToString(StringTable.Text119()) + StringTable.Text121());
-        var result = View.Read(bank.Offset + 4096 + blockIndex * 4096, 4096);
-        if (result.Length != 4096)
+        var result = View.Read(bank.Offset + VbkConst.Page + blockIndex * VbkConst.Page, VbkConst.Page);
+        if (result.Length != VbkConst.Page)
             throw new VbkMetadataException(StringTable.Text118() + offset.ToString(StringTable.Text119()) + StringTable.Text122());
 
         _metaCache[offset] = result;
