@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using App.Localization;
 using Archive;
 
@@ -205,12 +206,12 @@ public sealed partial class VbkStorage : IDisposable
         // salvaged entries read the same way as parsed ones.
         var raw = new byte[VbkConst.DirRecordSize];
         var n = System.Text.Encoding.UTF8.GetBytes(name);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(raw, type);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(raw.AsSpan(4), (uint)n.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(raw, type);
+        BinaryPrimitives.WriteUInt32LittleEndian(raw.AsSpan(4), (uint)n.Length);
         n.CopyTo(raw, 8);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt64LittleEndian(raw.AsSpan(0x98), -1);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt64LittleEndian(raw.AsSpan(0xA0), size);
-        System.Buffers.Binary.BinaryPrimitives.WriteUInt64LittleEndian(raw.AsSpan(0xA8), written);
+        BinaryPrimitives.WriteInt64LittleEndian(raw.AsSpan(0x98), -1);
+        BinaryPrimitives.WriteUInt64LittleEndian(raw.AsSpan(0xA0), size);
+        BinaryPrimitives.WriteUInt64LittleEndian(raw.AsSpan(0xA8), written);
         return new DirEntry(type, name, -1, raw);
     }
 
@@ -289,7 +290,7 @@ public sealed partial class VbkStorage : IDisposable
             // little-endian marker value.
             while (at >= 0 && at + 4 <= got)
             {
-                if (System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(span[at..]) == VbkConst.Lz4Magic)
+                if (BinaryPrimitives.ReadUInt32LittleEndian(span[at..]) == VbkConst.Lz4Magic)
                 {
                     foundLength = true;
                     break;
@@ -350,7 +351,7 @@ public sealed partial class VbkStorage : IDisposable
         var seen = new HashSet<long>();
         // The first eight bytes of each metadata block hold the location of the next block, and -1
         // ends the chain.
-        for (long at = first; at != -1 && result.Count < max; at = System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(ReadMetaBlock(at)))
+        for (long at = first; at != -1 && result.Count < max; at = BinaryPrimitives.ReadInt64LittleEndian(ReadMetaBlock(at)))
         {
             // A repeated location means the chain loops, which would otherwise spin until max
             // entries were collected.
@@ -410,11 +411,11 @@ public sealed partial class VbkStorage : IDisposable
         if (id >= (ulong)table.Length()) throw new VbkMetadataException(StringTable.Text127());
         var raw = table.ReadAt((long)id);
         return new StoreBlock(
-            System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(raw.AsSpan(5)),
-            System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(13)),
+            BinaryPrimitives.ReadInt64LittleEndian(raw.AsSpan(5)),
+            BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(13)),
             raw.AsSpan(18, 16).ToArray(), (sbyte)raw[34],
-            System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(36)),
-            System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(40)),
+            BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(36)),
+            BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(40)),
             IsV7 && raw.AsSpan(44, 16).IndexOfAnyExcept((byte)0) >= 0);
     }
 
@@ -441,8 +442,8 @@ public sealed partial class VbkStorage : IDisposable
         for (long p = 0; p < root.Length() && decoded < capped; p++)
         {
             var raw = root.ReadAt(p);
-            long next = System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(raw);
-            long slotCount = System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(raw.AsSpan(16));
+            long next = BinaryPrimitives.ReadInt64LittleEndian(raw);
+            long slotCount = BinaryPrimitives.ReadInt64LittleEndian(raw.AsSpan(16));
             // A descriptor whose next pointer is -1 stands for a whole page of sparse blocks, so
             // it counts as 1088 entries regardless of its stored slot count.
             long children = next == -1 ? 1088L : slotCount;
@@ -461,7 +462,7 @@ public sealed partial class VbkStorage : IDisposable
             for (long i = 0; i < page.Length(); i++, decoded++)
             {
                 var r = page.ReadAt(i);
-                yield return new BlockRef(r[4] != 0, System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(r.AsSpan(21)), r.AsSpan(5, 16).ToArray());
+                yield return new BlockRef(r[4] != 0, BinaryPrimitives.ReadUInt64LittleEndian(r.AsSpan(21)), r.AsSpan(5, 16).ToArray());
             }
         }
     }
@@ -474,8 +475,8 @@ public sealed partial class VbkStorage : IDisposable
         for (long p = 0; p < vec.Length(); p++)
         {
             var r = vec.ReadAt(p);
-            yield return (System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(r.AsSpan(29)),
-                new BlockRef(r[4] != 0, System.Buffers.Binary.BinaryPrimitives.ReadUInt64LittleEndian(r.AsSpan(21)), r.AsSpan(5, 16).ToArray()));
+            yield return (BinaryPrimitives.ReadUInt64LittleEndian(r.AsSpan(29)),
+                new BlockRef(r[4] != 0, BinaryPrimitives.ReadUInt64LittleEndian(r.AsSpan(21)), r.AsSpan(5, 16).ToArray()));
         }
     }
 
@@ -547,9 +548,9 @@ public sealed partial class VbkStorage : IDisposable
         if (sb.Compression != VbkConst.CompLz4) return null;
         Span<byte> head = stackalloc byte[12];
         if (sb.CompressedSize < 12 || View.Read(sb.Offset, head) < 12
-            || System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(head) != VbkConst.Lz4Magic)
+            || BinaryPrimitives.ReadUInt32LittleEndian(head) != VbkConst.Lz4Magic)
             return StringTable.Text134();
-        return System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(head[8..]) != sb.SourceSize ? StringTable.Text135() : null;
+        return BinaryPrimitives.ReadUInt32LittleEndian(head[8..]) != sb.SourceSize ? StringTable.Text135() : null;
     }
 
     /// <summary>Serves blocks recovered by the salvage. A null return means the bytes must
@@ -638,12 +639,12 @@ public sealed partial class VbkStorage : IDisposable
         for (long i = 0; i < vec.Length(); i++)
         {
             var raw = vec.ReadAt(i);
-            uint type = System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(raw);
+            uint type = BinaryPrimitives.ReadUInt32LittleEndian(raw);
             // Name length is capped at 128 so the name cannot run past its field in the 192-byte
             // record.
-            int nameLen = (int)Math.Min(System.Buffers.Binary.BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(4)), 128);
+            int nameLen = (int)Math.Min(BinaryPrimitives.ReadUInt32LittleEndian(raw.AsSpan(4)), 128);
             var name = System.Text.Encoding.UTF8.GetString(raw, 8, nameLen);
-            var e = new DirEntry(type, name, System.Buffers.Binary.BinaryPrimitives.ReadInt64LittleEndian(raw.AsSpan(0x88)), raw);
+            var e = new DirEntry(type, name, BinaryPrimitives.ReadInt64LittleEndian(raw.AsSpan(0x88)), raw);
             // Recursion stops at depth 8, so deeper folders appear without children.
             if (e.IsFolder && depth < 8)
             {
