@@ -82,7 +82,7 @@ namespace DiskProbe
 
         public override string ToString()
         {
-            System.Text.StringBuilder builder = new();
+            StringBuilder builder = new();
             builder.Append(StringTable.GetString67());
             builder.Append(StringTable.GetString1());
             if (this.AppendMembers(builder))
@@ -91,7 +91,7 @@ namespace DiskProbe
             return builder.ToString();
         }
 
-        private bool AppendMembers(System.Text.StringBuilder builder)
+        private bool AppendMembers(StringBuilder builder)
         {
             builder.Append(StringTable.GetString68());
             builder.Append(this.GetTypeGuid());
@@ -314,7 +314,7 @@ namespace DiskProbe
 
         public override string ToString()
         {
-            System.Text.StringBuilder builder = new();
+            StringBuilder builder = new();
             builder.Append(StringTable.GetString73());
             builder.Append(StringTable.GetString1());
             if (this.AppendMembers(builder))
@@ -323,7 +323,7 @@ namespace DiskProbe
             return builder.ToString();
         }
 
-        private bool AppendMembers(System.Text.StringBuilder builder)
+        private bool AppendMembers(StringBuilder builder)
         {
             builder.Append(StringTable.GetString74());
             builder.Append(this.GetRevision());
