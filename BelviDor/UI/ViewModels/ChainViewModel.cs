@@ -60,8 +60,10 @@ public sealed class ChainViewModel : ObservableObject
         Groups.Clear();
         Rows.Clear();
         // Progress is created on the calling thread, so status updates from the background
-        // analysis are posted back to it and can set StatusText safely.
-        var progress = new Progress<string>(text => StatusText = text);
+        // analysis are posted back to it and can set StatusText safely. An update that is run only
+        // after the analysis has finished (its await can complete at once) is dropped, so that it
+        // does not replace the final status.
+        var progress = new Progress<string>(text => { if (busy) StatusText = text; });
         try
         {
             // Folder is copied to a local so the background work and the log line use the folder
