@@ -35,13 +35,18 @@ public sealed class JobsCenter
     /// <summary>The row of <paramref name="job"/>, added to <see cref="Rows"/> on first use.</summary>
     public JobRowViewModel Row(RecoveryJob job)
     {
-        JobRowViewModel? row = Rows.FirstOrDefault(r => r.Job == job);
-        if (row is null)
+        // A job can report its first change on a worker thread while the page that queued it is
+        // still adding its row, so finding and adding the row are one step.
+        lock (Rows)
         {
-            row = new JobRowViewModel(job);
-            Rows.Add(row);
+            JobRowViewModel? row = Rows.FirstOrDefault(r => r.Job == job);
+            if (row is null)
+            {
+                row = new JobRowViewModel(job);
+                Rows.Add(row);
+            }
+            return row;
         }
-        return row;
     }
 
     /// <summary>Queues a scan of <paramref name="path"/> with the performance settings.</summary>
