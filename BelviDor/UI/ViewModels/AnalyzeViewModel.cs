@@ -163,8 +163,9 @@ public sealed class AnalyzeViewModel : ObservableObject
         IsBusy = true;
         _cts = new CancellationTokenSource();
         // Progress<string> captures the current context here, so each report from the pool thread
-        // updates ProgressText back on the thread that started the analysis.
-        var progress = new Progress<string>(p => ProgressText = p);
+        // updates ProgressText back on the thread that started the analysis. A report run only
+        // after the analysis has finished is dropped, so that it does not replace the final text.
+        var progress = new Progress<string>(p => { if (IsBusy) ProgressText = p; });
         _app.Log.Info(LogChannel.Analysis, Strings.LogAnalysisStarted + path);
 
         try

@@ -432,8 +432,13 @@ public sealed class FileRecoveryViewModel : ObservableObject, IDisposable
             // The carved file is stored before carving, so the catch paths and Dispose can release
             // it.
             _carved = carved;
+            // A report run only after carving has finished is dropped, so that it does not replace
+            // the final status.
             var progress = new Progress<ScanProgress>(p =>
-                StatusText = $"{Strings.Ui_Carve_Running} {Path.GetFileName(path)} — {p.Percent:0}%, {Strings.Ui_FilesScan_Items} {p.ItemsFound}");
+            {
+                if (IsCarving)
+                    StatusText = $"{Strings.Ui_Carve_Running} {Path.GetFileName(path)} — {p.Percent:0}%, {Strings.Ui_FilesScan_Items} {p.ItemsFound}";
+            });
             var files = await Task.Run(() => carved.Carve(progress, ct), ct);
 
             // Carving yields files only. Directories come from the paths, so the tree is built

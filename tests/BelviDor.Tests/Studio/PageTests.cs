@@ -102,7 +102,7 @@ public sealed class PageTests : IDisposable
     private async Task<AnalyzeViewModel> Analyzed()
     {
         var page = new AnalyzeViewModel(_app) { SelectedPath = _vbk };
-        await page.AnalyzeAsync();
+        UiThread.Run(page.AnalyzeAsync);
         return page;
     }
 
@@ -388,7 +388,7 @@ public sealed class PageTests : IDisposable
 
         // A one-group disk is not rebuilt by the salvage (its entry has size 0): nothing is found.
         page.CarvePath = DiskVbk("one-group", true, 1);
-        await page.CarveAsync();
+        UiThread.Run(page.CarveAsync);
         Assert.Equal((0, UiStrings.Files_Empty), (page.Rows.Count, page.StatusText));
     }
 }
